@@ -1,0 +1,9 @@
+namespace Melmeza.UitilityFrame.Db
+{
+    /// <summary>
+    /// Empty type; adds nothing to IDb.
+    /// </summary>
+    public class BaseIDb : IDb
+    {
+    }
+}

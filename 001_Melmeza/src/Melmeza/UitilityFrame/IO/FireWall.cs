@@ -1,0 +1,10 @@
+using UitilityFrameX;
+namespace Melmeza.UitilityFrame.IO
+{
+    /// <summary>
+    /// Empty type with no members.
+    /// </summary>
+    public class FireWall
+    {
+    }
+}

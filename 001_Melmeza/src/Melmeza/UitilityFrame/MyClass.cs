@@ -1,0 +1,6 @@
+namespace Melmeza.UitilityFrame
+{
+    public class MyClass
+    {
+    }
+}

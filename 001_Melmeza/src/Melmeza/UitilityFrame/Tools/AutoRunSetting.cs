@@ -1,0 +1,6 @@
+using Microsoft.Win32;
+
+namespace Melmeza.UitilityFrame.Tools {
+    public class AutoRunSetting {
+    }
+}

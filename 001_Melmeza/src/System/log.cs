@@ -1,0 +1,7 @@
+using System.Runtime.CompilerServices;
+namespace System
+{
+    public class log : Loger 
+    {
+    }
+}

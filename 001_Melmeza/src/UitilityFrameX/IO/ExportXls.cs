@@ -1,0 +1,6 @@
+namespace UitilityFrameX.IO
+{
+    public class ExportXls
+    {
+    }
+}

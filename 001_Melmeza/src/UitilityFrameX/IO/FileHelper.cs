@@ -1,0 +1,13 @@
+namespace UitilityFrameX.IO
+{
+    /// <summary>
+    /// 文件操作函数
+    /// </summary>
+    public class FileHelper
+    {
+        /// <summary>
+        /// 实例化本对象
+        /// </summary>
+        public static FileHelper Instance = SingleTon<FileHelper>.Instance;
+    }
+}

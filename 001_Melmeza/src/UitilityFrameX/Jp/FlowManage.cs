@@ -1,0 +1,6 @@
+namespace UitilityFrameX.Jp
+{
+    public class FlowManage
+    {
+    }
+}

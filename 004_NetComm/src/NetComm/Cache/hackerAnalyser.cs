@@ -1,0 +1,9 @@
+namespace NetComm.Cache
+{
+    /// <summary>
+    /// Empty type with no members.
+    /// </summary>
+    public class HackerAnalyser
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace UdpCenterClient
+{
+    public class MyClass
+    {
+    }
+}
