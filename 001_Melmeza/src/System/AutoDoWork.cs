@@ -1,4 +1,3 @@
-using Ext;
 using System.Threading;
 using System.Collections.Generic;
 using UitilityFrameX;
@@ -21,7 +20,7 @@ namespace System
 
     public class AutoDoWork
     {
-        public static AutoDoWork Instance = SingleTon<AutoDoWork>.Instance;
+        public static AutoDoWork Instance = ST<AutoDoWork>.Obj;
 
 
         Thread thread;

@@ -1,4 +1,3 @@
-using Ext;
 using System.Threading;
 using UitilityFrameX.Config;
 using UitilityFrameX.Global;
@@ -6,7 +5,6 @@ using UitilityFrameX.Global;
 using System.Linq;
 using System.Text;
 using System.Collections.Generic;
-using Ext.Var;
 
 
 namespace System

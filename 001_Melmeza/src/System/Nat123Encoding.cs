@@ -8,6 +8,15 @@ namespace System
    public class Nat123Encoding
     {
         static Encoding defaultEncoding = null;
+
+        /// <summary>
+        /// 加载程序集时注册GBK/GB2312等代码页编码
+        /// </summary>
+        [ModuleInitializer]
+        internal static void RegisterCodePages()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
         public static Encoding Default
         {
             [MethodImpl(MethodImplOptions.NoInlining)]

@@ -15,7 +15,7 @@ namespace UitilityFrameX.Config
         /// <summary>
         /// 实例化本对象
         /// </summary>
-        public static KeyValueDal Instance = SingleTon<KeyValueDal>.Instance;
+        public static KeyValueDal Instance = ST<KeyValueDal>.Obj;
       
         /// <summary>
         /// 可强制从数据库读取数据

@@ -8,7 +8,7 @@ namespace UitilityFrameX.IO
     /// </summary>
     public class DosHelper
     {
-        public static DosHelper Instance = SingleTon<DosHelper>.Instance;
+        public static DosHelper Instance = ST<DosHelper>.Obj;
 
         /// <summary>
         /// 通过cmd执行命令

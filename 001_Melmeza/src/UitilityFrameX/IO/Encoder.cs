@@ -11,7 +11,7 @@ namespace UitilityFrameX.IO
     /// </summary>
     public class Encoder
     {
-        public static Encoder Instance = SingleTon<Encoder>.Instance;
+        public static Encoder Instance = ST<Encoder>.Obj;
       
         /// <summary>
         /// 返回根据字符串生成的MD5码

@@ -1,3 +1,5 @@
+using System;
+
 namespace UitilityFrameX.IO
 {
     /// <summary>
@@ -8,6 +10,6 @@ namespace UitilityFrameX.IO
         /// <summary>
         /// 实例化本对象
         /// </summary>
-        public static FileHelper Instance = SingleTon<FileHelper>.Instance;
+        public static FileHelper Instance = ST<FileHelper>.Obj;
     }
 }

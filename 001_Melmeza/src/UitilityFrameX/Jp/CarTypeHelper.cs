@@ -9,7 +9,7 @@ namespace UitilityFrameX.Jp
     /// </summary> 
     public class CarTypeHelper
     {
-        public static CarTypeHelper Instance = SingleTon<CarTypeHelper>.Instance;
+        public static CarTypeHelper Instance = ST<CarTypeHelper>.Obj;
 
         /// <summary> 
         /// 将车型列表转换成二进制字符串

@@ -1,7 +1,9 @@
+using System;
+
 namespace UitilityFrameX.Jp
 {
     public class DataRebuilder
     {
-        public static DataRebuilder Instance = SingleTon<DataRebuilder>.Instance;
+        public static DataRebuilder Instance = ST<DataRebuilder>.Obj;
     }
 }

@@ -7,7 +7,7 @@ namespace UitilityFrameX.Tools
     /// </summary>
     public class Converter
     {
-        public static Converter Instance = SingleTon<Converter>.Instance;
+        public static Converter Instance = ST<Converter>.Obj;
         /// <summary>
         /// 根据记录与表名取字值
         /// </summary>
