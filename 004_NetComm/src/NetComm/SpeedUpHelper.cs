@@ -45,7 +45,7 @@ namespace NetComm
                         }
                     }
                 }
-                var defineSpeedUpIp_ = "defineSpeedUpIp".FileKeyValueEx("", sc: 2);
+                var defineSpeedUpIp_ = "defineSpeedUpIp".FileKeyValueEx<string>("", min: 2);
                 if (!defineSpeedUpIp_.IsEmpty())
                 {
                     // isUseDefault true makes an all-offline list return "" so the next source is

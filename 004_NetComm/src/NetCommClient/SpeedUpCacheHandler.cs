@@ -6,7 +6,7 @@ using NetComm;
 using NetComm.ByteLib;
 using NetComm.Cache;
 using NetComm.PureTcp;
-using OG3xDtX4p0H2BJQJgb;
+using NetCommClient.VirtualDriver;
 
 namespace NetCommClient
 {
@@ -16,10 +16,10 @@ namespace NetCommClient
     class SpeedUpCacheHandler
     {
         private bool isProcessing = false;//是否处理输入数据
-        private ResponseHeadInfo responseInfo = null;
+        private siKXjbaNb2BX97CtUX.q responseInfo = null;
         int requestCount = 0;
         InPureClientUser clientUser;
-        NB0GVB6nD7NUrNYyNb headerClient;
+        HttpCacheProcessor headerClient;
         private string requestPath = "";//访问的路径
         private string pathExtension = "";//访问路径的后辍名
         private string visitHost;//访问用的域名
@@ -137,7 +137,7 @@ namespace NetCommClient
                     cachedBytes = new List<byte>();
                     
                     //初始化HEADCLIENT
-                    headerClient=new NB0GVB6nD7NUrNYyNb(config);
+                    headerClient=new HttpCacheProcessor(config);
                 }else Loger.d("不匹配:"+text);
                 // If the first line does not match, isProcessing keeps its earlier value, so a
                 // continuation frame of a request already in progress is still checked for
@@ -155,15 +155,15 @@ namespace NetCommClient
                     }else
                     {
                         // The header is parsed only once per buffered request so that
-                        // responseInfo.ContentLength stays fixed while later frames arrive.
+                        // responseInfo.TFRahPYn0 stays fixed while later frames arrive.
                         if (!isHeaderParsed)
                         {
-                            headerClient.dz(ref info);
-                            responseInfo = headerClient.dv;
+                            headerClient.analyseRequest(ref info);
+                            responseInfo = headerClient.mss;
                             isHeaderParsed = true;
                         }
                         //如果收到的数据长度大于这个长度说明收到数据体就不再接收了
-                        if (info.Length - posEnd-4 < responseInfo.ContentLength) { retRet = true; }
+                        if (info.Length - posEnd-4 < responseInfo.TFRahPYn0) { retRet = true; }
                         else { Loger.d("已完整:" + text); retRet = false;}
                     }
                     
@@ -189,9 +189,9 @@ namespace NetCommClient
             else
             {
                 //分析头部
-                headerClient.dz(ref info);
-                responseInfo = headerClient.dv;
-                headerClient.Qomd5kLuk(ref info);
+                headerClient.analyseRequest(ref info);
+                responseInfo = headerClient.mss;
+                headerClient.RebuildRequest(ref info);
 
                 // The caller receives the full rewritten request in place of the last frame, so
                 // the buffers are cleared for the next request.
@@ -248,7 +248,7 @@ namespace NetCommClient
                             // The key is read twice with different defaults: "-1" turns the
                             // redirect off, and the same value must also parse as true through
                             // ToBoolTry. Only the default response type is redirected.
-                            if (is80WebRedirectType != "-1" && Global.FileKeyValueEx11("is80WebRedirectType", "true").ToBoolTry() && responseInfo.ResponseType == default(SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp))
+                            if (is80WebRedirectType != "-1" && Global.FileKeyValueEx11("is80WebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp))
                             {
                                 string path = requestPath;
                                 // Only 200 responses are redirected; other statuses fall through
@@ -260,20 +260,20 @@ namespace NetCommClient
                                     {
                                         string temp = "";
                                         temp = Global.FileKeyValueEx11("regexNoSpeedUpFileNameListFor301", "");
-                                        // The configured regex and headerClient.AaIha5rI3 each
+                                        // The configured regex and headerClient.isAjax each
                                         // exclude the path from redirection.
-                                        if ((!temp.IsEmpty() && Regex.IsMatch(path, temp)) || headerClient.AaIha5rI3)
+                                        if ((!temp.IsEmpty() && Regex.IsMatch(path, temp)) || headerClient.isAjax)
                                         {
-                                            Loger.d(headerClient.AaIha5rI3 + "不重定向" + path);
+                                            Loger.d(headerClient.isAjax + "不重定向" + path);
                                         }
                                         else
                                         {
 
                                             bool isFile = false;
-                                            if (!this.responseInfo.FileName.IsEmpty())
+                                            if (!this.responseInfo.BECWD4UYV.IsEmpty())
                                             {
                                                 string regFile = Global.FileKeyValueEx11("redirectFileExtNamePattern", @"\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpeg|jpg|png|bmp|gif|ico|pdf|tar|rm|avi|mp3|mp4|flv|swf|mid|mdf|mov|mpg|gz|tif|psd|tar|gz|bz2|tgz|z|jar|apk|wav|rmvb|mpg|ppt|wma|wmv)$");
-                                                if (Regex.IsMatch(this.responseInfo.FileName, regFile, RegexOptions.IgnoreCase))
+                                                if (Regex.IsMatch(this.responseInfo.BECWD4UYV, regFile, RegexOptions.IgnoreCase))
                                                 {
                                                     isFile = true;
                                                 }
@@ -310,7 +310,7 @@ namespace NetCommClient
                                                     // disabled.
                                                     if (notRedFileName.Length > 2)
                                                     {
-                                                        if (Regex.IsMatch(this.responseInfo.FileName, notRedFileName, RegexOptions.IgnoreCase))
+                                                        if (Regex.IsMatch(this.responseInfo.BECWD4UYV, notRedFileName, RegexOptions.IgnoreCase))
                                                         {
                                                             isNotRed = true;//根据类型不重定向
                                                         }
@@ -326,7 +326,7 @@ namespace NetCommClient
                                                             if (maxFileLength > 0 && maxFileLength < 20000)
                                                             {
                                                                 string net123ImageCodeExtensionEx = Global.FileKeyValueEx11("imageCodeFileExtNamePattern", @"\.(jsp|aspx|php|asp|ashx)$");
-                                                                if (Regex.IsMatch(this.responseInfo.FileName, net123ImageCodeExtensionEx, RegexOptions.IgnoreCase))
+                                                                if (Regex.IsMatch(this.responseInfo.BECWD4UYV, net123ImageCodeExtensionEx, RegexOptions.IgnoreCase))
                                                                 {
                                                                     string cc = "\r\nContent-Length: (?<length>\\d+)";
                                                                     Match mcc = Regex.Match(strCacheFile, cc, RegexOptions.IgnoreCase);
@@ -377,8 +377,8 @@ namespace NetCommClient
                                                 if ((isRedirectContentTypeCheck && hasContentType && !notRed) || (!isRedirectContentTypeCheck && !notRed) || isFile)
                                                 {
                                                     //如果是文本类型或者是文件大小为0或者有下载请求
-                                                    string redirectNetwork = headerClient.F5kNvtNsv + path;
-                                                    ST<c.s>.Obj.WU7yFuuXo(ref redirectNetwork, redirectNetwork);
+                                                    string redirectNetwork = headerClient.cacheSiteUrl + path;
+                                                    ST<SpeedUpHelper>.Obj.ApplySpeedUpPartion(ref redirectNetwork, redirectNetwork);
                                                     // The configured value becomes the status line of a
                                                     // bodyless 301 whose location points to the
                                                     // accelerated address; Content-Length: 0 lets the
@@ -408,7 +408,7 @@ namespace NetCommClient
                 {
                     string isSpeedUpWebRedirectType = Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "HTTP/1.1 301 Moved fornat123a80");
                     //判断是否开启301重定向
-                    if (isSpeedUpWebRedirectType != "-1" && Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "true").ToBoolTry() && responseInfo.ResponseType == default(SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp))
+                    if (isSpeedUpWebRedirectType != "-1" && Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp))
                     {
                         string path = requestPath;
                         if (ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.1 200", null, false)) || ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.0 200", null, false)))
@@ -417,10 +417,10 @@ namespace NetCommClient
                             if (!path.IsEmpty())
                             {
                                 bool isFile = false;
-                                if (!responseInfo.FileName.IsEmpty())
+                                if (!responseInfo.BECWD4UYV.IsEmpty())
                                 {
                                     string regFile = Global.FileKeyValueEx11("redirectFileExtNamePattern", @"\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpeg|jpg|png|bmp|gif|ico|pdf|tar|rm|avi|mp3|mp4|flv|swf|mid|mdf|mov|mpg|gz|tif|psd)$");
-                                    if (Regex.IsMatch(responseInfo.FileName, regFile, RegexOptions.IgnoreCase))
+                                    if (Regex.IsMatch(responseInfo.BECWD4UYV, regFile, RegexOptions.IgnoreCase))
                                     {
                                         isFile = true;
                                     }
@@ -464,7 +464,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
                             // Archives and office files are matched against the file path and sent
                             // on without waiting for the body to complete.
                             string net123xxx = Global.FileKeyValueEx11("regexDirectSendFileTypes", (@"(exe|rar|iso|zip|doc|xls|docx|xlsx)$"));
-                            if (Regex.IsMatch(responseInfo.FilePath.ToStringTry(), net123xxx, RegexOptions.IgnoreCase))
+                            if (Regex.IsMatch(responseInfo.SspUX8ho4.ToStringTry(), net123xxx, RegexOptions.IgnoreCase))
                             {
                                 is1kAnd2kByte = true;
                                 Loger.d("直接发送");
@@ -510,9 +510,9 @@ Loger.d("已返回重定向for80" + forredirectSite);
                                 {
                                     // Only a complete 200 response is rewritten before sending; an
                                     // incomplete one returns true so the caller keeps caching.
-                                    headerClient.TWuFmIHcr(ref cachFile);
-                                    responseInfo = headerClient.dv;
-                                    headerClient.r0lgt2mfD(ref cachFile, false);
+                                    headerClient.AnalyseResponse(ref cachFile);
+                                    responseInfo = headerClient.mss;
+                                    headerClient.RebuildResponse(ref cachFile, false);
                                     data = cachFile;
                                     cachedBytes = new List<byte>();
                                     cachedChunks = new List<byte[]>();
@@ -555,12 +555,12 @@ Loger.d("已返回重定向for80" + forredirectSite);
                                         if (isForce) { Loger.d("被强行发送"); isWhile = true; }
                                         if ((isWhile && isForceCheck) || isForce)
                                         {
-                                            headerClient.TWuFmIHcr(ref cachFile);
-                                            responseInfo = headerClient.dv;
+                                            headerClient.AnalyseResponse(ref cachFile);
+                                            responseInfo = headerClient.mss;
                                             // is80WebValue is passed to the rewrite, so error
                                             // pages from a listed web-server address are rebuilt
                                             // differently.
-                                            headerClient.r0lgt2mfD(ref cachFile, is80WebValue);
+                                            headerClient.RebuildResponse(ref cachFile, is80WebValue);
                                             data = cachFile;
                                             cachedBytes = new List<byte>();
                                             cachedChunks = new List<byte[]>();
@@ -621,7 +621,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
         {
             try
             {
-                string tag = NB0GVB6nD7NUrNYyNb.dx;
+                string tag = HttpCacheProcessor.nat123CacheFolder;
                 if (!fileName.Contains(tag)) return;
                 // Expected shape is tag + host + "/" + cookieId + rest; only the rest is kept. A
                 // path without the tag is left unchanged.

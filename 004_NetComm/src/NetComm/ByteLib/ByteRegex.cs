@@ -1,3 +1,5 @@
+using System;
+
 namespace NetComm.ByteLib
 {
     //正则处理的公共类在此类

@@ -1,3 +1,5 @@
+using System;
+
 namespace NetComm.Cache
 {
     public class CacheSettings

@@ -1,4 +1,3 @@
-using Melmeza.UitilityFrame.Net.Http;
 using NetComm.MyTheadPools;
 using System;
 

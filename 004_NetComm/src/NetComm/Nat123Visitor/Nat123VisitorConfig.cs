@@ -1,5 +1,3 @@
-using Dt.DBOpr.Dt;
-using Melmeza.UitilityFrame.File;
 using Melmeza.UitilityFrame.Tools;
 using System;
 using System.Collections.Generic;

@@ -2,9 +2,6 @@ using Melmeza.UitilityFrame.Tools;
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Dt.Base;
-using Melmeza.UitilityFrame.Net.Http;
-using Melmeza.UitilityFrame.Net.Proxy;
 using UitilityFrameX;
 
 

@@ -1,4 +1,3 @@
-using Dt.DBOpr.Dt;
 using NetComm.MyTheadPools;
 using System;
 using System.Collections.Generic;

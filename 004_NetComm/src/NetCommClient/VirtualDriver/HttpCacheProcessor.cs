@@ -416,10 +416,10 @@ namespace NetCommClient.VirtualDriver
                                         try
                                         {
                                             byte[] bytes = mss.xd4wrMJ58;
-                                            if (ST<cMC1GIeVAy3VElXW2j.NUGiKhD2bpnnYeCFeW>.Obj.Qomd5kLuk(bytes))
+                                            if (ST<Utf8Validation.Utf8Validator>.Obj.ContainsHighBitByte(bytes))
                                             {
                                                 bool isUtf8;
-                                                bool isUtf8Test = ST<cMC1GIeVAy3VElXW2j.NUGiKhD2bpnnYeCFeW>.Obj.ej(bytes, out isUtf8);
+                                                bool isUtf8Test = ST<Utf8Validation.Utf8Validator>.Obj.ValidateUtf8(bytes, out isUtf8);
                                                 if (isUtf8Test && isUtf8)//utf8-nobom
                                                 {
                                                     mss.F5kNvtNsv = Encoding.UTF8;
@@ -429,7 +429,7 @@ namespace NetCommClient.VirtualDriver
                                                 else
                                                 {
                                                     bool gbk2;
-                                                    bool gbkTest2 = ST<cMC1GIeVAy3VElXW2j.NUGiKhD2bpnnYeCFeW>.Obj.TWuFmIHcr(bytes, out gbk2);
+                                                    bool gbkTest2 = ST<Utf8Validation.Utf8Validator>.Obj.ValidateDoubleByteLayout(bytes, out gbk2);
                                                     if (gbkTest2 && gbk2)
                                                     {
                                                         mss.F5kNvtNsv = Encoding.GetEncoding("gbk");
@@ -536,8 +536,8 @@ namespace NetCommClient.VirtualDriver
                             cookieID = match.Groups["cookieID"].Value;
                             string newImp = cookieName + "=" + cookieID;
                             byte[] newImpBytes = Encoding.UTF8.GetBytes(newImp);
-                            inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, newImpBytes);
-                            mss.NOdTH6x6x = NetComm.ByteLib.ByteHelper.Instance.Replace(mss.NOdTH6x6x, newImpBytes);
+                            inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, newImpBytes, new byte[0]);
+                            mss.NOdTH6x6x = NetComm.ByteLib.ByteHelper.Instance.Replace(mss.NOdTH6x6x, newImpBytes, new byte[0]);
                             reqBigHeader1 = Encoding.UTF8.GetString(mss.NOdTH6x6x);
                             mss.ygoGwhUax = mss.ygoGwhUax.Replace("cookieToReplace", "");
                         }
@@ -546,7 +546,7 @@ namespace NetCommClient.VirtualDriver
                     byte[] cmorPv = Encoding.UTF8.GetBytes(cacheSiteUrl);//去除请求中的缓存站点地址
                     if (cmorPv.Length > 5 && NetComm.ByteLib.ByteHelper.Instance.IndexOf(inBuff, cmorPv) > 0)
                     {
-                        inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, cmorPv);
+                        inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, cmorPv, new byte[0]);
                     }
                     #endregion
                 }
@@ -610,7 +610,7 @@ namespace NetCommClient.VirtualDriver
                             int tagIndex = NetComm.ByteLib.ByteHelper.Instance.IndexOf(inBuff, NetComm.ByteLib.StaticByteText.Instance.GetByName(nat123CacheFolder));
                             if (tagIndex >= 0)
                             {
-                                inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, NetComm.ByteLib.StaticByteText.Instance.GetByName(nat123CacheFolder + UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString(mss.dl)));
+                                inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, NetComm.ByteLib.StaticByteText.Instance.GetByName(nat123CacheFolder + UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString(mss.dl)), new byte[0]);
                                 inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, NetComm.ByteLib.StaticByteText.Instance.GetByName(nat123CacheFolder), NetComm.ByteLib.StaticByteText.Instance.GetByName("/"));
                             }
 
@@ -758,7 +758,7 @@ namespace NetCommClient.VirtualDriver
                 cookieID = Guid.NewGuid().ToString("n") + UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString(DateTime.Now.ToString(dataTimeFormat), 2) + "_" + NetComm.Biz.BizCommonFunction.HardMd5;
                 isSetCookie = true;
             }
-            string serverSidefix = ST<c.s>.Obj.ei(_configItem);
+            string serverSidefix = ST<SpeedUpHelper>.Obj.GetSpeedUpIp(_configItem);
             htmlString = nat123CacheFolder + UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString(mss.dl) + "/" + cookieID;
             cacheSiteUrl = serverSidefix + htmlString;
         }
@@ -1722,7 +1722,7 @@ namespace NetCommClient.VirtualDriver
                     }
                 }
             }
-            ST<c.s>.Obj.WU7yFuuXo(ref tagValue, tagValue);
+            ST<SpeedUpHelper>.Obj.ApplySpeedUpPartion(ref tagValue, tagValue);
             return tagValue;
         }
         #endregion

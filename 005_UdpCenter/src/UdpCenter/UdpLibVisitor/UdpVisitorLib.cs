@@ -544,7 +544,7 @@ namespace UdpCenter.UdpLibVisitor
                 IPEndPoint ipEnd = new System.Net.IPEndPoint(ipv4, port.ToIntTry());//目的主机IP和端口
                 EtyEndPoint etyEndPointNew = new EtyEndPoint();
                 etyEndPointNew.wanEndPoint = ipEnd;
-                etyEndPointNew.wanDebugDevNum = NetComm.Biz.TcpFunctionHelper.Obj.GetIpPortInfo(server.mySocket, ipEnd);
+                etyEndPointNew.wanDebugDevNum = ST<NetComm.Biz.TcpFunctionHelper>.Obj.GetIpPortInfo(server.mySocket, ipEnd);
                 etyEndPointNew.wanIp = ip;
                 etyEndPointNew.uid = udid;
                 etyEndPointNew.udpClient = server;
@@ -565,7 +565,7 @@ namespace UdpCenter.UdpLibVisitor
                             IPAddress ipv4Lan = IPAddress.Parse(lanIp);
                             IPEndPoint ipEndLan = new System.Net.IPEndPoint(ipv4Lan, lanPort.ToIntTry());//目的主机IP和端口
                             etyEndPointNew.lanEndPoint = ipEndLan;
-                            etyEndPointNew.lanDebugDevNum = NetComm.Biz.TcpFunctionHelper.Obj.GetIpPortInfo(server.mySocket, ipEndLan);
+                            etyEndPointNew.lanDebugDevNum = ST<NetComm.Biz.TcpFunctionHelper>.Obj.GetIpPortInfo(server.mySocket, ipEndLan);
                             returnM.msgContentList.Add(canForceIpPortToLan2.ToString());
                             server.SendMessage(returnM, ipEndLan);
                             Loger.i("收到udp穿透请求回复内网地址" + lanIp + ":" + lanPort);
@@ -753,7 +753,7 @@ namespace UdpCenter.UdpLibVisitor
                 msg.funId = "ConnectServerClient";
                 msg.msgContentList.Add(uid);
 
-                var ip = NetComm.Biz.TcpFunctionHelper.Obj.GetLocalIPAddress();
+                var ip = ST<NetComm.Biz.TcpFunctionHelper>.Obj.GetLocalIPAddress();
                 msg.msgContentList.Add(ip);
                 msg.msgContentList.Add(server.listentPortInt.ToStringTry());
 
@@ -802,7 +802,7 @@ namespace UdpCenter.UdpLibVisitor
 
                     msg.funId = "TestPort";
                     msg.msgContentList.Add(uid);
-                    var ip = NetComm.Biz.TcpFunctionHelper.Obj.GetLocalIPAddress();
+                    var ip = ST<NetComm.Biz.TcpFunctionHelper>.Obj.GetLocalIPAddress();
 
                     msg.msgContentList.Add(ip);
                     msg.msgContentList.Add(server.listentPortInt.ToStringTry());
