@@ -159,7 +159,7 @@ namespace NetComm
                 }
                 sb1.Replace("7B", "7B01");
                 sb1.Replace("7A", "7B02");
-                if (result.Length > 0)
+                if (i > 0)
                 {
                     result.Append("7A");
                 }
