@@ -19,6 +19,23 @@ namespace NetComm.Tests
             Directory.CreateDirectory(Dir);
             UitilityFrameX.Common.StartUpPath = Dir;
             Loger.LogPath = Dir;
+            // The settings folder is cached statically on first use; point it at this test's folder.
+            UitilityFrameX.Config.KeyValueDal.CheckDir(true);
+        }
+
+        /// <summary>A key no other test uses (settings and caches are process-wide).</summary>
+        protected static string Key() => "t" + Guid.NewGuid().ToString("n");
+
+        /// <summary>Polls until the condition holds or the time is up.</summary>
+        protected static bool WaitUntil(Func<bool> condition, int ms)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (sw.ElapsedMilliseconds > ms) return false;
+                System.Threading.Thread.Sleep(50);
+            }
+            return true;
         }
 
         public virtual void Dispose()
