@@ -31,6 +31,10 @@ namespace NetComm
 
         public void StartAsyn()
         {
+            if (th != null)
+            {
+                return;
+            }
             th = new Thread(new ThreadStart(KeepConnect));
             th.IsBackground = true;
             th.Start();
@@ -117,6 +121,30 @@ namespace NetComm
             }
             user.SendEty(msg);
             return true;
+        }
+
+        /// <summary>
+        /// 发送消息并等待funId为msgSend.funId + "Return"且operateNum相同的回复，超时返回null
+        /// </summary>
+        public EtyMessage SendMessageAndGetResult(EtyMessage msgSend, int timeOut)
+        {
+            EtyMessage result = null;
+            ManualResetEvent mre = new ManualResetEvent(false);
+            OnRecieveMsgHandler handler = (msg) =>
+            {
+                if (msg.funId == msgSend.funId + "Return" && msg.operateNum == msgSend.operateNum)
+                {
+                    result = msg;
+                    mre.Set();
+                }
+            };
+            OnRecieveMsg += handler;
+            if (SendMessage(msgSend, true))
+            {
+                mre.WaitOne(timeOut);
+            }
+            OnRecieveMsg -= handler;
+            return result;
         }
 
         public void InvokeOnRecieveMsg(EtyMessage ety)

@@ -343,7 +343,7 @@ namespace NetComm.PureTcp
                             if (!(allHexString.EndsWith(heartHexString)) && index >= 0)
                             {
 
-                                string left10 = allHexString.Substring(index);
+                                string left10 = allHexString.Substring(index + heartHexString.Length);
                                 if (!string.IsNullOrEmpty(left10))
                                 {
                                     left_byteRecieve = UitilityFrameX.Tools.ByteDataConverter.Instance.Hex2Byte(left10, 0);

@@ -66,7 +66,7 @@ namespace Melmeza.UitilityFrame.Tools
                 Exception exx = null;
                 try
                 {
-                    SetTimeOut(actionDoInThread, 0);
+                    SetTimeOut(actionDoInThread, timeOut);
                 }
                 catch (Exception ex)
                 {

@@ -1,0 +1,352 @@
+// Stand-in for the remote tunnel server (not the real server): it serves, on 127.0.0.1, only what
+// the client calls, reusing the library's own framing, encoding and parsing classes, and computes
+// every answer from what it receives and from its config. One printed line per event.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+
+using System.Threading;
+using NetComm;
+using NetComm.Biz;
+using NetComm.PureTcp;
+
+namespace TunnelServer
+{
+    /// <summary>
+    /// One tunnel link from the client: idle (heartbeats answered) until a visitor takes it.
+    /// </summary>
+    public class TunnelLink
+    {
+        public TcpClient client;
+        public NetworkStream stream;
+        public string user;
+        public volatile Socket visitor;
+
+        public void Write(byte[] plain)
+        {
+            byte[] bytes = (byte[])plain.Clone();
+            ByteDecodeEncode.Encode(ref bytes);
+            lock (this)
+            {
+                stream.Write(bytes, 0, bytes.Length);
+            }
+        }
+
+        public void Close()
+        {
+            try { client.Close(); } catch { }
+            try { visitor?.Close(); } catch { }
+        }
+    }
+
+    public class StandInServer
+    {
+        public StandInConfig config;
+        public int ControlPort;
+        public int TunnelPort;
+        public Action<string> Print = Console.WriteLine;
+
+        private readonly List<TcpListener> listeners = new List<TcpListener>();
+        private readonly List<TunnelLink> idleLinks = new List<TunnelLink>();
+        private readonly List<TcpClient> clients = new List<TcpClient>();
+        private readonly TcpMessageCreator creator = new TcpMessageCreator();
+        private readonly TcpMessageAnalyser analyser = new TcpMessageAnalyser();
+        private volatile bool stopped;
+        private int sendSN;
+
+        public StandInServer(StandInConfig config)
+        {
+            this.config = config;
+        }
+
+        public void Start()
+        {
+            ControlPort = Listen(config.controlPort, ServeControl);
+            TunnelPort = Listen(config.tunnelPort, ServeTunnelLink);
+            Print("control port " + ControlPort + ", tunnel port " + TunnelPort);
+            foreach (Mapping m in config.mappings)
+            {
+                Mapping map = m;
+                map.boundPort = Listen(map.publicPort, c => ServeVisitor(map, c));
+                Print("mapping " + map.name + " (" + map.kind + ") of " + map.user + ": public port " + map.boundPort + " -> " + map.localIp + ":" + map.localPort);
+            }
+        }
+
+        public void Stop()
+        {
+            stopped = true;
+            lock (listeners)
+            {
+                listeners.ForEach(l => l.Stop());
+            }
+            lock (clients)
+            {
+                clients.ForEach(c => { try { c.Close(); } catch { } });
+            }
+        }
+
+        public int IdleLinkCount(string user)
+        {
+            lock (idleLinks)
+            {
+                return idleLinks.Count(l => l.user == user);
+            }
+        }
+
+        private int Listen(int port, Action<TcpClient> serve)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            lock (listeners)
+            {
+                listeners.Add(listener);
+            }
+            Thread th = new Thread(() =>
+            {
+                while (!stopped)
+                {
+                    TcpClient c;
+                    try { c = listener.AcceptTcpClient(); } catch { break; }
+                    lock (clients)
+                    {
+                        clients.Add(c);
+                    }
+                    Thread one = new Thread(() =>
+                    {
+                        try { serve(c); }
+                        catch (Exception ex) { if (!stopped) Print("connection error: " + ex.Message); }
+                        finally { c.Close(); }
+                    });
+                    one.IsBackground = true;
+                    one.Start();
+                }
+            });
+            th.IsBackground = true;
+            th.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        #region control channel
+        private void ServeControl(TcpClient c)
+        {
+            NetworkStream ns = c.GetStream();
+            List<byte> buffer = new List<byte>();
+            byte[] read = new byte[4096];
+            int n;
+            while ((n = ns.Read(read, 0, read.Length)) > 0)
+            {
+                buffer.AddRange(read.Take(n));
+                foreach (string hex in ST<ProtoDataHelper>.Obj.ProccessEx(ref buffer))
+                {
+                    EtyBase eb = analyser.GetEtyBaseByHexString(hex);
+                    byte[] reply = null;
+                    if (eb.msgId == "0100")
+                    {
+                        Print("control: registered " + UitilityFrameX.Tools.ByteDataConverter.Instance.HexToStr(eb.msgContent).Split('|')[0]);
+                        reply = creator.GetSendMessageByParam("0", sendSN++, new byte[] { 0x81, 0x00 }, null);
+                    }
+                    else if (eb.msgId == "0002")
+                    {
+                        Print("control: heartbeat");
+                        reply = creator.GetServerCommonReply("0", sendSN++, eb.recieveSN);
+                    }
+                    else if (eb.msgId == "0DDA")
+                    {
+                        reply = OnMessage(analyser.GetEtyMessageByEtyBase(eb));
+                    }
+                    if (reply != null)
+                    {
+                        ns.Write(reply, 0, reply.Length);
+                    }
+                }
+            }
+        }
+
+        private byte[] OnMessage(EtyMessage em)
+        {
+            if (em.funId == "login")
+            {
+                EtyMessage ret = Login(em.msgContentList.Count > 0 ? em.msgContentList[0] : "");
+                ret.funId = "loginReturn";
+                ret.operateNum = em.operateNum;
+                return creator.GetSendMessageByEty("0", sendSN++, ret);
+            }
+            if (em.funId == "setDAInfo")
+            {
+                Print("control: setDAInfo received for " + string.Join(",", em.msgContentList.Take(2)));
+                return null;
+            }
+            Print("control: message " + em.funId);
+            return null;
+        }
+
+        /// <summary>
+        /// The reply list as the client's Global.SaveServerIpPortInfo reads it, then natSumCount,
+        /// natWebCount and daCount.
+        /// </summary>
+        private EtyMessage Login(string initInfo)
+        {
+            EtyMessage ret = new EtyMessage();
+            string user;
+            string reason = CheckUser(initInfo, out user);
+            ret.msgContentList.Add(reason);
+            if (reason == "ok")
+            {
+                string port = TunnelPort.ToString();
+                ret.msgContentList.AddRange(new[] { "127.0.0.1", port, "127.0.0.1", port, "", "", "", "", "", "", "false", "false", "", "" });
+                ret.msgContentList.Add(config.mappings.Count(m => m.user == user).ToString());
+                ret.msgContentList.Add(config.natWebCount);
+                ret.msgContentList.Add(config.daCount);
+            }
+            Print("login " + (reason == "ok" ? "accepted" : "refused (" + reason + ")") + ": " + user);
+            return ret;
+        }
+
+        /// <summary>
+        /// initInfo is "user|version|encodeInfo|..."; encodeInfo holds "user,password,...".
+        /// </summary>
+        private string CheckUser(string initInfo, out string user)
+        {
+            string[] parts = initInfo.Split('|');
+            user = parts[0];
+            string[] login = parts.Length > 2 ? UitilityFrameX.IO.Encoder.Instance.Decode(parts[2]).Split(',') : new string[0];
+            if (!config.users.ContainsKey(user))
+            {
+                return "user " + user + " does not exist";
+            }
+            if (login.Length < 2 || login[0] != user || login[1] != config.users[user])
+            {
+                return "wrong password";
+            }
+            return "ok";
+        }
+        #endregion
+
+        #region tunnel links
+        private void ServeTunnelLink(TcpClient c)
+        {
+            TunnelLink link = new TunnelLink { client = c, stream = c.GetStream() };
+            byte[] read = new byte[4096];
+            int n = link.stream.Read(read, 0, read.Length);
+            byte[] first = read.Take(n).ToArray();
+            ByteDecodeEncode.Encode(ref first);
+            string init = Nat123Encoding.Default.GetString(first);
+            int headerEnd = init.IndexOf("\r\n\r\n");
+            if (headerEnd >= 0)
+            {
+                init = init.Substring(headerEnd + 4);
+            }
+            string reason = CheckUser(init, out link.user);
+            if (reason != "ok")
+            {
+                Print("tunnel link refused (" + reason + "): " + link.user);
+                return;
+            }
+            lock (idleLinks)
+            {
+                idleLinks.Add(link);
+            }
+            Print("tunnel link online: " + link.user + " " + c.Client.RemoteEndPoint);
+            byte[] heart = ST<PureConfig>.Obj.heartArray;
+            try
+            {
+                while ((n = link.stream.Read(read, 0, read.Length)) > 0)
+                {
+                    byte[] data = read.Take(n).ToArray();
+                    ByteDecodeEncode.Encode(ref data);
+                    Socket visitor = link.visitor;
+                    if (visitor == null)
+                    {
+                        if (data.SequenceEqual(heart))
+                        {
+                            link.Write(heart);
+                            Print("tunnel link heartbeat answered: " + link.user);
+                        }
+                        continue;
+                    }
+                    visitor.Send(data);
+                    Print("relayed " + data.Length + " bytes link -> visitor");
+                }
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                lock (idleLinks)
+                {
+                    idleLinks.Remove(link);
+                }
+                link.Close();
+                Print("tunnel link closed: " + link.user);
+            }
+        }
+
+        private TunnelLink TakeIdleLink(string user)
+        {
+            for (int i = 0; i < 100 && !stopped; i++)
+            {
+                lock (idleLinks)
+                {
+                    TunnelLink link = idleLinks.FirstOrDefault(l => l.user == user);
+                    if (link != null)
+                    {
+                        idleLinks.Remove(link);
+                        return link;
+                    }
+                }
+                Thread.Sleep(100);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// name|inip|inport|outSite|outport|tagIp|isClientNat|targets|isReuse|compress|connectCount|
+        /// isNotEncode|id|visitSiteName|useIpIndex|showAdIndex|version|isUdp|is80WebServer, then "|"
+        /// and the heartbeat bytes.
+        /// </summary>
+        public static byte[] ControlString(Mapping map, string visitor, int outport)
+        {
+            string text = string.Join("|", map.name, map.localIp, map.localPort, "127.0.0.1", outport,
+                "远程" + visitor, "false", "", "false", "false", "4", "false", map.name, "127.0.0.1", "0", "0",
+                BizCommonFunction.version, "false", "false");
+            byte[] head = Nat123Encoding.Default.GetBytes(text + "|");
+            return head.Concat(ST<PureConfig>.Obj.heartArray).ToArray();
+        }
+        #endregion
+
+        #region public ports
+        private void ServeVisitor(Mapping map, TcpClient visitor)
+        {
+            string from = visitor.Client.RemoteEndPoint.ToString();
+            Print("visitor connected to " + map.name + " from " + from);
+            TunnelLink link = TakeIdleLink(map.user);
+            if (link == null)
+            {
+                Print("no tunnel link online for " + map.user);
+                return;
+            }
+            link.visitor = visitor.Client;
+            link.Write(ControlString(map, from, map.boundPort));
+            NetworkStream ns = visitor.GetStream();
+            byte[] read = new byte[4096];
+            int n;
+            try
+            {
+                while ((n = ns.Read(read, 0, read.Length)) > 0)
+                {
+                    link.Write(read.Take(n).ToArray());
+                    Print("relayed " + n + " bytes visitor -> link");
+                }
+            }
+            catch (Exception)
+            {
+            }
+            Print("visitor closed: " + from);
+            link.Close();
+        }
+        #endregion
+    }
+}
