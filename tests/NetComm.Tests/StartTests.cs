@@ -1,0 +1,191 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using nat123client;
+using TunnelServer;
+using Xunit;
+
+namespace NetComm.Tests
+{
+    /// <summary>
+    /// The stand-in server on free ports, a local echo service, and the program prepared as
+    /// MainActivity does it, pointed at the stand-in. Shared by the start tests: the control
+    /// connector and MainService live once per process.
+    /// </summary>
+    public class StartFixture : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "netcomm-start-" + Guid.NewGuid().ToString("n"));
+        public readonly ConcurrentQueue<string> Printed = new ConcurrentQueue<string>();
+        public readonly StandInServer Server;
+        public readonly TcpListener Echo = new TcpListener(IPAddress.Loopback, 0);
+
+        public StartFixture()
+        {
+            Point();
+            Echo.Start();
+            new Thread(() => EchoLoop(Echo)) { IsBackground = true }.Start();
+            var config = new StandInConfig { controlPort = 0, tunnelPort = 0, daCount = "1" };
+            config.users["demo"] = "demo123";
+            config.mappings.Add(new Mapping { user = "demo", name = "echo", localIp = "127.0.0.1", localPort = ((IPEndPoint)Echo.LocalEndpoint).Port });
+            Server = new StandInServer(config) { Print = Printed.Enqueue };
+            Server.Start();
+            "webSite".SaveFileValueByKeyAndType("127.0.0.1");
+            "serverPort".SaveFileValueByKeyAndType(Server.ControlPort.ToString());
+            "heartBagIntevals".SaveFileValueByKeyAndType("1");
+            new MainActivity().OnCreate();
+        }
+
+        /// <summary>Points the program's folder at this fixture's folder.</summary>
+        public void Point()
+        {
+            UitilityFrameX.Common.StartUpPath = Dir;
+            Loger.LogPath = Dir;
+            UitilityFrameX.Config.KeyValueDal.CheckDir(true);
+        }
+
+        public static void EchoLoop(TcpListener listener)
+        {
+            while (true)
+            {
+                TcpClient c;
+                try { c = listener.AcceptTcpClient(); } catch { return; }
+                new Thread(() =>
+                {
+                    var ns = c.GetStream();
+                    var buf = new byte[4096];
+                    int n;
+                    try { while ((n = ns.Read(buf, 0, buf.Length)) > 0) ns.Write(buf, 0, n); } catch { }
+                    c.Close();
+                }) { IsBackground = true }.Start();
+            }
+        }
+
+        public bool WasPrinted(string text, int ms)
+        {
+            var end = DateTime.Now.AddMilliseconds(ms);
+            while (!Printed.Any(l => l.Contains(text)))
+            {
+                if (DateTime.Now > end) return false;
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            Server.Stop();
+            Echo.Stop();
+        }
+    }
+
+    [CollectionDefinition("start", DisableParallelization = true)]
+    public class StartCollection : ICollectionFixture<StartFixture> { }
+
+    [Collection("start")]
+    public class StartTests
+    {
+        private readonly StartFixture f;
+
+        public StartTests(StartFixture f)
+        {
+            this.f = f;
+            f.Point();
+        }
+
+        private static bool Login(string user, string password) => Login(user, password, out _);
+
+        private static bool Login(string user, string password, out string printed)
+        {
+            var output = new StringWriter();
+            var old = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                var login = new LoginActivity();
+                login.OnCreate(user, password);
+                return login.btnDl_Click();
+            }
+            finally
+            {
+                Console.SetOut(old);
+                printed = output.ToString();
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefusedWithTheServersReasonAndTheLoginCleared()
+        {
+            Assert.False(Login("demo", "bad", out var printed));
+            Assert.Contains("wrong password", printed);
+            Assert.True(f.WasPrinted("login refused (wrong password): demo", 1000));
+            Assert.Equal("", ExtFunction.RealFileKeyValue("encodeInfo", ".ec"));
+        }
+
+        [Fact]
+        public void NoReplyMeansTheServerCannotBeReached()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var cc = ST<ClientConnector>.Obj;
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => cc.isConnect, 10000));
+                cc.port = ((IPEndPoint)silent.LocalEndpoint).Port;
+                cc.clientUser.StopCommunicate();
+                Assert.False(Login("demo", "demo123", out var printed));
+                Assert.Contains("cannot reach the server", printed);
+            }
+            finally
+            {
+                cc.port = f.Server.ControlPort;
+                cc.clientUser?.StopCommunicate();
+                silent.Stop();
+            }
+        }
+
+        [Fact]
+        public void RightLoginBringsTheLinksUpAndForwardsAVisitorToTheLocalService()
+        {
+            Assert.True(Login("demo", "demo123"));
+            Assert.Equal(f.Server.TunnelPort.ToString(), "webPort".FileKeyValueEx(""));
+            Assert.True(SpinWait.SpinUntil(() => f.Server.IdleLinkCount("demo") > 0, 15000));
+            for (int i = 0; i < 2; i++)
+            {
+                using var visitor = new TcpClient("127.0.0.1", f.Server.config.mappings[0].boundPort);
+                var ns = visitor.GetStream();
+                ns.ReadTimeout = 10000;
+                var sent = Encoding.ASCII.GetBytes("visitor " + i);
+                ns.Write(sent, 0, sent.Length);
+                var got = new byte[sent.Length];
+                int read = 0;
+                while (read < got.Length) read += ns.Read(got, read, got.Length - read);
+                Assert.Equal(sent, got);
+            }
+        }
+
+        [Fact]
+        public void ControlChannelRegistersHeartbeatsAndReportsDynamicDns()
+        {
+            Assert.True(Login("demo", "demo123"));
+            Assert.True(f.WasPrinted("control: registered", 5000));
+            Assert.True(f.WasPrinted("control: heartbeat", 5000));
+            Assert.True(f.WasPrinted("control: setDAInfo received for demo,demo123", 15000));
+        }
+
+        [Fact]
+        public void ServiceHostRunsWhileALoginIsStored()
+        {
+            Assert.True(Login("demo", "demo123"));
+            var host = new Thread(() => new GarvaDor.Service1().OnStart(null)) { IsBackground = true };
+            host.Start();
+            Assert.False(host.Join(1000));
+            "encodeInfo".SaveFileValueByKeyAndType("", ".ec");
+            Assert.True(host.Join(15000));
+        }
+    }
+}
