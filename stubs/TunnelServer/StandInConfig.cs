@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace TunnelServer
 {
@@ -17,12 +18,16 @@ namespace TunnelServer
         /// <summary>Port the public listener really got.</summary>
         public int boundPort;
         public string kind = "tcp";
+        /// <summary>Client-NAT mapping: the targets besides the main one, "ip:port" each.</summary>
+        public List<string> otherTargets = new List<string>();
     }
 
     public class StandInConfig
     {
         public int controlPort = 14100;
         public int tunnelPort = 14000;
+        /// <summary>The tunnel links also on this port, the port-80 way in; 0 is off.</summary>
+        public int port80 = 0;
         public string natWebCount = "0";
         public string daCount = "0";
         public Dictionary<string, string> users = new Dictionary<string, string>();
@@ -42,6 +47,7 @@ namespace TunnelServer
                 {
                     case "controlPort": config.controlPort = int.Parse(f[1]); break;
                     case "tunnelPort": config.tunnelPort = int.Parse(f[1]); break;
+                    case "port80": config.port80 = int.Parse(f[1]); break;
                     case "natWebCount": config.natWebCount = f[1]; break;
                     case "daCount": config.daCount = f[1]; break;
                     case "user": config.users[f[1]] = f[2]; break;
@@ -54,7 +60,8 @@ namespace TunnelServer
                             localIp = target[0],
                             localPort = int.Parse(target[1]),
                             publicPort = int.Parse(f[4]),
-                            kind = f.Length > 5 ? f[5] : "tcp"
+                            kind = f.Length > 5 ? f[5] : "tcp",
+                            otherTargets = f.Length > 6 ? f[6].Split(',').ToList() : new List<string>()
                         });
                         break;
                     default: throw new FormatException("unknown config line: " + raw);

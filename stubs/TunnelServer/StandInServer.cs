@@ -22,12 +22,23 @@ namespace TunnelServer
         public TcpClient client;
         public NetworkStream stream;
         public string user;
-        public volatile Socket visitor;
+        public volatile bool closed;
+        /// <summary>Set while a visitor uses the link: what to do with the client's data.</summary>
+        public volatile Action<byte[]> onData;
+        public volatile Action onClose;
+        /// <summary>Data after the control string goes without byte inversion (field 11).</summary>
+        public bool raw;
+        /// <summary>Reuse links: visitor sessions by funId, and the frame buffer.</summary>
+        public Dictionary<string, Socket> sessions = new Dictionary<string, Socket>();
+        public List<byte> frames = new List<byte>();
 
-        public void Write(byte[] plain)
+        public void Write(byte[] plain, bool invert = true)
         {
             byte[] bytes = (byte[])plain.Clone();
-            ByteDecodeEncode.Encode(ref bytes);
+            if (invert)
+            {
+                ByteDecodeEncode.Encode(ref bytes);
+            }
             lock (this)
             {
                 stream.Write(bytes, 0, bytes.Length);
@@ -36,8 +47,9 @@ namespace TunnelServer
 
         public void Close()
         {
+            closed = true;
             try { client.Close(); } catch { }
-            try { visitor?.Close(); } catch { }
+            onClose?.Invoke();
         }
     }
 
@@ -51,6 +63,8 @@ namespace TunnelServer
         private readonly List<TcpListener> listeners = new List<TcpListener>();
         private readonly List<TunnelLink> idleLinks = new List<TunnelLink>();
         private readonly List<TcpClient> clients = new List<TcpClient>();
+        private readonly List<Action> stopActions = new List<Action>();
+        private readonly Dictionary<Mapping, TunnelLink> reuseLinks = new Dictionary<Mapping, TunnelLink>();
         private readonly TcpMessageCreator creator = new TcpMessageCreator();
         private readonly TcpMessageAnalyser analyser = new TcpMessageAnalyser();
         private volatile bool stopped;
@@ -66,10 +80,15 @@ namespace TunnelServer
             ControlPort = Listen(config.controlPort, ServeControl);
             TunnelPort = Listen(config.tunnelPort, ServeTunnelLink);
             Print("control port " + ControlPort + ", tunnel port " + TunnelPort);
+            if (config.port80 > 0)
+            {
+                Listen(config.port80, ServeTunnelLink);
+                Print("tunnel links also on port " + config.port80);
+            }
             foreach (Mapping m in config.mappings)
             {
                 Mapping map = m;
-                map.boundPort = Listen(map.publicPort, c => ServeVisitor(map, c));
+                map.boundPort = map.kind == "udp" ? ListenUdp(map) : Listen(map.publicPort, c => ServeVisitor(map, c));
                 Print("mapping " + map.name + " (" + map.kind + ") of " + map.user + ": public port " + map.boundPort + " -> " + map.localIp + ":" + map.localPort);
             }
         }
@@ -85,6 +104,7 @@ namespace TunnelServer
             {
                 clients.ForEach(c => { try { c.Close(); } catch { } });
             }
+            stopActions.ForEach(a => a());
         }
 
         public int IdleLinkCount(string user)
@@ -248,26 +268,27 @@ namespace TunnelServer
             {
                 idleLinks.Add(link);
             }
-            Print("tunnel link online: " + link.user + " " + c.Client.RemoteEndPoint);
+            Print("tunnel link online: " + link.user + " " + c.Client.RemoteEndPoint + " on port " + ((IPEndPoint)c.Client.LocalEndPoint).Port);
             byte[] heart = ST<PureConfig>.Obj.heartArray;
             try
             {
                 while ((n = link.stream.Read(read, 0, read.Length)) > 0)
                 {
                     byte[] data = read.Take(n).ToArray();
-                    ByteDecodeEncode.Encode(ref data);
-                    Socket visitor = link.visitor;
-                    if (visitor == null)
+                    if (!link.raw)
                     {
-                        if (data.SequenceEqual(heart))
-                        {
-                            link.Write(heart);
-                            Print("tunnel link heartbeat answered: " + link.user);
-                        }
-                        continue;
+                        ByteDecodeEncode.Encode(ref data);
                     }
-                    visitor.Send(data);
-                    Print("relayed " + data.Length + " bytes link -> visitor");
+                    Action<byte[]> onData = link.onData;
+                    if (onData != null)
+                    {
+                        onData(data);
+                    }
+                    else if (data.SequenceEqual(heart))
+                    {
+                        link.Write(heart);
+                        Print("tunnel link heartbeat answered: " + link.user);
+                    }
                 }
             }
             catch (Exception)
@@ -290,7 +311,7 @@ namespace TunnelServer
             {
                 lock (idleLinks)
                 {
-                    TunnelLink link = idleLinks.FirstOrDefault(l => l.user == user);
+                    TunnelLink link = idleLinks.FirstOrDefault(l => l.user == user && !l.closed);
                     if (link != null)
                     {
                         idleLinks.Remove(link);
@@ -307,12 +328,18 @@ namespace TunnelServer
         /// isNotEncode|id|visitSiteName|useIpIndex|showAdIndex|version|isUdp|is80WebServer, then "|"
         /// and the heartbeat bytes.
         /// </summary>
+        public static string ControlText(Mapping map, string visitor, int outport)
+        {
+            string nat = (map.kind == "nat").ToString().ToLower();
+            string targets = nat == "true" ? string.Join(",", new[] { map.localIp + ":" + map.localPort + ":true" }.Concat(map.otherTargets.Select(t => t + ":false"))) : "";
+            return string.Join("|", map.name, map.localIp, map.localPort, "127.0.0.1", outport,
+                "远程" + visitor, nat, targets, (map.kind == "reuse").ToString().ToLower(), "false", "4", nat, map.name, "127.0.0.1", "0", "0",
+                BizCommonFunction.version, (map.kind == "udp").ToString().ToLower(), "false");
+        }
+
         public static byte[] ControlString(Mapping map, string visitor, int outport)
         {
-            string text = string.Join("|", map.name, map.localIp, map.localPort, "127.0.0.1", outport,
-                "远程" + visitor, "false", "", "false", "false", "4", "false", map.name, "127.0.0.1", "0", "0",
-                BizCommonFunction.version, "false", "false");
-            byte[] head = Nat123Encoding.Default.GetBytes(text + "|");
+            byte[] head = Nat123Encoding.Default.GetBytes(ControlText(map, visitor, outport) + "|");
             return head.Concat(ST<PureConfig>.Obj.heartArray).ToArray();
         }
         #endregion
@@ -322,14 +349,45 @@ namespace TunnelServer
         {
             string from = visitor.Client.RemoteEndPoint.ToString();
             Print("visitor connected to " + map.name + " from " + from);
+            if (map.kind == "reuse")
+            {
+                ServeReuseVisitor(map, visitor, from);
+                return;
+            }
             TunnelLink link = TakeIdleLink(map.user);
             if (link == null)
             {
                 Print("no tunnel link online for " + map.user);
                 return;
             }
-            link.visitor = visitor.Client;
+            Socket vs = visitor.Client;
+            link.raw = map.kind == "nat";
+            link.onClose = () => vs.Close();
+            link.onData = data =>
+            {
+                vs.Send(data);
+                Print("relayed " + data.Length + " bytes link -> visitor");
+            };
             link.Write(ControlString(map, from, map.boundPort));
+            Pump(visitor, data => link.Write(data, !link.raw));
+            Print("visitor closed: " + from);
+            if (map.kind == "recycle" && !link.closed)
+            {
+                link.onData = null;
+                link.onClose = null;
+                link.Write(ST<PureConfig>.Obj.heartArray);
+                lock (idleLinks)
+                {
+                    idleLinks.Add(link);
+                }
+                Print("tunnel link recycled: " + link.user);
+                return;
+            }
+            link.Close();
+        }
+
+        private void Pump(TcpClient visitor, Action<byte[]> toLink)
+        {
             NetworkStream ns = visitor.GetStream();
             byte[] read = new byte[4096];
             int n;
@@ -337,15 +395,152 @@ namespace TunnelServer
             {
                 while ((n = ns.Read(read, 0, read.Length)) > 0)
                 {
-                    link.Write(read.Take(n).ToArray());
+                    toLink(read.Take(n).ToArray());
                     Print("relayed " + n + " bytes visitor -> link");
                 }
             }
             catch (Exception)
             {
             }
-            Print("visitor closed: " + from);
-            link.Close();
+        }
+
+        /// <summary>
+        /// Reuse mapping: one link carries every visitor as a session of 8EEA/0DDA frames keyed by
+        /// funId; the session's first message carries its control string in operateNum.
+        /// </summary>
+        private void ServeReuseVisitor(Mapping map, TcpClient visitor, string from)
+        {
+            TunnelLink link;
+            lock (reuseLinks)
+            {
+                if (!reuseLinks.TryGetValue(map, out link) || link.closed)
+                {
+                    link = TakeIdleLink(map.user);
+                    if (link == null)
+                    {
+                        Print("no tunnel link online for " + map.user);
+                        return;
+                    }
+                    TunnelLink reuse = link;
+                    reuse.onData = data => OnReuseData(reuse, data);
+                    reuse.onClose = () => { lock (reuse.sessions) reuse.sessions.Values.ToList().ForEach(v => v.Close()); };
+                    reuse.Write(ControlString(map, from, map.boundPort));
+                    reuseLinks[map] = reuse;
+                    Print("reuse link opened: " + map.user);
+                }
+            }
+            string sid = Guid.NewGuid().ToString("n");
+            lock (link.sessions)
+            {
+                link.sessions[sid] = visitor.Client;
+            }
+            SendSession(link, sid, ControlText(map, from, map.boundPort), new byte[0]);
+            Print("session " + sid + " opened for " + from);
+            Pump(visitor, data => SendSession(link, sid, null, data));
+            lock (link.sessions)
+            {
+                link.sessions.Remove(sid);
+            }
+            SendSession(link, sid, "stop", new byte[0]);
+            Print("session " + sid + " stopped by visitor");
+        }
+
+        private void SendSession(TunnelLink link, string sid, string operateNum, byte[] data)
+        {
+            EtyMessage em = new EtyMessage();
+            em.funId = sid;
+            em.byteContent = data;
+            if (operateNum != null)
+            {
+                em.operateNum = operateNum;
+            }
+            link.Write(creator.GetSendMessageByEty("0", sendSN++, em));
+        }
+
+        private void OnReuseData(TunnelLink link, byte[] data)
+        {
+            link.frames.AddRange(data);
+            foreach (string hex in ST<ProtoDataHelper>.Obj.ProccessEx(ref link.frames))
+            {
+                EtyBase eb = analyser.GetEtyBaseByHexString(hex);
+                if (eb.msgId == "0002")
+                {
+                    link.Write(creator.GetHeartBag("0", sendSN++));
+                    Print("reuse link heartbeat answered: " + link.user);
+                    continue;
+                }
+                EtyMessage em = analyser.GetEtyMessageByEtyBase(eb);
+                Socket visitor;
+                lock (link.sessions)
+                {
+                    link.sessions.TryGetValue(em.funId, out visitor);
+                }
+                if (visitor == null)
+                {
+                    continue;
+                }
+                if (em.operateNum == "stop")
+                {
+                    visitor.Close();
+                    Print("session " + em.funId + " stopped by client");
+                }
+                else if (em.byteContent.Length > 0)
+                {
+                    visitor.Send(em.byteContent);
+                    Print("relayed " + em.byteContent.Length + " bytes session " + em.funId + " -> visitor");
+                }
+            }
+        }
+
+        /// <summary>
+        /// UDP mapping: each sender gets its own link; datagrams go wrapped in UdpFunctionHelper's
+        /// markers.
+        /// </summary>
+        private int ListenUdp(Mapping map)
+        {
+            UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, map.publicPort));
+            int port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+            Dictionary<string, TunnelLink> links = new Dictionary<string, TunnelLink>();
+            Thread th = new Thread(() =>
+            {
+                while (!stopped)
+                {
+                    IPEndPoint from = null;
+                    byte[] datagram;
+                    try { datagram = udp.Receive(ref from); } catch { if (stopped) break; continue; }
+                    string key = from.ToString();
+                    TunnelLink link;
+                    if (!links.TryGetValue(key, out link) || link.closed)
+                    {
+                        link = TakeIdleLink(map.user);
+                        if (link == null)
+                        {
+                            Print("no tunnel link online for " + map.user);
+                            continue;
+                        }
+                        UdpFunctionHelper split = new UdpFunctionHelper();
+                        IPEndPoint to = from;
+                        link.onData = data =>
+                        {
+                            foreach (byte[] d in split.RemoveSplit(ref data))
+                            {
+                                udp.Send(d, d.Length, to);
+                                Print("relayed " + d.Length + " bytes udp link -> " + to);
+                            }
+                        };
+                        link.Write(ControlString(map, key, port));
+                        links[key] = link;
+                        Print("udp visitor " + key + " on " + map.name);
+                    }
+                    new UdpFunctionHelper().AddSplit(ref datagram);
+                    link.Write(datagram);
+                    Print("relayed udp datagram " + key + " -> link");
+                }
+            });
+            th.IsBackground = true;
+            th.Start();
+            stopActions.Add(udp.Close);
+            return port;
         }
         #endregion
     }

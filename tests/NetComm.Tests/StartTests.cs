@@ -15,7 +15,7 @@ namespace NetComm.Tests
     /// <summary>
     /// The stand-in server on free ports, a local echo service, and the program prepared as
     /// MainActivity does it, pointed at the stand-in. Shared by the start tests: the control
-    /// connector and MainService live once per process.
+    /// connector and MainService live once per process, so this fixture is made once.
     /// </summary>
     public class StartFixture : IDisposable
     {
@@ -26,7 +26,7 @@ namespace NetComm.Tests
 
         public StartFixture()
         {
-            Point();
+            TestBase.PointAt(Dir);
             Echo.Start();
             new Thread(() => EchoLoop(Echo)) { IsBackground = true }.Start();
             var config = new StandInConfig { controlPort = 0, tunnelPort = 0, daCount = "1" };
@@ -40,30 +40,8 @@ namespace NetComm.Tests
             new MainActivity().OnCreate();
         }
 
-        /// <summary>Points the program's folder at this fixture's folder.</summary>
-        public void Point()
-        {
-            UitilityFrameX.Common.StartUpPath = Dir;
-            Loger.LogPath = Dir;
-            UitilityFrameX.Config.KeyValueDal.CheckDir(true);
-        }
-
-        public static void EchoLoop(TcpListener listener)
-        {
-            while (true)
-            {
-                TcpClient c;
-                try { c = listener.AcceptTcpClient(); } catch { return; }
-                new Thread(() =>
-                {
-                    var ns = c.GetStream();
-                    var buf = new byte[4096];
-                    int n;
-                    try { while ((n = ns.Read(buf, 0, buf.Length)) > 0) ns.Write(buf, 0, n); } catch { }
-                    c.Close();
-                }) { IsBackground = true }.Start();
-            }
-        }
+        public static void EchoLoop(TcpListener listener) =>
+            TestBase.Serve(listener, (ns, data) => { ns.Write(data, 0, data.Length); return true; });
 
         public bool WasPrinted(string text, int ms)
         {
@@ -83,18 +61,14 @@ namespace NetComm.Tests
         }
     }
 
-    [CollectionDefinition("start", DisableParallelization = true)]
-    public class StartCollection : ICollectionFixture<StartFixture> { }
-
-    [Collection("start")]
-    public class StartTests
+    public class StartTests : IClassFixture<StartFixture>
     {
         private readonly StartFixture f;
 
         public StartTests(StartFixture f)
         {
             this.f = f;
-            f.Point();
+            TestBase.PointAt(f.Dir);
         }
 
         private static bool Login(string user, string password) => Login(user, password, out _);

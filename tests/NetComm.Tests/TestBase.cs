@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,9 +20,14 @@ namespace NetComm.Tests
         {
             Dir = Path.Combine(Path.GetTempPath(), "netcomm-test-" + Guid.NewGuid().ToString("n"));
             Directory.CreateDirectory(Dir);
-            UitilityFrameX.Common.StartUpPath = Dir;
-            Loger.LogPath = Dir;
-            // The settings folder is cached statically on first use; point it at this test's folder.
+            PointAt(Dir);
+        }
+
+        /// <summary>Makes dir the program's folder: settings, logs and the cached settings folder.</summary>
+        public static void PointAt(string dir)
+        {
+            UitilityFrameX.Common.StartUpPath = dir;
+            Loger.LogPath = dir;
             UitilityFrameX.Config.KeyValueDal.CheckDir(true);
         }
 
@@ -36,6 +44,24 @@ namespace NetComm.Tests
                 System.Threading.Thread.Sleep(50);
             }
             return true;
+        }
+
+        /// <summary>Each connection: handle(data) answers, and false closes it.</summary>
+        public static void Serve(TcpListener listener, Func<NetworkStream, byte[], bool> handle)
+        {
+            while (true)
+            {
+                TcpClient c;
+                try { c = listener.AcceptTcpClient(); } catch { return; }
+                new Thread(() =>
+                {
+                    var ns = c.GetStream();
+                    var buf = new byte[4096];
+                    int n;
+                    try { while ((n = ns.Read(buf, 0, buf.Length)) > 0 && handle(ns, buf.Take(n).ToArray())) { } } catch { }
+                    c.Close();
+                }) { IsBackground = true }.Start();
+            }
         }
 
         public virtual void Dispose()

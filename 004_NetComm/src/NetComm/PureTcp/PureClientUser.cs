@@ -564,7 +564,7 @@ namespace NetComm.PureTcp
                                     {
                                         ST<MyThreadPool>.Obj.QueueUserWorkItem(new WaitCallback((state) =>
                                         {
-                                            ForwardToNat(_ByteRecieve, tmp);
+                                            ForwardToNat(left_byteRecieve, tmp);
                                         }));
                                     }
                                 }
