@@ -332,9 +332,10 @@ namespace TunnelServer
         {
             string nat = (map.kind == "nat").ToString().ToLower();
             string targets = nat == "true" ? string.Join(",", new[] { map.localIp + ":" + map.localPort + ":true" }.Concat(map.otherTargets.Select(t => t + ":false"))) : "";
-            return string.Join("|", map.name, map.localIp, map.localPort, "127.0.0.1", outport,
+            bool web = map.kind == "web" || map.kind == "webserver";
+            return string.Join("|", map.name, map.localIp, map.localPort, "127.0.0.1", web ? 80 : outport,
                 "远程" + visitor, nat, targets, (map.kind == "reuse").ToString().ToLower(), "false", "4", nat, map.name, "127.0.0.1", "0", "0",
-                BizCommonFunction.version, (map.kind == "udp").ToString().ToLower(), "false");
+                BizCommonFunction.version, (map.kind == "udp").ToString().ToLower(), (map.kind == "webserver").ToString().ToLower());
         }
 
         public static byte[] ControlString(Mapping map, string visitor, int outport)
