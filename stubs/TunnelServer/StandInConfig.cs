@@ -28,6 +28,8 @@ namespace TunnelServer
         public int tunnelPort = 14000;
         /// <summary>The tunnel links also on this port, the port-80 way in; 0 is off.</summary>
         public int port80 = 0;
+        /// <summary>The visitor relay port (a visitor entry's cnameServerPort); -1 is off.</summary>
+        public int relayPort = -1;
         public string natWebCount = "0";
         public string daCount = "0";
         public Dictionary<string, string> users = new Dictionary<string, string>();
@@ -48,6 +50,7 @@ namespace TunnelServer
                     case "controlPort": config.controlPort = int.Parse(f[1]); break;
                     case "tunnelPort": config.tunnelPort = int.Parse(f[1]); break;
                     case "port80": config.port80 = int.Parse(f[1]); break;
+                    case "relayPort": config.relayPort = int.Parse(f[1]); break;
                     case "natWebCount": config.natWebCount = f[1]; break;
                     case "daCount": config.daCount = f[1]; break;
                     case "user": config.users[f[1]] = f[2]; break;

@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Threading;
 using NetComm;
 using NetComm.Biz;
+using NetComm.Nat123Visitor;
 using NetComm.PureTcp;
 
 namespace TunnelServer
@@ -58,6 +59,7 @@ namespace TunnelServer
         public StandInConfig config;
         public int ControlPort;
         public int TunnelPort;
+        public int RelayPort;
         public Action<string> Print = Console.WriteLine;
 
         private readonly List<TcpListener> listeners = new List<TcpListener>();
@@ -80,6 +82,11 @@ namespace TunnelServer
             ControlPort = Listen(config.controlPort, ServeControl);
             TunnelPort = Listen(config.tunnelPort, ServeTunnelLink);
             Print("control port " + ControlPort + ", tunnel port " + TunnelPort);
+            if (config.relayPort >= 0)
+            {
+                RelayPort = Listen(config.relayPort, ServeRelay);
+                Print("visitor relay port " + RelayPort);
+            }
             if (config.port80 > 0)
             {
                 Listen(config.port80, ServeTunnelLink);
@@ -403,6 +410,64 @@ namespace TunnelServer
             catch (Exception)
             {
             }
+        }
+
+        /// <summary>
+        /// Visitor relay: the VisitorRecieveHelper header names the mapping's port; the visitor's
+        /// data (inverted when the header says so) goes on through that mapping's tunnel link, and
+        /// the answer comes back as it is (inverted when the header asks for it).
+        /// </summary>
+        private void ServeRelay(TcpClient c)
+        {
+            NetworkStream ns = c.GetStream();
+            byte[] got = new byte[0];
+            byte[] read = new byte[4096];
+            List<string> header = null;
+            int n;
+            while (header == null && (n = ns.Read(read, 0, read.Length)) > 0)
+            {
+                got = got.Concat(read.Take(n)).ToArray();
+                header = ST<VisitorRecieveHelper>.Obj.RebuilConfigItemByReiceveByte(ref got);
+            }
+            if (header == null || header.Count < 6)
+            {
+                return;
+            }
+            bool isUdp = bool.Parse(header[3]), sendEncode = bool.Parse(header[4]), recieveEncode = bool.Parse(header[5]);
+            Print("relay visitor for " + header[0] + ":" + header[1] + (isUdp ? " udp" : "") + " from " + c.Client.RemoteEndPoint);
+            Mapping map = config.mappings.FirstOrDefault(m => m.boundPort.ToString() == header[1] && (m.kind == "udp") == isUdp);
+            TunnelLink link = map == null ? null : TakeIdleLink(map.user);
+            if (link == null)
+            {
+                Print("no mapping or tunnel link online for port " + header[1]);
+                return;
+            }
+            Socket rs = c.Client;
+            link.onClose = () => rs.Close();
+            link.onData = data =>
+            {
+                if (recieveEncode)
+                {
+                    ByteDecodeEncode.Encode(ref data);
+                }
+                rs.Send(data);
+                Print("relayed " + data.Length + " bytes link -> relay visitor");
+            };
+            link.Write(ControlString(map, c.Client.RemoteEndPoint.ToString(), map.boundPort));
+            Action<byte[]> up = data =>
+            {
+                if (sendEncode)
+                {
+                    ByteDecodeEncode.Encode(ref data);
+                }
+                link.Write(data);
+            };
+            if (got.Length > 0)
+            {
+                up(got);
+            }
+            Pump(c, up);
+            link.Close();
         }
 
         /// <summary>

@@ -58,12 +58,7 @@ namespace nat123client
             }
             try
             {
-                foreach (Nat123VisitorEty ety in ST<Nat123VisitorConfig>.Obj.GetAll())
-                {
-                    ety.visitServer = new Nat123VisitorServer();
-                    ety.visitServer.SetHeadMsgText = (msg) => Loger.i(msg);
-                    ST<Nat123VisitorConfig>.Obj.AddItem(ety.site + ":" + ety.port, ety);
-                }
+                RestoreVisitorEntries(ST<Nat123VisitorConfig>.Obj);
                 ST<UdpVisitorLib>.Obj.Start();
             }
             catch (Exception ex)
@@ -79,6 +74,19 @@ namespace nat123client
             catch (Exception ex)
             {
                 Loger.e("启动控制通道出错", ex);
+            }
+        }
+
+        /// <summary>
+        /// 恢复visitor.config中保存的访问者端口，状态信息写入日志
+        /// </summary>
+        public static void RestoreVisitorEntries(Nat123VisitorConfig config)
+        {
+            foreach (Nat123VisitorEty ety in config.GetAll())
+            {
+                ety.visitServer = new Nat123VisitorServer();
+                ety.visitServer.SetHeadMsgText = (msg) => Loger.i(msg);
+                config.AddItem(ety.site + ":" + ety.port, ety);
             }
         }
 

@@ -455,9 +455,12 @@ namespace NetComm.Nat123Visitor
                 uint IOC_VENDOR = 0x18000000;
                 // SIO_UDP_CONNRESET is assembled from its flag parts; passing false turns off the
                 // Windows behaviour where an ICMP port-unreachable makes the next ReceiveFrom
-                // throw, which would otherwise break the receive loop below.
+                // throw, which would otherwise break the receive loop below. Only Windows has it.
                 uint SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12;
-                socketUdp.IOControl((int)SIO_UDP_CONNRESET, new[] { Convert.ToByte(false) }, null);
+                if (OperatingSystem.IsWindows())
+                {
+                    socketUdp.IOControl((int)SIO_UDP_CONNRESET, new[] { Convert.ToByte(false) }, null);
+                }
 
 
                 Loger.i("全端口打开UDP端口" + user.realIP + ":" + port);
