@@ -30,6 +30,8 @@ namespace TunnelServer
         public int port80 = 0;
         /// <summary>The visitor relay port (a visitor entry's cnameServerPort); -1 is off.</summary>
         public int relayPort = -1;
+        /// <summary>The p2p rendezvous UDP port (the client's p2p.&lt;webSite&gt; port 54); 0 is off.</summary>
+        public int p2pPort = 0;
         public string natWebCount = "0";
         public string daCount = "0";
         public Dictionary<string, string> users = new Dictionary<string, string>();
@@ -51,6 +53,7 @@ namespace TunnelServer
                     case "tunnelPort": config.tunnelPort = int.Parse(f[1]); break;
                     case "port80": config.port80 = int.Parse(f[1]); break;
                     case "relayPort": config.relayPort = int.Parse(f[1]); break;
+                    case "p2pPort": config.p2pPort = int.Parse(f[1]); break;
                     case "natWebCount": config.natWebCount = f[1]; break;
                     case "daCount": config.daCount = f[1]; break;
                     case "user": config.users[f[1]] = f[2]; break;

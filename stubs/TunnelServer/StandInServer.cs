@@ -87,6 +87,11 @@ namespace TunnelServer
                 RelayPort = Listen(config.relayPort, ServeRelay);
                 Print("visitor relay port " + RelayPort);
             }
+            if (config.p2pPort > 0)
+            {
+                ListenRendezvous();
+                Print("p2p rendezvous on udp port " + config.p2pPort);
+            }
             if (config.port80 > 0)
             {
                 Listen(config.port80, ServeTunnelLink);
@@ -556,6 +561,66 @@ namespace TunnelServer
                     Print("relayed " + em.byteContent.Length + " bytes session " + em.funId + " -> visitor");
                 }
             }
+        }
+
+        /// <summary>
+        /// p2p rendezvous: records the address each side registers from (SendInitInfo, under the
+        /// user of its init info) and answers ConnectServerClient with the address of the side
+        /// it names.
+        /// </summary>
+        private void ListenRendezvous()
+        {
+            UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, config.p2pPort));
+            Dictionary<string, IPEndPoint> registered = new Dictionary<string, IPEndPoint>();
+            UdpMsgHelper udpMsg = new UdpMsgHelper();
+            Thread th = new Thread(() =>
+            {
+                while (!stopped)
+                {
+                    IPEndPoint from = null;
+                    EtyMessage em;
+                    try
+                    {
+                        byte[] datagram = udp.Receive(ref from);
+                        if (datagram[0] != 0x6E)
+                        {
+                            continue;//心跳包
+                        }
+                        em = udpMsg.GetEtyMessageByBytes(datagram);
+                    }
+                    catch
+                    {
+                        if (stopped) break;
+                        continue;
+                    }
+                    if (em.funId == "SendInitInfo")
+                    {
+                        string user = em.msgContentList[0].Split('|')[0];
+                        registered[user] = from;
+                        Print("p2p: " + user + " registered from " + from);
+                    }
+                    else if (em.funId == "ConnectServerClient")
+                    {
+                        string uid = em.msgContentList[0];
+                        EtyMessage ret = new EtyMessage { funId = "ConnectServerClientReturn", operateNum = em.operateNum };
+                        IPEndPoint other;
+                        if (registered.TryGetValue(uid, out other))
+                        {
+                            ret.msgContentList.AddRange(new[] { "ok", other.Address.ToString(), other.Port.ToString(), uid });
+                        }
+                        else
+                        {
+                            ret.msgContentList.Add(uid + " is not online");
+                        }
+                        byte[] reply = udpMsg.GetSendMessageByEty("0", 0, ret);
+                        udp.Send(reply, reply.Length, from);
+                        Print("p2p: " + from + " asks for " + uid + ": " + (other == null ? "not online" : other.ToString()));
+                    }
+                }
+            });
+            th.IsBackground = true;
+            th.Start();
+            stopActions.Add(udp.Close);
         }
 
         /// <summary>

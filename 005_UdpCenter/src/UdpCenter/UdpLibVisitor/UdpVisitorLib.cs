@@ -147,6 +147,26 @@ namespace UdpCenter.UdpLibVisitor
             }
         }
 
+        /// <summary>
+        /// 提供方：p2pClient收到的消息交给发送方地址对应的EtyEndPoint处理
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void p2pClient_OnRecieveMsg(EtyMessage d)
+        {
+            EtyEndPoint endPoint;
+            lock (lockObj)
+            {
+                if (!this.endPoint2SocketList.TryGetValue(d.local2remote, out endPoint))
+                {
+                    endPoint = new EtyEndPoint();
+                    endPoint.udpClient = p2pClient;
+                    endPoint.intelDebugDevNum = d.local2remote;
+                    this.endPoint2SocketList.Add(d.local2remote, endPoint);
+                }
+            }
+            endPoint.server_OnRecieveMsg(d);
+        }
+
         #region 外部文件读来的内容 放到NatVisitorLib中
 
 
@@ -846,8 +866,9 @@ namespace UdpCenter.UdpLibVisitor
             }
             try
             {
-
-
+                //提供方：向p2p服务器注册，接收访问者的p2p连接
+                p2pClient.OnRecieveMsg += p2pClient_OnRecieveMsg;
+                p2pClient.Start();
             }
             catch (Exception ex)
             {
