@@ -35,6 +35,7 @@ namespace NetComm.Tests
             Server = new StandInServer(config) { Print = Printed.Enqueue };
             Server.Start();
             "webSite".SaveFileValueByKeyAndType("127.0.0.1");
+            "p2p.127.0.0.1".SaveFileValueByKeyAndType("127.0.0.1");
             "serverPort".SaveFileValueByKeyAndType(Server.ControlPort.ToString());
             "heartBagIntevals".SaveFileValueByKeyAndType("1");
             new MainActivity().OnCreate();
