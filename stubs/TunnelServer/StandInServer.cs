@@ -204,7 +204,9 @@ namespace TunnelServer
 
         /// <summary>
         /// The reply list as the client's Global.SaveServerIpPortInfo reads it, then natSumCount,
-        /// natWebCount and daCount.
+        /// natWebCount and daCount. A user with a web mapping gets speed-up and compression on, and
+        /// as speed-up address (speedUpDefaultIp) that mapping's public port under the name
+        /// localhost, which differs from the site's name 127.0.0.1 as a speed-up host does.
         /// </summary>
         private EtyMessage Login(string initInfo)
         {
@@ -215,7 +217,9 @@ namespace TunnelServer
             if (reason == "ok")
             {
                 string port = TunnelPort.ToString();
-                ret.msgContentList.AddRange(new[] { "127.0.0.1", port, "127.0.0.1", port, "", "", "", "", "", "", "false", "false", "", "" });
+                Mapping web = config.mappings.FirstOrDefault(m => m.user == user && (m.kind == "web" || m.kind == "webserver"));
+                string speedUp = (web != null).ToString().ToLower();
+                ret.msgContentList.AddRange(new[] { "127.0.0.1", port, "127.0.0.1", port, "", "", "", "", "", web == null ? "" : "http://localhost:" + web.boundPort, speedUp, speedUp, "", "" });
                 ret.msgContentList.Add(config.mappings.Count(m => m.user == user).ToString());
                 ret.msgContentList.Add(config.natWebCount);
                 ret.msgContentList.Add(config.daCount);
@@ -363,7 +367,9 @@ namespace TunnelServer
             }
             Socket vs = visitor.Client;
             link.raw = map.kind == "nat";
-            link.onClose = () => vs.Close();
+            // Shutdown, not Close: closing while Pump still reads the visitor resets the connection
+            // and drops the answer's tail that is still queued for the visitor.
+            link.onClose = () => { try { vs.Shutdown(SocketShutdown.Send); } catch { } };
             link.onData = data =>
             {
                 vs.Send(data);

@@ -113,7 +113,7 @@ namespace NetCommClient
                 clientUser = user;
                 //requestPath其实应该已经在text中的，但是考虑到数据可能会分散到多个TCP帧，
                 //所以当数据帧的类型为头部时即进行初始化，传入可以访问的域名
-                CacheEnd();
+                clientUser.SendToServer(CacheEnd());
                 
 
                 visitHost = config.visitSiteName;
@@ -464,7 +464,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
                             // Archives and office files are matched against the file path and sent
                             // on without waiting for the body to complete.
                             string net123xxx = Global.FileKeyValueEx11("regexDirectSendFileTypes", (@"(exe|rar|iso|zip|doc|xls|docx|xlsx)$"));
-                            if (Regex.IsMatch(responseInfo.SspUX8ho4.ToStringTry(), net123xxx, RegexOptions.IgnoreCase))
+                            if (Regex.IsMatch(responseInfo.rG78KOGEo.ToStringTry(), net123xxx, RegexOptions.IgnoreCase))
                             {
                                 is1kAnd2kByte = true;
                                 Loger.d("直接发送");
@@ -497,7 +497,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
                                 bool isForceCheck = true;
                                 // CheckByte reports whether the response has ended (isWhile) and
                                 // whether its length matches (isForceCheck). If it ended but the
-                                // length is wrong, the cache is dropped and the data is not
+                                // length is wrong, the held data is sent on as it is, not
                                 // rewritten.
                                 bool isWhile = ST<IsResponseEndChecker>.Obj.CheckByte(ref cachFile, true, ref isForceCheck, false);
                                 if (isWhile && !isForceCheck)
@@ -524,6 +524,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
                                 } else
                                 {
                                     //如果是错误的就返回false
+                                    data = cachFile;
                                     cachedBytes = new List<byte>();
                                     cachedChunks = new List<byte[]>();
                                     return false;
@@ -571,6 +572,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
                                         } else
                                         {
                                             //如果是错误的就返回false
+                                            data = cachFile;
                                             cachedBytes = new List<byte>();
                                             cachedChunks = new List<byte[]>();
                                             return false;

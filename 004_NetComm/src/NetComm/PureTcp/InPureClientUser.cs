@@ -101,7 +101,7 @@ namespace NetComm.PureTcp
             StopCommunicate();
         }
 
-        private void SendToServer(byte[] data)
+        internal void SendToServer(byte[] data)
         {
             if (data != null && data.Length > 0)
             {

@@ -700,7 +700,7 @@ using UitilityFrameX.Tools;
                         try
                         {
                             DateTime connectStartTime = DateTime.Now;
-                            TcpClient tcpClient = new TcpClient();
+                            TcpClient tcpClient = new TcpClient(AddressFamily.InterNetwork);
 
 
                             if (isRepeatUse)

@@ -271,7 +271,7 @@ namespace NetCommClient.VirtualDriver
                 #region 字节解压
                 if (mss.AaIha5rI3)
                 {
-                    mss.xd4wrMJ58 = Melmeza.UitilityFrame.Tools.ByteSerial.Decompress(mss.xd4wrMJ58, false);
+                    mss.xd4wrMJ58 = Melmeza.UitilityFrame.Tools.ByteSerial.Decompress(mss.xd4wrMJ58, true);
                 }
                 #endregion
                 string contentText = value;
@@ -840,7 +840,6 @@ namespace NetCommClient.VirtualDriver
                             return;
                         }
                     }
-                    mss.xd4wrMJ58 = Melmeza.UitilityFrame.Tools.ByteSerial.Decompress(mss.xd4wrMJ58, true);
                 }
                 #region 定义基础数据
                 string speedUpFileType = Global.FileKeyValueEx11("speedUpFileType", ".jpg,.gif,.png,.js,.css,.ico,.flv,.mp3,.bmp,.exe");
