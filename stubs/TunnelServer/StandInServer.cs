@@ -454,7 +454,7 @@ namespace TunnelServer
                 return;
             }
             Socket rs = c.Client;
-            link.onClose = () => rs.Close();
+            link.onClose = () => { try { rs.Shutdown(SocketShutdown.Send); } catch { } };
             link.onData = data =>
             {
                 if (recieveEncode)
