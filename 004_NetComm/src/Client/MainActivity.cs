@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using NetComm;
 using UitilityFrameX;
 using UitilityFrameX.Config;
@@ -7,7 +6,7 @@ using UitilityFrameX.Config;
 namespace nat123client
 {
     /// <summary>
-    /// 程序初始化：目录、日志，并连接控制通道
+    /// 程序初始化：配置目录、日志，并连接控制通道
     /// </summary>
     public class MainActivity
     {
@@ -15,8 +14,6 @@ namespace nat123client
         {
             try
             {
-                Directory.CreateDirectory(Path.Combine(Common.StartUpPath, "ConfigFileValue"));
-                Directory.CreateDirectory(Path.Combine(Common.StartUpPath, "OutPut"));
                 Loger.LogPath = Common.StartUpPath;
                 KeyValueDal.CheckDir(true);
                 Loger.i("程序启动" + AppInfo.VersionInfo.t);
