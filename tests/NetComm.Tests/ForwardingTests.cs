@@ -180,6 +180,30 @@ namespace NetComm.Tests
             Assert.Equal("bye", Ask(v, "bye"));
             Assert.True(IsClosed(v));
         }
+
+        [Fact]
+        public void StoppedConnectorClosesItsIdleLinksAndOpensNoMore()
+        {
+            var printed = new ConcurrentQueue<string>();
+            var config = new StandInConfig { controlPort = 0, tunnelPort = 0 };
+            config.users["fwd"] = "pw";
+            var server = new StandInServer(config) { Print = printed.Enqueue };
+            server.Start();
+            try
+            {
+                var pcc = ForwardingFixture.Connect(server.TunnelPort, "fwd");
+                int online = printed.Count(l => l.StartsWith("tunnel link online"));
+                pcc.StopConnect();
+                Assert.True(SpinWait.SpinUntil(() => printed.Count(l => l.StartsWith("tunnel link closed")) == online, 5000));
+                Thread.Sleep(1000);
+                Assert.Equal(online, printed.Count(l => l.StartsWith("tunnel link online")));
+                Assert.Empty(pcc.freeClientUserList);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
     }
 
     /// <summary>

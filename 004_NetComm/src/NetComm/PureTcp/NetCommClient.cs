@@ -52,6 +52,7 @@ using UitilityFrameX.Tools;
         private Thread thCheck;
         private Thread thCheckIsOutOnline;
         private Thread thCheckSendHeartBag;
+        private bool isStop = false;
 
         private bool isUse80GlobalConnect = true;
 
@@ -97,7 +98,7 @@ using UitilityFrameX.Tools;
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void CheckAndKeepConnectAndSendHeartBag()
         {
-            while (true)
+            while (!isStop)
             {
                 // The interval is read again on every pass, so a changed setting applies from the
                 // next sleep onward.
@@ -179,7 +180,7 @@ using UitilityFrameX.Tools;
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void CheckIsOutOnline()
         {
-            while (true)
+            while (!isStop)
             {
                 Java.Lang.Thread.Sleep(1000 * heartBagInteval);
                 try
@@ -830,7 +831,7 @@ using UitilityFrameX.Tools;
 
                     // The free-pool keeper thread is started only once, lazily, from the first
                     // attempt that gets this far, whether or not that attempt succeeded.
-                    if (this.thCheck == null)
+                    if (this.thCheck == null && !isStop)
                     {
                         this.thCheck = new Thread(new ThreadStart(KeepFreeConnect));
                         this.thCheck.IsBackground = true;
@@ -860,40 +861,17 @@ using UitilityFrameX.Tools;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StopConnect()
         {
-            // The threads are aborted first, so that no keeper reopens links while the pool is
+            // The keepers are stopped first (each loop ends at its next pass, as threads cannot
+            // be aborted on this runtime), so that no keeper reopens links while the pool is
             // being torn down. Only free links are closed and cleared; used links remain in their
             // list.
             try
             {
-                if (this.th != null)
-                {
-                    this.th.Abort();
-                }
-
-                if (this.thCheck != null)
-                {
-                    this.thCheck.Abort();
-                }
-
+                isStop = true;
                 th = null;
                 thCheck = null;
-                try
-                {
-                    if (this.thCheckIsOutOnline != null)
-                    {
-                        this.thCheckIsOutOnline.Abort();
-                    }
-                    this.thCheckIsOutOnline = null;
-                    if (this.thCheckSendHeartBag != null)
-                    {
-                        this.thCheckSendHeartBag.Abort();
-                    }
-                    this.thCheckSendHeartBag = null;
-                }
-                catch (System.Exception ex)
-                {
-                    Loger.e("关闭client关闭线程出错", ex);
-                }
+                this.thCheckIsOutOnline = null;
+                this.thCheckSendHeartBag = null;
 
 
 
@@ -941,7 +919,7 @@ using UitilityFrameX.Tools;
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void KeepFreeConnect()
         {
-            while (true)
+            while (!isStop)
             {
                 Java.Lang.Thread.Sleep(100);
 
@@ -1023,7 +1001,7 @@ using UitilityFrameX.Tools;
             // The loop stops at the first failed attempt. It then resets the target to 1 and waits
             // 5 seconds plus a random 1 to N-1 seconds, where N is the configured value, before
             // the keeper loop runs again.
-            for (int i = 0; i < connectCount; i++)
+            for (int i = 0; i < connectCount && !isStop; i++)
             {
                 bool isOk = false;
                 if (!isLongConnectIsUse80)
