@@ -192,9 +192,10 @@ namespace NetComm.Tests
             try
             {
                 var pcc = ForwardingFixture.Connect(server.TunnelPort, "fwd");
-                int online = printed.Count(l => l.StartsWith("tunnel link online"));
                 pcc.StopConnect();
-                Assert.True(SpinWait.SpinUntil(() => printed.Count(l => l.StartsWith("tunnel link closed")) == online, 5000));
+                int online = 0;
+                Assert.True(SpinWait.SpinUntil(() => (online = printed.Count(l => l.StartsWith("tunnel link online"))) > 0
+                    && printed.Count(l => l.StartsWith("tunnel link closed")) == online, 5000));
                 Thread.Sleep(1000);
                 Assert.Equal(online, printed.Count(l => l.StartsWith("tunnel link online")));
                 Assert.Empty(pcc.freeClientUserList);
