@@ -24,10 +24,11 @@ namespace ConsoleLauncher
                 System.Threading.Thread.Sleep(3000);
                 LoginActivity x = new LoginActivity();
                 string y = "", z = "", aa = "", ab, ac;
-                // e[0] is the mode or relaunch command; username and password are taken only when
-                // all three arguments are given.
+                // e[0] is the mode or relaunch command, e[1] the username and e[2] the password; when
+                // only the username is given (as a relaunch gives it) the password is that of the
+                // stored login of the same user.
                 bool ad = e.Length >= 1;
-                bool ae = e.Length >= 3;
+                bool ae = e.Length >= 2;
                 bool af;
                 bool ai;
                 bool aj;
@@ -49,7 +50,7 @@ namespace ConsoleLauncher
                 if (ae)
                 {
                     y = e[1].Trim();
-                    z = e[2].Trim();
+                    z = e.Length >= 3 ? e[2].Trim() : StoredPassword(y);
                 }
                 // In service mode the service starts and then the stored encodeInfo is checked
                 // every 10 seconds; once it is empty the loop ends and control falls through to
@@ -170,9 +171,10 @@ namespace ConsoleLauncher
                 at = ac == "h";
                 if (at)
                 {
-                    // A first argument that is empty or at most 4 characters long is replaced by
-                    // the default relaunch command in autologin mode.
-                    au = ExtFunction.IsEmpty(aa) || !(aa.Length > 4);
+                    // A first argument that is empty, at most 4 characters long or a single word (a
+                    // mode such as service or autologin, not a command) is replaced by the default
+                    // relaunch command in autologin mode.
+                    au = ExtFunction.IsEmpty(aa) || !(aa.Length > 4) || aa.IndexOf(' ') < 0;
                     if (au)
                     {
                         aa = "mono nat123linux.sh autologin";
@@ -180,10 +182,9 @@ namespace ConsoleLauncher
                     // Character 34 is the double quote; this strips double quotes from both ends
                     // of the command before the arguments are appended.
                     aa = aa.Trim(System.Convert.ToChar(34));
-                    // Appends the username and password as the second and third arguments, so the
-                    // relaunched process takes the same prefilled-login path that reads e[1] and
-                    // e[2].
-                    aa += string.Format(" {0} {1}", QuoteShellArgument(y), QuoteShellArgument(z));
+                    // Appends the username as the second argument; the relaunched process takes the
+                    // password of the stored login, so it is not shown on a command line.
+                    aa += string.Format(" {0}", QuoteShellArgument(y));
                     RunShellCommand(aa);
                 }
             }
@@ -192,6 +193,12 @@ namespace ConsoleLauncher
                 Loger.e("main启动出错", z);
                 System.Console.WriteLine("启动出错" + ExtFunction.ToStringTry(z.Message) + ExtFunction.ToStringTry(z.StackTrace));
             }
+        }
+
+        private static string StoredPassword(string user)
+        {
+            string[] info = UitilityFrameX.IO.Encoder.Instance.Decode(ExtFunction.RealFileKeyValue("encodeInfo", ".ec")).Split(',');
+            return info.Length > 1 && info[0] == user ? info[1] : "";
         }
 
         private static string QuoteShellArgument(string value)
@@ -214,17 +221,17 @@ namespace ConsoleLauncher
                 i.StartInfo.FileName = "sh";
                 i.StartInfo.UseShellExecute = false;
                 i.StartInfo.RedirectStandardInput = true;
-                i.StartInfo.RedirectStandardOutput = true;
-                i.StartInfo.RedirectStandardError = true;
+                i.StartInfo.RedirectStandardOutput = false;
+                i.StartInfo.RedirectStandardError = false;
                 i.StartInfo.CreateNoWindow = true;
                 i.Start();
                 // The command goes to sh on standard input, and the following exit makes the shell
                 // end once it has run.
                 i.StandardInput.WriteLine(e);
                 i.StandardInput.WriteLine("exit");
-                // Blocks until the shell closes its output, which is why the exit line must be
-                // written first.
-                string m = i.StandardOutput.ReadToEnd();
+                // Waits for the shell only, not for a program it started in the background, which
+                // keeps the console's output and not a pipe of this process.
+                i.WaitForExit();
                 i.Close();
             }
             catch (Exception z)

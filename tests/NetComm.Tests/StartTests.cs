@@ -153,6 +153,42 @@ namespace NetComm.Tests
         }
 
         [Fact]
+        public void HideRelaunchesTheProgramWithTheUserNameOnlyAndDoesNotWaitForIt()
+        {
+            // A mode word as first argument is no relaunch command: the default one runs ("mono" here
+            // is a stand-in that records what it was given), with the user name and not the password.
+            var bin = Path.Combine(f.Dir, "bin");
+            var ran = Path.Combine(f.Dir, "ran");
+            Directory.CreateDirectory(bin);
+            foreach (var name in new[] { "mono", "autologin" })
+            {
+                File.WriteAllText(Path.Combine(bin, name), "#!/bin/sh\necho " + name + " \"$@\" >> " + ran + "\n");
+                File.SetUnixFileMode(Path.Combine(bin, name), (UnixFileMode)0x1ed);
+            }
+            var path = Environment.GetEnvironmentVariable("PATH");
+            var (oldIn, oldOut) = (Console.In, Console.Out);
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            Console.SetIn(new StringReader("h\n"));
+            Console.SetOut(new StringWriter());
+            try
+            {
+                ConsoleLauncher.Program.Main(new[] { "autologin", "demo", "demo123" });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Console.SetIn(oldIn);
+                Console.SetOut(oldOut);
+            }
+            Assert.Equal("mono nat123linux.sh autologin demo", File.ReadAllText(ran).Trim());
+
+            // A program the relaunch leaves in the background does not hold the shell's caller.
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            ConsoleLauncher.Program.RunShellCommand("sleep 3 &");
+            Assert.True(sw.ElapsedMilliseconds < 2000);
+        }
+
+        [Fact]
         public void ServiceHostRunsWhileALoginIsStored()
         {
             Assert.True(Login("demo", "demo123"));
