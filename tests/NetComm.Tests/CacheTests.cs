@@ -46,6 +46,17 @@ namespace NetComm.Tests
         }
 
         [Fact]
+        public void TypedCacheReadStaysSafeWhileAnotherThreadSavesTheKey()
+        {
+            var k = Key();
+            var stop = DateTime.Now.AddSeconds(1.5);
+            var saver = new Thread(() => { while (DateTime.Now < stop) k.MemerKeyValueSave<long>("7"); }) { IsBackground = true };
+            saver.Start();
+            while (DateTime.Now < stop) Assert.Equal(7L, k.MemerKeyValueGet<long>("7"));
+            saver.Join();
+        }
+
+        [Fact]
         public void CheckIntevalRecomputesOnlyWhenOlderThanItsMinutesOrRemoved()
         {
             var k = Key();
@@ -64,6 +75,31 @@ namespace NetComm.Tests
             Assert.Equal("x", e.GetCacheDataByIntevalEx(() => "y", 0)); // only the minute sweep or a removal drops it
             CheckInteval.RemoveCacheKey(e);
             Assert.Equal("y", e.GetCacheDataByIntevalEx(() => "y", 0));
+        }
+
+        [Fact]
+        public void CheckIntevalReadsStaySafeWhileOtherThreadsAddAndRemoveKeys()
+        {
+            var k = Key();
+            var stop = DateTime.Now.AddSeconds(1.5);
+            var writer = new Thread(() =>
+            {
+                while (DateTime.Now < stop)
+                {
+                    var n = Key();
+                    n.GetCacheDataByIntevalEx(() => 1, 1);
+                    CheckInteval.RemoveCacheKey(n);
+                    CheckInteval.RemoveCacheKey(k);
+                }
+            }) { IsBackground = true };
+            writer.Start();
+            while (DateTime.Now < stop)
+            {
+                Assert.Equal(1, k.GetCacheDataByInteval(() => 1, 1));
+                Assert.Equal(1, k.GetCacheDataByIntevalEx(() => 1, 1));
+                CheckInteval.RemoveCacheKeyByHeader(k + "-");
+            }
+            writer.Join();
         }
 
         [Fact]

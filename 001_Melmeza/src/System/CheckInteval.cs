@@ -84,8 +84,9 @@ namespace System
         public static object GetCacheDataByIntevalEx(this object o, Func<object> getdata, int inteval = 1, bool isAutoRemove = false)
         {
             string name = o.ToStringTry();
-
-            if (!dicTime.ContainsKey(name))
+            object data;
+            DateTime time;
+            if (!TryGetCache(name, out data, out time))
             {
                 object n = getdata();
                 lock (lockobj)
@@ -102,7 +103,19 @@ namespace System
             }
             else
             {
-                return dicData[name];
+                return data;
+            }
+        }
+
+        /// <summary>
+        /// 在锁内读取缓存数据和缓存时间，不存在返回false
+        /// </summary>
+        static bool TryGetCache(string name, out object data, out DateTime time)
+        {
+            lock (lockobj)
+            {
+                time = DateTime.MinValue;
+                return dicData.TryGetValue(name, out data) && dicTime.TryGetValue(name, out time);
             }
         }
 
@@ -116,8 +129,9 @@ namespace System
         public static object GetCacheDataByInteval(this object o, Func<object> getdata, int inteval = 1, bool isReturnFirst = false)
         {
             string name = o.ToStringTry();
-
-            if (!dicTime.ContainsKey(name))
+            object data;
+            DateTime time;
+            if (!TryGetCache(name, out data, out time))
             {
                 object n = getdata();
 
@@ -142,7 +156,7 @@ namespace System
                     {
                         try
                         {
-                            if ((DateTime.Now - dicTime[name]).TotalMinutes > inteval)
+                            if (TryGetCache(name, out _, out var lastTime) && (DateTime.Now - lastTime).TotalMinutes > inteval)
                             {
                                 object v = getdata();
                                 lock (lockobj)
@@ -164,11 +178,11 @@ namespace System
                         a();
                     });
 
-                    return dicData[name];
+                    return data;
                 }
                 else
                 {
-                    if (((DateTime.Now - dicTime[name]).TotalMinutes) > inteval)
+                    if (((DateTime.Now - time).TotalMinutes) > inteval)
                     {
                         object n = getdata();
                         lock (lockobj)
@@ -177,11 +191,11 @@ namespace System
                             dicData[name] = n;
                             Loger.Instance.WriteDebugLog("更新CheckInteval名称" + name + inteval);
                         }
-                        return dicData[name];
+                        return n;
                     }
                     else
                     {
-                        return dicData[name];
+                        return data;
                     }
                 }
             }
@@ -220,11 +234,14 @@ namespace System
         public static void RemoveCacheKeyByHeader(string header)
         {
             List<string> l = new List<string>();
-            foreach (KeyValuePair<string, DateTime> k in dicTime)
+            lock (lockobj)
             {
-                if (k.Key.StartsWith(header))
+                foreach (KeyValuePair<string, DateTime> k in dicTime)
                 {
-                    l.Add(k.Key);
+                    if (k.Key.StartsWith(header))
+                    {
+                        l.Add(k.Key);
+                    }
                 }
             }
 

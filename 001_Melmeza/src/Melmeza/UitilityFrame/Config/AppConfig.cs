@@ -427,12 +427,12 @@ namespace Melmeza.UitilityFrame.Config
         public T GetValueByKey(string keyName, Func<T> functionT = null, Func<object> functionObj = null, int Min = 2)
         {
             T o;
-
-            if (dicTime.ContainsKey(keyName))
+            bool isCached;
+            lock (lockThis)
             {
-                o = dicTime[keyName];
+                isCached = dicTime.TryGetValue(keyName, out o);
             }
-            else
+            if (false == isCached)
             {
                 // The value is computed outside the lock, so two callers that miss at once may
                 // both compute it; only the first result is stored, but each caller gets back its
