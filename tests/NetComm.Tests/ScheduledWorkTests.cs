@@ -34,6 +34,29 @@ namespace NetComm.Tests
         }
 
         [Fact]
+        public void AutoDoWorkTakesNewTasksWhileItsThreadWalksTheList()
+        {
+            var w = new AutoDoWork();
+            var stop = DateTime.Now.AddSeconds(2.2); // two passes of the thread
+            try
+            {
+                while (DateTime.Now < stop)
+                {
+                    for (int i = 0; i < 10; i++) w.AddTask("never", DateTime.MinValue, () => { }, "yyyy");
+                    Thread.Sleep(1);
+                }
+                var ran = new ManualResetEventSlim();
+                w.AddTask(Key(), DateTime.Now, ran.Set, "yyyy");
+                w.workList[^1].lastDoWorkDateTime = DateTime.MinValue;
+                Assert.True(ran.Wait(5000));
+            }
+            finally
+            {
+                lock (w.workList) w.workList.Clear();
+            }
+        }
+
+        [Fact]
         public void BackgroundWorkerRunsStartThenWorkThenCompleteEvenAfterAnError()
         {
             var steps = new ConcurrentQueue<string>();
@@ -64,6 +87,7 @@ namespace NetComm.Tests
         [Fact]
         public void CacheDoActionRunsAtOnceAndAgainOnlyWhenItsPeriodHasPassed()
         {
+            new CacheDoAction(); // an earlier instance: the worker must check the actions of every instance
             var a = new CacheDoAction();
             int due = 0, hourly = 0;
             var again = new ManualResetEventSlim();
@@ -90,6 +114,10 @@ namespace NetComm.Tests
             Assert.True(got.TryTake(out var v, 5000));
             Assert.Equal(42, v);
 
+            var failing = SetTimeOutLib.NewItem; // a throwing callback is logged, the process goes on (checked during the wait below)
+            failing.SetTimeOut(() => failing.returnObject = 1, o => { got.Add(o); throw new InvalidOperationException("callback"); });
+            Assert.True(got.TryTake(out v, 5000));
+
             sw.Restart();
             SetTimeOutLib.NewItem.SetTimeOut(() => { }, o => got.Add(o ?? "null"), null, 300);
             Assert.True(got.TryTake(out v, 5000));
@@ -105,6 +133,8 @@ namespace NetComm.Tests
             Assert.Equal(5, inv.SafeInvoke(() => 5));
             Assert.Equal(0, inv.SafeInvoke<int>(() => throw new InvalidOperationException("bad")));
             Assert.Equal("bad", seen.Message);
+            Assert.Equal(0, inv.SafeInvoke<int, int>(x => throw new InvalidOperationException("bad1"), 1));
+            Assert.Equal("bad1", seen.Message);
             inv.SafeInvokeAction<int, int>((x, y) => throw new InvalidOperationException("bad2"), 1, 2);
             Assert.Equal("bad2", seen.Message);
 
@@ -112,6 +142,7 @@ namespace NetComm.Tests
             var wrapped = Assert.Throws<Exception>(() => thrower.SafeInvokeAction(() => throw new InvalidOperationException("inner")));
             Assert.IsType<InvalidOperationException>(wrapped.InnerException);
             Assert.StartsWith("inner,调用函数[", wrapped.Message);
+            Assert.Throws<Exception>(() => thrower.SafeInvoke<int, int>(x => throw new InvalidOperationException("inner"), 1));
         }
     }
 }

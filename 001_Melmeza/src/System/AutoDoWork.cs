@@ -27,7 +27,7 @@ namespace System
 
         public void AddTask(string taskName, DateTime doTime, Action doWork, string repeat = "HHmm")
         {
-            workList.Add(new Work() { doTime = doTime, taskName = taskName, doWork = doWork, repeat = repeat });
+            lock (workList) workList.Add(new Work() { doTime = doTime, taskName = taskName, doWork = doWork, repeat = repeat });
             Loger.i("添加定时任务" + taskName);
 
             //启动线程
@@ -49,7 +49,9 @@ namespace System
                 string format = "yyyyMMddHHmm";
                 DateTime now = DateTime.Now;
 
-                foreach (var w in workList)
+                Work[] works;
+                lock (workList) works = workList.ToArray();
+                foreach (var w in works)
                 {
                     if (w.doTime.ToString(w.repeat) == now.ToString(w.repeat))
                     {

@@ -71,6 +71,9 @@ namespace System
             }
             catch (Exception exception) {
                 Loger.Instance.WriteErrorLog("调用函数出错,[" + function.Method.Name + "]", exception);
+                if (this.ExceptionHandler != null) {
+                    this.ExceptionHandler(this.OwerWindow, function.Method.Name, exception);
+                }
                 return default(T);
             }
         }

@@ -313,7 +313,7 @@ namespace Melmeza.UitilityFrame.Cache
             }
         }
 
-        List<CacheDoActionItem> listActionItem = new List<CacheDoActionItem>();
+        static List<CacheDoActionItem> listActionItem = new List<CacheDoActionItem>();
         public CacheDoAction()
         {
             InitThread();
@@ -334,7 +334,7 @@ namespace Melmeza.UitilityFrame.Cache
             // Runs the action once synchronously before it is queued, so the caller gets the first
             // result immediately.
             item.checkDo();
-            listActionItem.Add(item);
+            lock (lockObjThread) listActionItem.Add(item);
         }
 
         #region 功能
@@ -345,8 +345,8 @@ namespace Melmeza.UitilityFrame.Cache
             {
                 if (thread == null)
                 {
-                    // The thread is static but bound to the first instance's work, so only actions
-                    // added to that first instance are ever rechecked.
+                    // One static thread rechecks the actions of every instance, which share the
+                    // static list.
                     thread = new System.Threading.Thread(work);
                     thread.IsBackground = true; 
                     thread.Start();
@@ -361,7 +361,7 @@ namespace Melmeza.UitilityFrame.Cache
                 try
                 {
                     Java.Lang.Thread.Sleep(5000);
-                    // listActionItem is modified by AddAction without a lock; a concurrent change
+                    // AddAction may change listActionItem while this loop walks it; a concurrent change
                     // throws here, is logged, and is retried in 5 s.
                     foreach (var item in listActionItem)
                     {

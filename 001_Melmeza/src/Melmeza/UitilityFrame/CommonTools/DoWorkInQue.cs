@@ -60,10 +60,13 @@ namespace Melmeza.UitilityFrame.CommonTools
                         logCount = 0;
                         System.Loger.i(workQueName+"流水线队列当前任务数"+ deque.Count);
                         // A backlog of more than 1000 is dropped without running any of it.
-                        if (deque.Count > 1000)
+                        lock (key)
                         {
-                            deque.Clear();
-                            System.Loger.i(workQueName+"流水线队列清空任务");
+                            if (deque.Count > 1000)
+                            {
+                                deque.Clear();
+                                System.Loger.i(workQueName+"流水线队列清空任务");
+                            }
                         }
 
                     }

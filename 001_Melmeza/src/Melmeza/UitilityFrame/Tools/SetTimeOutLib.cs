@@ -37,19 +37,26 @@ namespace Melmeza.UitilityFrame.Tools
                     exx = ex;
                     Loger.e("SetTimeOut(actionDoInThread, timeOut)发生异常", ex);
                 }
-                if (callBack != null)
+                try
                 {
-                    if (control != null)
+                    if (callBack != null)
                     {
-                        control.Invoke(new Action(() =>
+                        if (control != null)
+                        {
+                            control.Invoke(new Action(() =>
+                            {
+                                callBack(returnObject);
+                            }));
+                        }
+                        else
                         {
                             callBack(returnObject);
-                        }));
+                        }
                     }
-                    else
-                    {
-                        callBack(returnObject);
-                    }
+                }
+                catch (Exception ex)
+                {
+                    Loger.e("SetTimeOut回调出错", ex);
                 }
             }) { IsBackground = true }.Start();
         }
