@@ -337,10 +337,10 @@ namespace System
             }
 
             var total = files.Count();
-            //删除最老的N天文件，剩下logKeepDay数量的文件。
-            if(total > logKeepDay)
+            //删除logKeepDay天前写入的文件，剩下最近logKeepDay天的文件。
+            if(total > 0)
             {
-                var topDeleteFile = files.OrderBy(t => t.LastWriteTime).Take(total- logKeepDay);
+                var topDeleteFile = files.Where(t => t.LastWriteTime < DateTime.Now.AddDays(-logKeepDay));
                 lock (lok_writeDiskThread)
                 {
                     foreach (var file in topDeleteFile)
@@ -366,7 +366,9 @@ namespace System
                 {
                     if (instanceApp.CurrentDateTime.ToString("yyyyMMdd") != DateTime.Now.ToString("yyyyMMdd"))
                     {
-                        instanceApp = GetLoger("程序日志");
+                        var temp = GetLoger("程序日志");
+                        temp.ShowMessasge = instanceApp.ShowMessasge;
+                        instanceApp = temp;
                     }
                 }
                 return instanceApp;
@@ -386,7 +388,9 @@ namespace System
                 {
                     if (instanceInfo.CurrentDateTime.ToString("yyyyMMdd") != DateTime.Now.ToString("yyyyMMdd"))
                     {
-                        instanceInfo = GetLoger("消息日志");
+                        var temp = GetLoger("消息日志");
+                        temp.ShowMessasge = instanceInfo.ShowMessasge;
+                        instanceInfo = temp;
                     }
                 }
                 return instanceInfo;
@@ -406,7 +410,9 @@ namespace System
                 {
                     if (instanceDev.CurrentDateTime.ToString("yyyyMMdd") != DateTime.Now.ToString("yyyyMMdd"))
                     {
-                        instanceDev = GetLoger("用户日志");
+                        var temp = GetLoger("用户日志");
+                        temp.ShowMessasge = instanceDev.ShowMessasge;
+                        instanceDev = temp;
                     }
                 }
                 return instanceDev;

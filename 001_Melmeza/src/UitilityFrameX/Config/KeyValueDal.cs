@@ -251,18 +251,21 @@ namespace UitilityFrameX.Config
             try
             {
                 updateFileValue();
-                if (keyFileValues.ContainsKey(keyName))
+                lock (lockUpdateFileValue)
                 {
-                    value = keyFileValues[keyName];
-                }
-                else
-                {
-                    var fileFullPath= Path.Combine(fileDir, keyName);
-                    if (!File.Exists(fileFullPath))
+                    if (keyFileValues.ContainsKey(keyName))
                     {
-                        File.WriteAllText(fileFullPath, "");
+                        value = keyFileValues[keyName];
                     }
-                    
+                    else
+                    {
+                        var fileFullPath= Path.Combine(fileDir, keyName);
+                        if (!File.Exists(fileFullPath))
+                        {
+                            File.WriteAllText(fileFullPath, "");
+                        }
+                        
+                    }
                 }
                 if (value == null) value = "";
             }
@@ -312,16 +315,16 @@ namespace UitilityFrameX.Config
                     lock (lockUpdateFileValue)
                     {
                         File.WriteAllText(path, keyValue,Encoding.Default); 
-                    }
-                    if (!keyFileValues.ContainsKey(keyName))
-                    {
-                        keyFileValues.Add(keyName, keyValue);
+                        if (!keyFileValues.ContainsKey(keyName))
+                        {
+                            keyFileValues.Add(keyName, keyValue);
 
-                    }
-                    else
-                    {
-                        keyFileValues[keyName] = keyValue;
+                        }
+                        else
+                        {
+                            keyFileValues[keyName] = keyValue;
 
+                        }
                     }
 
                 }
