@@ -33,6 +33,25 @@ namespace NetComm.Tests
         }
 
         [Fact]
+        public void HtmlDateOfALocalTimeIsItsGmtTime()
+        {
+            var tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Shanghai"); // UTC+8, so local and GMT differ
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var local = new DateTime(2024, 1, 2, 8, 30, 0, DateTimeKind.Local);
+                Assert.Equal("Tue, 02 Jan 2024 00:30:00 GMT", local.ToHtmlDateTimeTry());
+                Assert.Equal(DateTime.UtcNow.ToString("R"), DateTime.Now.ToHtmlDateTimeTry());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
         public void ReplaceHelpersSwapGivenRangesLeftToRight()
         {
             Assert.Equal("Hello", "Hello".ReplaceRegEx("l+", "L")); // notdo defaults to true
@@ -90,6 +109,16 @@ namespace NetComm.Tests
             Assert.NotEqual("口令 secret", secret);
             Assert.Equal("口令 secret", e.Decode(secret));
             Assert.Equal("", e.Decode("not base64!"));
+        }
+
+        [Fact]
+        public void TableRowByAMissingColumnNameIsNull()
+        {
+            var xml = "<tmpDataSet><t><a>1</a><b>2</b></t></tmpDataSet> ";
+            var row = NetComm.Global.GetBuyInfoTable(ByteDataConverter.Instance.Byte2Hex(Encoding.UTF8.GetBytes(xml), 0)).Rows[0];
+            Assert.Equal("1", row["a"]);
+            Assert.Equal("2", row["b"]);
+            Assert.Null(row["c"]);
         }
 
         [Fact]

@@ -391,7 +391,7 @@ namespace System
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ToHtmlDateTimeTry(this DateTime str)
         {
-            var hd = string.Format("{0:R}", str);
+            var hd = string.Format("{0:R}", str.ToUniversalTime());
             return hd;
         }
 

@@ -28,7 +28,7 @@ namespace System.Data
         public object this[string index] {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get {
-                int i = 0;
+                int i = -1;
                 for (int j = 0; j < objColunList.Count; j++) {
                     if (objColunList[j] == index) {
                         i = j;
@@ -36,7 +36,7 @@ namespace System.Data
                     }
                 }
 
-                if (i < objList.Count)
+                if (i >= 0 && i < objList.Count)
                     return objList[i];
                 else
                     return null;
