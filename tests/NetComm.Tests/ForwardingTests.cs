@@ -182,6 +182,57 @@ namespace NetComm.Tests
         }
 
         [Fact]
+        public void ProbesAnswerAtOnceCloseTheirSocketsAndFailWithNull()
+        {
+            var helper = new NetComm.Biz.TcpFunctionHelper();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            try
+            {
+                // A connected client with nothing to read is reported at once.
+                using (var client = new TcpClient("127.0.0.1", port))
+                using (var peer = listener.AcceptSocket())
+                {
+                    bool? canRead = null;
+                    var check = new Thread(() => canRead = helper.CheckCanRead(client)) { IsBackground = true };
+                    check.Start();
+                    Assert.True(check.Join(2000));
+                    Assert.False(canRead);
+                }
+
+                // The answer comes back and the connection is closed behind it.
+                var closed = new ManualResetEventSlim();
+                new Thread(() =>
+                {
+                    using var s = listener.AcceptSocket();
+                    var b = new byte[16];
+                    s.Send(b, s.Receive(b), SocketFlags.None);
+                    if (s.Receive(b) == 0) closed.Set();
+                }) { IsBackground = true }.Start();
+                byte[] got = helper.cmdTelnetAndGetResult("127.0.0.1", port, Encoding.ASCII.GetBytes("hi"));
+                Assert.Equal("hi", Encoding.ASCII.GetString(got, 0, 2));
+                Assert.True(closed.Wait(1000));
+                // A name that does not resolve fails like any other failure.
+                Assert.Null(helper.cmdTelnetAndGetResult("nohost.invalid", port, got));
+
+                // The UDP probe's socket is gone once it returns: a datagram back to it is refused.
+                using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+                udp.Client.ReceiveTimeout = 1000;
+                helper.cmdTelnetUdp2("127.0.0.1", ((IPEndPoint)udp.Client.LocalEndPoint).Port);
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                udp.Receive(ref from);
+                udp.Connect(from);
+                udp.Send(new byte[1], 1);
+                Assert.Equal(SocketError.ConnectionRefused, Assert.Throws<SocketException>(() => udp.Receive(ref from)).SocketErrorCode);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void StoppedConnectorClosesItsIdleLinksAndOpensNoMore()
         {
             var printed = new ConcurrentQueue<string>();

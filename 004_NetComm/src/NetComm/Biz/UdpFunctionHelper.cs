@@ -133,7 +133,7 @@ public class UdpFunctionHelper
    public bool IsUdpOpen (string ip, int port)
    {
     try{
-     var p = new System.Diagnostics.Process();
+     using var p = new System.Diagnostics.Process();
      p.StartInfo= new System.Diagnostics.ProcessStartInfo("netstat","-a -p udp");
      p.StartInfo.CreateNoWindow=true;
      p.StartInfo.UseShellExecute = false;
@@ -141,8 +141,10 @@ public class UdpFunctionHelper
      p.StartInfo.RedirectStandardOutput=true;
      p.Start();
     var ouput =p.StandardOutput.ReadToEnd(); 
-    // The trailing space stops port 80 from matching ":8080".
-    var i = ouput.IndexOf(":"+port + " ") >=0;
+    p.WaitForExit();
+    // The trailing space stops port 80 from matching ":8080"; a port bound on every address
+    // (0.0.0.0) is open for ip too.
+    var i = ouput.IndexOf(" "+ip+":"+port + " ") >=0 || ouput.IndexOf(" 0.0.0.0:"+port + " ") >=0;
     if(i)
     {
         return true;
