@@ -177,6 +177,17 @@ namespace NetComm.Tests
         }
 
         [Fact]
+        public void AbsoluteSecureLinkIsLeftAsItIs()
+        {
+            var p = Request("GET /x.html HTTP/1.1\r\nHost: site.example\r\n\r\n", Site(), out _);
+            string page = Page.Replace("</body>", "<img src=\"https://cdn.example/img/b.png\" /></body>");
+            var (_, body) = Split(Answer(p, Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: " + page.Length + "\r\n\r\n" + page)));
+            string html = Text(body);
+            Assert.Contains("/nat123CacheFolder/", html);
+            Assert.Contains("<img src=\"https://cdn.example/img/b.png\" />", html);
+        }
+
+        [Fact]
         public void ChunkedPageBecomesOneChunkAndAServerErrorPageGetsTheErrorMark()
         {
             var p = Request("GET /x.html HTTP/1.1\r\nHost: site.example\r\n\r\n", Site(), out _);

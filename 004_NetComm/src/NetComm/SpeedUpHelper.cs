@@ -166,9 +166,9 @@ namespace NetComm
                         if (minute_sUPart != DateTime.Now.Minute)
                         {
                             minute_sUPart = DateTime.Now.Minute;
-                            // A fresh dictionary is assigned rather than cleared, so readers
-                            // outside the lock never see it half emptied in place.
-                            speedUpPartDic = new Dictionary<string, string>();
+                            // A fresh dictionary is filled and only then assigned, so readers
+                            // outside the lock never see it half built or emptied in place.
+                            var partDic = new Dictionary<string, string>();
                             //文件类型与 路由的对应
                             //如果单ip优先 不做分离操作 
                             if (!("isEnableThisSingleIpSpeedUp".FileKeyValueEx11(true.ToString()).ToBoolTry()))
@@ -195,16 +195,17 @@ namespace NetComm
                                             // duplicate type line replaces an earlier one.
                                             if (onlineIpList.Contains(ip))
                                             {
-                                                if (speedUpPartDic.ContainsKey(ss[0]))
+                                                if (partDic.ContainsKey(ss[0]))
                                                 {
-                                                    speedUpPartDic.Remove(ss[0]);
+                                                    partDic.Remove(ss[0]);
                                                 }
-                                                speedUpPartDic.Add(ss[0], route);
+                                                partDic.Add(ss[0], route);
                                                 break;
                                             }
                                         }
                                     }
                                 }
+                                speedUpPartDic = partDic;
                             }
                             else
                             {
@@ -240,6 +241,8 @@ namespace NetComm
                 // last dot before '?' is used instead.
                 if (idxOfIqtChar > 0 && iLastIndexOfPoint > idxOfIqtChar)
                 {
+                    // No dot before '?' means no extension.
+                    iLastIndexOfPoint = -1;
                     for (int i = idxOfIqtChar - 1; i >= 0; i--)
                     {
                         if (url[i] == '.')
@@ -275,14 +278,15 @@ namespace NetComm
         public void ApplySpeedUpPartion(ref string randIpWithPort, string path)
         {
             InitSpeedUpPartion();
+            var partDic = speedUpPartDic;
             // Routing by type only happens while a non-empty map exists; otherwise the address is
             // left unchanged.
-            if (speedUpPartDic != null && speedUpPartDic.Count > 0)
+            if (partDic != null && partDic.Count > 0)
             {
                 path = GetFileType(path);
-                if (speedUpPartDic.ContainsKey(path))
+                if (partDic.ContainsKey(path))
                 {
-                    var route = speedUpPartDic[path];
+                    var route = partDic[path];
                     // Substitutes the route for the last chosen speed-up address inside the full
                     // address; no change if it does not contain that text.
                     randIpWithPort = randIpWithPort.Replace(speedUpIp, route);

@@ -189,9 +189,14 @@ namespace NetCommClient
             else
             {
                 //分析头部
-                headerClient.analyseRequest(ref info);
-                responseInfo = headerClient.mss;
-                headerClient.RebuildRequest(ref info);
+                // Without a matched request line there is no header client: the frames pass as
+                // they are.
+                if (headerClient != null)
+                {
+                    headerClient.analyseRequest(ref info);
+                    responseInfo = headerClient.mss;
+                    headerClient.RebuildRequest(ref info);
+                }
 
                 // The caller receives the full rewritten request in place of the last frame, so
                 // the buffers are cleared for the next request.

@@ -670,9 +670,16 @@ namespace NetCommClient.VirtualDriver
         {
             try
             {
-                if (!cookieID.IsEmpty() && dicCookieMcResponse.ContainsKey(cookieID))
+                Dictionary<string, string> savedCookies = null;
+                lock (cookieHash)
                 {
-                    Dictionary<string, string> savedCookies = new Dictionary<string, string>(dicCookieMcResponse[cookieID]);
+                    if (!cookieID.IsEmpty() && dicCookieMcResponse.ContainsKey(cookieID))
+                    {
+                        savedCookies = new Dictionary<string, string>(dicCookieMcResponse[cookieID]);
+                    }
+                }
+                if (savedCookies != null)
+                {
                     if (savedCookies.Count >= 0)
                     {
                         string cookieLinePattern = @"\r\nCookie:(?<cookies>[^\r\n]+)";
@@ -884,7 +891,7 @@ namespace NetCommClient.VirtualDriver
                         if (matchBase.Success)
                         {
                             string basePath = matchBase.Groups["url"].Value;
-                            int fixLocationIndex = basePath.IndexOf("/", 7);
+                            int fixLocationIndex = basePath.IndexOf("/", basePath.StartsWith("https://") ? 8 : 7);
                             if (fixLocationIndex > 0)
                             {
                                 string fixedBasePath = basePath.Substring(fixLocationIndex);
@@ -1385,66 +1392,69 @@ namespace NetCommClient.VirtualDriver
         {
             try
             {
-                if (!_configItem.is80WebServer)
+                lock (cookieHash)
                 {
-                    bool isProccessIpCookie = Global.FileKeyValueEx11("isProccessIpCookie", "true").ToBoolTry();
-                    if (isProccessIpCookie && dicCookieMcRequest.ContainsKey(cookieID))
+                    if (!_configItem.is80WebServer)
                     {
+                        bool isProccessIpCookie = Global.FileKeyValueEx11("isProccessIpCookie", "true").ToBoolTry();
+                        if (isProccessIpCookie && dicCookieMcRequest.ContainsKey(cookieID))
+                        {
+                            string dicCookieMcResponseStrPattern = @"\r\nSet-Cookie:[\s]*(?<key>[^=,;\r\n\s]+)=(?<value>[^=,;\r\n\s]+)";
+                            MatchCollection match = System.Text.RegularExpressions.Regex.Matches(responseHeader, dicCookieMcResponseStrPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            if (match.Count >= 0)
+                            {
+                                if (dicCookieMcResponse.ContainsKey(cookieID) == false)
+                                {
+                                    dicCookieMcResponse.Add(cookieID, new Dictionary<string, string>());
+                                }
+                                Dictionary<string, string> responseCookies = dicCookieMcResponse[cookieID];
+                                foreach (Match item in match)
+                                {
+                                    string key = item.Groups["key"].Value;
+                                    string value = item.Groups["value"].Value;
+                                    if (responseCookies.ContainsKey(key) == false)
+                                    {
+                                        responseCookies.Add(key, "");
+                                    }
+                                    responseCookies[key] = value;
+                                }
+                            }
+                        }
+
+                    }
+                    bool isProccessHtmlSetCookie = Global.FileKeyValueEx11("isProccessHtmlSetCookie", "true").ToBoolTry();
+                    if(isProccessHtmlSetCookie && dicCookieMcRequest.ContainsKey(cookieID))
+                    {
+                        string requestCookies = dicCookieMcRequest[cookieID];
                         string dicCookieMcResponseStrPattern = @"\r\nSet-Cookie:[\s]*(?<key>[^=,;\r\n\s]+)=(?<value>[^=,;\r\n\s]+)";
                         MatchCollection match = System.Text.RegularExpressions.Regex.Matches(responseHeader, dicCookieMcResponseStrPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                         if (match.Count >= 0)
                         {
-                            if (dicCookieMcResponse.ContainsKey(cookieID) == false)
-                            {
-                                dicCookieMcResponse.Add(cookieID, new Dictionary<string, string>());
-                            }
-                            Dictionary<string, string> responseCookies = dicCookieMcResponse[cookieID];
+                            string file = @"(?<key>{0})=(?<value>[^=,;\r\n]+)";
                             foreach (Match item in match)
                             {
                                 string key = item.Groups["key"].Value;
                                 string value = item.Groups["value"].Value;
-                                if (responseCookies.ContainsKey(key) == false)
-                                {
-                                    responseCookies.Add(key, "");
-                                }
-                                responseCookies[key] = value;
-                            }
-                        }
-                    }
 
-                }
-                bool isProccessHtmlSetCookie = Global.FileKeyValueEx11("isProccessHtmlSetCookie", "true").ToBoolTry();
-                if(isProccessHtmlSetCookie && dicCookieMcRequest.ContainsKey(cookieID))
-                {
-                    string requestCookies = dicCookieMcRequest[cookieID];
-                    string dicCookieMcResponseStrPattern = @"\r\nSet-Cookie:[\s]*(?<key>[^=,;\r\n\s]+)=(?<value>[^=,;\r\n\s]+)";
-                    MatchCollection match = System.Text.RegularExpressions.Regex.Matches(responseHeader, dicCookieMcResponseStrPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                    if (match.Count >= 0)
-                    {
-                        string file = @"(?<key>{0})=(?<value>[^=,;\r\n]+)";
-                        foreach (Match item in match)
-                        {
-                            string key = item.Groups["key"].Value;
-                            string value = item.Groups["value"].Value;
-
-                            Match keyMatch = System.Text.RegularExpressions.Regex.Match(requestCookies, string.Format(file, key), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                            if (keyMatch.Success)
-                            {
-                                requestCookies = requestCookies.ReplaceGroup(keyMatch.Groups["value"], value);
-                            }
-                            else
-                            {
-                                if (!requestCookies.IsEmpty())
+                                Match keyMatch = System.Text.RegularExpressions.Regex.Match(requestCookies, string.Format(file, key), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                                if (keyMatch.Success)
                                 {
-                                    requestCookies += ";";
+                                    requestCookies = requestCookies.ReplaceGroup(keyMatch.Groups["value"], value);
                                 }
-                                requestCookies += string.Format(" {0}={1}", key, value);
+                                else
+                                {
+                                    if (!requestCookies.IsEmpty())
+                                    {
+                                        requestCookies += ";";
+                                    }
+                                    requestCookies += string.Format(" {0}={1}", key, value);
+                                }
                             }
-                        }
-                        if (requestCookies != dicCookieMcRequest[cookieID])
-                        {
-                            Loger.d(string.Format("修改cookie{0}为{1}", dicCookieMcRequest[cookieID], requestCookies));
-                            dicCookieMcRequest[cookieID] = requestCookies;
+                            if (requestCookies != dicCookieMcRequest[cookieID])
+                            {
+                                Loger.d(string.Format("修改cookie{0}为{1}", dicCookieMcRequest[cookieID], requestCookies));
+                                dicCookieMcRequest[cookieID] = requestCookies;
+                            }
                         }
                     }
                 }
@@ -1622,7 +1632,7 @@ namespace NetCommClient.VirtualDriver
             }
             else
             {
-                if (!tagValue.StartsWith("http://") && !tagValue.StartsWith("//"))
+                if (!tagValue.StartsWith("http://") && !tagValue.StartsWith("https://") && !tagValue.StartsWith("//"))
                 {
                     if (System.ExtFunction.IsEmpty(this.hostPathForRelative))
                     {
