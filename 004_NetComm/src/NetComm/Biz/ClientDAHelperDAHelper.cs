@@ -191,7 +191,7 @@ namespace NetComm.Biz
                         string[] parms = decodeValue.Split(new char[] {','} );
                                 
                                               
-                        if (parms.Length > 0)
+                        if (parms.Length > 5)
                         {
                             mm.msgContentList.Add(parms[0]);
                             mm.msgContentList.Add(parms[1]);
