@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using NetComm.Biz;
 using NetComm.PureTcp;
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using NetComm.Nat123Visitor;
 using TunnelServer;
 using UdpCenter.UdpLibVisitor;
@@ -85,6 +88,105 @@ namespace NetComm.Tests
                 Nat123VisitorSrcUser.CheckIsCanP2pFunc = old;
             }
             Assert.Contains(status, s => s.Contains("优先使用了转发模式"));
+        }
+
+        /// <summary>A started p2p client whose rendezvous server is 127.0.0.1:serverPort.</summary>
+        private static UdpCenter.MyUdpClient StartClient(int serverPort, bool isVisitor)
+        {
+            "webSite".SaveFileValueByKeyAndType("127.0.0.1");
+            "p2p.127.0.0.1".SaveFileValueByKeyAndType("127.0.0.1");
+            var client = new UdpCenter.MyUdpClient { isVisitor = isVisitor, port = serverPort };
+            client.Start();
+            return client;
+        }
+
+        private static int PortOf(Socket s) => ((IPEndPoint)s.LocalEndPoint).Port;
+
+        [Fact]
+        public void RegistrationIsAnsweredAndTheAssignedDeviceNumberIsKept()
+        {
+            using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            using var device = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            device.Client.ReceiveTimeout = 5000;
+            var client = StartClient(PortOf(server.Client), false);
+            var to = new IPEndPoint(IPAddress.Loopback, PortOf(client.mySocket));
+            Func<string, EtyBase> answer = msgId =>
+            {
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                for (var sw = System.Diagnostics.Stopwatch.StartNew(); sw.ElapsedMilliseconds < 5000;)
+                {
+                    var eb = ST<TcpMessageAnalyser>.Obj.GetEtyBaseByHexString(ST<ProtoDataHelper>.Obj.Proccess4Udp(device.Receive(ref from)));
+                    if (eb.msgId == msgId) return eb;
+                }
+                return null;
+            };
+            var creator = new TcpMessageCreator();
+            var register = creator.GetSendMessageByParam("0", 1, new byte[] { 0x81, 0x00 }, Encoding.ASCII.GetBytes("42"));
+            device.Send(register, register.Length, to);
+            Assert.StartsWith("0001", answer("8100")?.msgContent);
+
+            var ask = creator.GetSendMessageByParam("0", 2, new byte[] { 0x82, 0x00 }, null);
+            device.Send(ask, ask.Length, to);
+            Assert.Equal("42", answer("8001")?.devNum);
+        }
+
+        [Fact]
+        public void MessagesReachTheServerAndRequestsLeaveNoReceiveHandlerBehind()
+        {
+            using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            server.Client.ReceiveTimeout = 5000;
+            var client = StartClient(PortOf(server.Client), true);
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            client.SendByte(new byte[] { 1, 2, 3 });
+            Assert.Equal(new byte[] { 1, 2, 3 }, server.Receive(ref from));
+
+            var field = typeof(UdpCenter.MyUdpClient).GetField("OnRecieveMsg", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<int> handlers = () => ((Delegate)field.GetValue(client))?.GetInvocationList().Length ?? 0;
+            // Each request is answered, once it reached the server, the way the receive path hands on an answer.
+            Func<EtyMessage, EtyMessage> answer = ask =>
+            {
+                Assert.Equal(ask.funId, ST<UdpMsgHelper>.Obj.GetEtyMessageByBytes(server.Receive(ref from)).funId);
+                var reply = new EtyMessage { funId = ask.funId + "Return", operateNum = ask.operateNum };
+                client.InvokeOnRecieveMsg(reply);
+                return reply;
+            };
+
+            var ask1 = new EtyMessage { funId = "ask" };
+            var pending = Task.Run(() => client.SendMessageAndGetResult(ask1, 5000));
+            Assert.Same(answer(ask1), pending.Result);
+            Assert.Equal(0, handlers());
+
+            var ask2 = new EtyMessage { funId = "ask" };
+            EtyMessage got = null;
+            client.SendMessageAndGetResult(ask2, m => got = m);
+            var reply2 = answer(ask2);
+            Assert.True(WaitUntil(() => got != null, 5000));
+            Assert.Same(reply2, got);
+            Assert.Equal(0, handlers());
+        }
+
+        [Fact]
+        public void StoppedP2pConnectionsLeaveTheConnectionMap()
+        {
+            var lib = new UdpVisitorLib();
+            var map = (System.Collections.IDictionary)typeof(UdpVisitorLib).GetField("connectId2User2", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lib);
+            var entry = new Nat123VisitorEty { uid = "peer" };
+            Func<Nat123VisitorEty4p2p> open = () =>
+            {
+                var user = new Nat123VisitorSrcUser(new SocketBuffer { EndPoint = new IPEndPoint(IPAddress.Loopback, 1) }, new IpPort(), entry);
+                var ety = new Nat123VisitorEty4p2p { baseEty = entry, srcUser = user, guid = user.connectId, byteRecieve = new byte[] { 1 } };
+                lib.ProccessIpPortItem4p2pFunc(ety);
+                Assert.Equal(1, map.Count);
+                return ety;
+            };
+
+            lib.StopP2pFunc(open());
+            Assert.Equal(0, map.Count);
+
+            var stop = new EtyMessage { funId = "data4p2p2VisitorStop" };
+            stop.msgContentList.Add(open().guid);
+            lib.data4p2p2VisitorStop(stop);
+            Assert.Equal(0, map.Count);
         }
     }
 }

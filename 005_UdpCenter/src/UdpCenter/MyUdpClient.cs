@@ -319,7 +319,6 @@ namespace UdpCenter
                         user = endPoint2SocketList[ipPort];
                         user.mySocket = state;
                         user.devNumDebug = ipPort;
-                        user.devNum = devNum;
                     }
                 }
                 if (clientUser == null)
@@ -341,7 +340,7 @@ namespace UdpCenter
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendByte(byte[] bts)
         {
-            mySocket.SendTo(bts, mySocket.RemoteEndPoint);
+            mySocket.SendTo(bts, serverEndPoint);
         }
 
 
@@ -638,9 +637,10 @@ namespace UdpCenter
         {
             EtyMessage result = null;
             var lib = SetTimeOutLib.NewItem;
+            OnRecieveMsgHandler handler = null;
             lib.SetTimeOut(() =>
                 {
-                    OnRecieveMsg += (msg) =>
+                    OnRecieveMsg += handler = (msg) =>
                         {
                             if (msg.funId == msgSend.funId + "Return")
                             {
@@ -654,6 +654,7 @@ namespace UdpCenter
                     this.SendMessage(msgSend,endPoint);
 
                 },timeOut);
+            OnRecieveMsg -= handler;
             return result;
         }
 
@@ -663,9 +664,10 @@ namespace UdpCenter
         {
             EtyMessage result = null;
             var lib = SetTimeOutLib.NewItem;
+            OnRecieveMsgHandler handler = null;
             lib.SetTimeOut(() =>
             {
-                OnRecieveMsg += (msg) =>
+                OnRecieveMsg += handler = (msg) =>
                 {
                     if (msg.funId == msgSend.funId + "Return")
                     {
@@ -679,6 +681,7 @@ namespace UdpCenter
             },
             (obj) =>
                 {
+                   OnRecieveMsg -= handler;
                    try
                     {
                        lock (SendMessageAndGetResultLock)

@@ -116,9 +116,9 @@ namespace UdpCenter
 			eb.user = this;
 
 			string fun = eb.msgId;
-			// devNum is reloaded from the "thisdevNum" key on every packet, so any number assigned
-			// during an earlier 8100 registration is overwritten here.
-			string no = devNum = ExtFunction.FileKeyValueEx<string>("thisdevNum", "0", ".txt", 2);
+			// devNum is the client's device number given when this user was created; a number
+			// assigned by an earlier 8100 registration is kept for later packets.
+			string no = devNum;
 
 		    if(isVisitor)
             {
@@ -150,6 +150,7 @@ namespace UdpCenter
 				sn.CopyTo(impi,3);
 
                 byte[] data = ST<TcpMessageCreator>.Obj2.GetSendMessageByParam(devNum, sendSN, ts, impi, "");
+                SendByte(data, "注册应答");
                     try
                     {
                          string userNum = ByteDataConverter.Instance.HexToStr(eb.msgContent);

@@ -13,6 +13,11 @@ namespace UdpCenter.BroadcastLib
     public class BroadcastHelper
     {
         /// <summary>
+        /// 上次发送广播所用的本地端口，监听时据此忽略自己发出的广播
+        /// </summary>
+        private int lastSendPort = -1;
+
+        /// <summary>
         /// 异步启动监听
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -38,6 +43,10 @@ namespace UdpCenter.BroadcastLib
                 EndPoint point = ipep;
 
                 int length = udpSocket.ReceiveFrom(rev_bytes, ref point);
+                if (((IPEndPoint)point).Port == lastSendPort)
+                {
+                    continue;//自己发出的广播，不再转发
+                }
                 var rev_bytes1 = new byte[length];
                 Array.Copy(rev_bytes, rev_bytes1, length);
                 string rev = Encoding.ASCII.GetString(rev_bytes1, 0, length);
@@ -61,9 +70,16 @@ namespace UdpCenter.BroadcastLib
                 string hostname = Dns.GetHostName();
                 data = Encoding.ASCII.GetBytes(hostname);
             }
-            udpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-            udpSocket.SendTo(data, broadcast);
-            udpSocket.Close();
+            try
+            {
+                udpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+                udpSocket.SendTo(data, broadcast);
+                lastSendPort = ((IPEndPoint)udpSocket.LocalEndPoint).Port;
+            }
+            finally
+            {
+                udpSocket.Close();
+            }
         }
     }
 }

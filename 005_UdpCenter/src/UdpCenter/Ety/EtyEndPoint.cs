@@ -398,9 +398,9 @@ namespace UdpCenter.Ety
                     //不用
                     connectLocalSiteSb.Append("|");
                     connectLocalSiteSb.Append(tcpConnectSecond);
-                    //不用
+                    //访问的站点名
                     connectLocalSiteSb.Append("|");
-                    connectLocalSiteSb.Append("visitSiteName");
+                    connectLocalSiteSb.Append(visitSiteName);
                     //不用
                     connectLocalSiteSb.Append("|");
                     connectLocalSiteSb.Append("0");

@@ -253,12 +253,20 @@ namespace UdpCenter.UdpLibVisitor
                     ConnectServerClient(uid);
                     bool sendTestOk = SendTestMsg(uid);
 
-                    if (!p2pEty.baseEty.cnameServer.IsEmpty() && HasTestP2pList.Contains(p2pEty.baseEty.realIP))
+                    bool hasTestP2p;
+                    lock (HasTestP2pList)
+                    {
+                        hasTestP2p = HasTestP2pList.Contains(p2pEty.baseEty.realIP);
+                    }
+                    if (!p2pEty.baseEty.cnameServer.IsEmpty() && hasTestP2p)
                     {//建连过 则默认上来就就转换服务器 因为有可能ip端口都变了所以服务器可能能找到但是已经不知道对方的id了
                         Loger.d("因为有cnameServer所以不再等待");
-                        if (!HasTestP2pList.Contains(p2pEty.baseEty.realIP))
+                        lock (HasTestP2pList)
                         {
-                            HasTestP2pList.Add(p2pEty.baseEty.realIP);
+                            if (!HasTestP2pList.Contains(p2pEty.baseEty.realIP))
+                            {
+                                HasTestP2pList.Add(p2pEty.baseEty.realIP);
+                            }
                         }
                         statusMsg = string.Format("P2P穿透超时,已切换到转发服务器");
                         WriteHeadMsg(p2pEty, string.Format("P2P穿透超时,已切换到转发服务器"));
@@ -293,9 +301,12 @@ namespace UdpCenter.UdpLibVisitor
                 WriteHeadMsg(p2pEty, string.Format("P2P穿透超时,已切换到转发服务器"));
             }
 
-            if (!HasTestP2pList.Contains(p2pEty.baseEty.realIP))
+            lock (HasTestP2pList)
             {
-                HasTestP2pList.Add(p2pEty.baseEty.realIP);
+                if (!HasTestP2pList.Contains(p2pEty.baseEty.realIP))
+                {
+                    HasTestP2pList.Add(p2pEty.baseEty.realIP);
+                }
             }
             Loger.d("p2p连接失败" + uid);
             return false;
@@ -321,6 +332,10 @@ namespace UdpCenter.UdpLibVisitor
         {
 
             string connectId = p2pEty.guid;
+            lock (connectId2User2LockObj)
+            {
+                connectId2User2.Remove(connectId);
+            }
             EtyMessage ety = GetEtyStopP2p(connectId);
             SendEty2Uid(p2pEty.baseEty.uid, ety);
             return true;
@@ -516,6 +531,7 @@ namespace UdpCenter.UdpLibVisitor
                 if (connectId2User2.ContainsKey(connectId))
                 {
                     user = connectId2User2[connectId];
+                    connectId2User2.Remove(connectId);
                 }
                 else
                 {
@@ -826,6 +842,7 @@ namespace UdpCenter.UdpLibVisitor
 
                     msg.msgContentList.Add(ip);
                     msg.msgContentList.Add(server.listentPortInt.ToStringTry());
+                    lastTest = DateTime.Now;
                     return cache.SendEty(msg);//udp
                 }
             }
