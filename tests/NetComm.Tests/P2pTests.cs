@@ -61,6 +61,58 @@ namespace NetComm.Tests
         }
 
         [Fact]
+        public void AckTimeoutReplaysEverySentPacketThroughTheRelayBeforeNewData()
+        {
+            var relay = new TcpListener(IPAddress.Loopback, 0);
+            var local = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            local.Start();
+            using var visitor = new TcpClient("127.0.0.1", ((IPEndPoint)local.LocalEndpoint).Port);
+            using var accepted = local.AcceptTcpClient();
+            var entry = new Nat123VisitorEty { site = "peer", port = "1", realIP = "127.0.0.11", uid = "peer", cnameServer = "127.0.0.1", cnameServerPort = ((IPEndPoint)relay.LocalEndpoint).Port.ToString() };
+            var switched = new ManualResetEventSlim();
+            entry.visitServer.SetHeadMsgText = m => { if (m.Contains("已切换到转发模式")) switched.Set(); };
+            Nat123VisitorSrcUser.p2pFailList.Add(entry.realIP);
+            var oldCheck = Nat123VisitorSrcUser.CheckIsCanP2pFunc;
+            var oldSend = Nat123VisitorSrcUser.ProccessIpPortItem4p2pFunc;
+            Nat123VisitorSrcUser.CheckIsCanP2pFunc = e => true;
+            Nat123VisitorSrcUser.ProccessIpPortItem4p2pFunc = e => true;
+            var sent = "";
+            try
+            {
+                var user = new Nat123VisitorSrcUser(new IpPort { ip = "127.0.0.1", port = entry.cnameServerPort, isMain = "true" }, accepted, entry);
+                // Every unacknowledged send then waits, as with a full window, while the fallback comes due.
+                user.maxPacketWaitConfirmCount = 0;
+                for (int after = 0; after < 2 && sent.Length < 26; after += switched.IsSet ? 1 : 0)
+                {
+                    var c = (char)('a' + sent.Length);
+                    user.Communicate(null, false, false, new[] { (byte)c }, 1);
+                    sent += c;
+                }
+                Assert.True(switched.IsSet);
+
+                using var relayed = relay.AcceptTcpClient();
+                relayed.ReceiveTimeout = 5000;
+                var header = ST<VisitorRecieveHelper>.Obj.CreateVisitorByte(entry.site, entry.port, entry.realIP, false, true, false);
+                var got = new byte[header.Length + sent.Length];
+                int read = 0, n;
+                try { while (read < got.Length && (n = relayed.GetStream().Read(got, read, got.Length - read)) > 0) read += n; } catch (System.IO.IOException) { }
+                var data = got.Skip(header.Length).Take(Math.Max(0, read - header.Length)).ToArray();
+                NetComm.Biz.ByteDecodeEncode.Encode(ref data);
+                Assert.Equal(sent, Encoding.ASCII.GetString(data));
+                user.StopCommunicate();
+            }
+            finally
+            {
+                Nat123VisitorSrcUser.CheckIsCanP2pFunc = oldCheck;
+                Nat123VisitorSrcUser.ProccessIpPortItem4p2pFunc = oldSend;
+                Nat123VisitorSrcUser.p2pFailList.Remove(entry.realIP);
+                relay.Stop();
+                local.Stop();
+            }
+        }
+
+        [Fact]
         public void EntryWithoutProviderOrPreferringTheRelayDoesNotTryP2p()
         {
             var lib = new UdpVisitorLib();

@@ -129,6 +129,92 @@ namespace NetComm.Tests
             Assert.Equal("udp hello", Encoding.ASCII.GetString(udp.Receive(ref from)));
         }
 
+        private static string UdpEcho(UdpClient udp, string ip, int port, string text)
+        {
+            udp.Send(Encoding.ASCII.GetBytes(text), text.Length, new IPEndPoint(IPAddress.Parse(ip), port));
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            return Encoding.ASCII.GetString(udp.Receive(ref from));
+        }
+
+        /// <summary>Released each time a Start of the entry (or of its LAN copy) has finished opening.</summary>
+        private static SemaphoreSlim WhenStarted(Nat123VisitorEty entry)
+        {
+            var started = new SemaphoreSlim(0);
+            entry.visitServer.SetHeadMsgText = m => { if (m.Contains("tcp已打开")) started.Release(); };
+            return started;
+        }
+
+        [Fact]
+        public void TwoUdpClientsOfOneEntryEachGetTheirOwnAnswer()
+        {
+            new Nat123VisitorConfig().AddItem("vis:" + f.EchoPort, f.Entry("127.0.0.26", f.EchoPort));
+            ConnectWhenListening("127.0.0.26", f.EchoPort).Close();
+            using var a = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            using var b = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            a.Client.ReceiveTimeout = b.Client.ReceiveTimeout = 10000;
+            var to = new IPEndPoint(IPAddress.Parse("127.0.0.26"), f.EchoPort);
+            a.Send(Encoding.ASCII.GetBytes("from a"), 6, to);
+            b.Send(Encoding.ASCII.GetBytes("from b"), 6, to);
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            Assert.Equal("from a", Encoding.ASCII.GetString(a.Receive(ref from)));
+            Assert.Equal("from b", Encoding.ASCII.GetString(b.Receive(ref from)));
+        }
+
+        [Fact]
+        public void StoppedEntryListensAgainWhenStartedAndAnswersItsUdpClient()
+        {
+            var entry = f.Entry("127.0.0.21", f.EchoPort);
+            var started = WhenStarted(entry);
+            new Nat123VisitorConfig().AddItem("vis:" + f.EchoPort, entry);
+            Assert.True(started.Wait(10000));
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            udp.Client.ReceiveTimeout = 10000;
+            Assert.Equal("udp 1", UdpEcho(udp, "127.0.0.21", f.EchoPort, "udp 1"));
+
+            entry.visitServer.Stop();
+            entry.visitServer.Start();
+            using var tcp = ConnectWhenListening("127.0.0.21", f.EchoPort);
+            tcp.GetStream().Write(Encoding.ASCII.GetBytes("again"));
+            Assert.Equal("again", Read(tcp, 5));
+            Assert.Equal("udp 2", UdpEcho(udp, "127.0.0.21", f.EchoPort, "udp 2"));
+        }
+
+        [Fact]
+        public void EntryMovedToAnotherAddressReleasesTheOldOne()
+        {
+            var config = new Nat123VisitorConfig();
+            var entry = f.Entry("127.0.0.22", f.EchoPort);
+            var started = WhenStarted(entry);
+            config.AddItem("vis:" + f.EchoPort, entry);
+            Assert.True(started.Wait(10000));
+
+            entry.realIP = "127.0.0.23";
+            config.AddItem("vis:" + f.EchoPort, entry);
+            Assert.True(started.Wait(10000));
+            using var tcp = ConnectWhenListening("127.0.0.23", f.EchoPort);
+            tcp.GetStream().Write(Encoding.ASCII.GetBytes("moved"));
+            Assert.Equal("moved", Read(tcp, 5));
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.22", f.EchoPort));
+            new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.22"), f.EchoPort)).Close();
+        }
+
+        [Fact]
+        public void RemovedEntryReleasesItsLanCopyToo()
+        {
+            var config = new Nat123VisitorConfig { ipl = "127.0.0.24" };
+            var entry = f.Entry("127.0.0.25", f.EchoPort);
+            entry.isCanLanVisit = true;
+            var started = WhenStarted(entry);
+            config.AddItem("vis:" + f.EchoPort, entry);
+            Assert.True(started.Wait(10000) && started.Wait(10000));
+            ConnectWhenListening("127.0.0.24", f.EchoPort).Close();
+
+            config.RemoveItem("vis:" + f.EchoPort);
+            Assert.Empty(config.dicSitePort2Nat123VisitorConfigList2);
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.24", f.EchoPort));
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.25", f.EchoPort));
+        }
+
         [Fact]
         public void SavedEntryListensAgainAfterARestart()
         {

@@ -120,6 +120,8 @@ namespace NetComm.Nat123Visitor
             catch (System.Exception e)
             {
                 Loger.e("BeginRecieve1 dota处理代码出错", e);
+                // A closed socket throws on every try, so it is not tried again.
+                if (e is ObjectDisposedException) return;
 
                 Java.Lang.Thread.Sleep(500);
                 BeginRecieve1();
@@ -165,6 +167,8 @@ namespace NetComm.Nat123Visitor
             catch (System.Exception e)
             {
                 Loger.e("BeginRecieve2 dota处理代码出错", e);
+                // A closed socket throws on every try, so it is not tried again.
+                if (e is ObjectDisposedException) return;
 
                 Java.Lang.Thread.Sleep(500);
                 BeginRecieve2();

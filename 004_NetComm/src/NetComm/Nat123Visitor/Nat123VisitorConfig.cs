@@ -143,12 +143,18 @@ namespace NetComm.Nat123Visitor
 
 
             Nat123VisitorEty nat123VisitorEty = null;
+            Nat123VisitorEty lanEty = null;
             lock (lockObj)
             {
                 if (dicSitePort2Nat123VisitorConfigList.ContainsKey(sitePort))
                 {
                     nat123VisitorEty = dicSitePort2Nat123VisitorConfigList[sitePort];
                     dicSitePort2Nat123VisitorConfigList.Remove(sitePort);
+                    // The LAN copy that AddItem made under the same key goes with its entry.
+                    if (nat123VisitorEty.isCanLanVisit && dicSitePort2Nat123VisitorConfigList2.TryGetValue(sitePort, out lanEty))
+                    {
+                        dicSitePort2Nat123VisitorConfigList2.Remove(sitePort);
+                    }
                 }
             }
             try
@@ -156,8 +162,11 @@ namespace NetComm.Nat123Visitor
 
                 if (nat123VisitorEty != null)
                 {
-                    // Only entries from the first map are stopped; second-map copies keep running.
                     nat123VisitorEty.visitServer.Stop();
+                }
+                if (lanEty != null)
+                {
+                    lanEty.visitServer.Stop();
                 }
             }
             catch (Exception e)
@@ -193,8 +202,13 @@ namespace NetComm.Nat123Visitor
 
         public bool SaveToFile()
         {
-            // Serializes without taking lockObj.
-            byte[] data = Melmeza.UitilityFrame.Tools.ByteSerial.ObjectToByteArray(dicSitePort2Nat123VisitorConfigList);
+            // Serializes under lockObj, so AddItem or RemoveItem on another thread cannot change the
+            // map meanwhile.
+            byte[] data;
+            lock (lockObj)
+            {
+                data = Melmeza.UitilityFrame.Tools.ByteSerial.ObjectToByteArray(dicSitePort2Nat123VisitorConfigList);
+            }
             try
             {
                 string strPath = Path.Combine(UitilityFrameX.Common.StartUpPath, "visitor.config");

@@ -53,12 +53,12 @@ namespace NetComm.Nat123Visitor
 
 
             isUdpShowMsg = false;
-           // A changed address or port clears the started flag so the lock block below opens
-           // listeners for the new endpoint.
+           // A changed address or port stops the old listeners, which clears the started flag,
+           // so the lock block below opens listeners for the new endpoint.
            var isPortChange= visitorEty.realIP != ip || visitorEty.port != port.ToStringTry();
            if (isPortChange)
            {
-               this.isListennerStart = false;
+               Stop();
            }
 
            lock (lockObj)
@@ -654,6 +654,14 @@ namespace NetComm.Nat123Visitor
                     Loger.e("访问者tcpListenner.Stop出错", ex);
                 }
             }
+
+            // Cleared so the next Start opens the listeners again and the status does not report
+            // closed ports as open; UDP senders are dropped because they reply through the closed
+            // socket.
+            isListennerStart = false;
+            isTcpOpen = false;
+            isUdpOpen = false;
+            udpUsers.Clear();
           
         }
 

@@ -262,7 +262,12 @@ namespace NetComm.Nat123Visitor
 
                     string msgrecieve = UTF8Encoding.UTF8.GetString(bytes);
 
-                    ProccessIpPortItem(bytes, ipPort_cnameServer);
+                    // The p2p ack-timeout fallback holds the same lock while it switches to the relay
+                    // and replays the sent packets, so new data neither overtakes nor misses it.
+                    lock (lockPackt)
+                    {
+                        ProccessIpPortItem(bytes, ipPort_cnameServer);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -1463,23 +1468,28 @@ namespace NetComm.Nat123Visitor
                             {
                                 vEty.visitServer.SetHeadMsgText("\r\np2p确认超时,已切换到转发模式");
                             }
-                            isP2p = false;
-
-
-
-                            // Every packet numbered from 1 to the last sent is replayed through
-                            // the relay path. This works because AddPacket kept each payload until
-                            // it was acknowledged, and with no acks none were removed.
-                            var sendendxx = packetIndexSend;
-                            for (int indexxvvv = 1; indexxvvv <= sendendxx; indexxvvv++)
+                            // Taken by Communicate around each send, so the visitor's new data
+                            // waits until the replay below is done.
+                            lock (lockPackt)
                             {
+                                isP2p = false;
 
 
-                                var byteToSendxx = GetPacket(indexxvvv);
 
-                                // After isP2p is cleared, ProccessIpPortItem skips the p2p branch
-                                // and sends through the cname server connection.
-                                ProccessIpPortItem(byteToSendxx, ipPort_cnameServer);
+                                // Every packet numbered from 1 to the last sent is replayed through
+                                // the relay path. This works because AddPacket kept each payload until
+                                // it was acknowledged, and with no acks none were removed.
+                                var sendendxx = packetIndexSend;
+                                for (int indexxvvv = 1; indexxvvv <= sendendxx; indexxvvv++)
+                                {
+
+
+                                    var byteToSendxx = GetPacket(indexxvvv);
+
+                                    // After isP2p is cleared, ProccessIpPortItem skips the p2p branch
+                                    // and sends through the cname server connection.
+                                    ProccessIpPortItem(byteToSendxx, ipPort_cnameServer);
+                                }
                             }
 
 
@@ -1700,7 +1710,9 @@ namespace NetComm.Nat123Visitor
             isUdp = true;
             var endPoint = (IPEndPoint)asyncState.EndPoint;
             devNum = endPoint.Address.ToString() + ":" + endPoint.Port;
-            tcsb = asyncState;
+            // A buffer of its own: the listener's buffer takes the endpoint of every later sender.
+            // The user only sends, so it keeps no receive buffer.
+            tcsb = new SocketBuffer { mySocket = asyncState.mySocket, EndPoint = endPoint, buffer = null };
             ipPort_cnameServer = cnameIpPort;
             this.vEty = vEty;
             Loger.d(devNum, "外网UDP连接");
