@@ -158,6 +158,35 @@ namespace NetComm.Tests
         }
 
         [Fact]
+        public void ByteCutsAndJoinsKeepToTheirBounds()
+        {
+            var h = NetComm.ByteLib.ByteHelper.Instance;
+            var b = Encoding.ASCII.GetBytes("abcdef");
+            Assert.Equal("aef", Text(h.Remove(b, 1, 3)));
+            Assert.Equal("abcdef", Text(h.Remove(b, 1, 0)));
+            // No end marker: the rest after the start marker goes, or is taken, to the last byte.
+            Assert.Equal("ab", Text(h.RemoveStartEnd(b, "cd", "x")));
+            Assert.Equal("cdef", Text(h.GetStartEnd(b, "cd", "x")));
+            var parts = new List<byte[]> { Encoding.ASCII.GetBytes("a"), new byte[0], Encoding.ASCII.GetBytes("b") };
+            Assert.Equal("a,,b", Text(h.Join(parts, Encoding.ASCII.GetBytes(","))));
+            Assert.Equal("ab", Text(h.Join(parts)));
+        }
+
+        [Fact]
+        public void SharedServerTableGivesTheForcedSpeedUpAddress()
+        {
+            var c = UitilityFrameX.Tools.ByteDataConverter.Instance;
+            string table = "<tmpDataSet><t><nets_userName>u</nets_userName><nets_cname>c</nets_cname><nets_speedupPort>81</nets_speedupPort>"
+                + "<nets_Ips>10.0.0.5</nets_Ips><nets_inport>80</nets_inport><nets_canSpeedUp>1</nets_canSpeedUp><nets_IpsNotSpeedUp1></nets_IpsNotSpeedUp1></t></tmpDataSet>";
+            // The closing tag last, or followed by another element.
+            foreach (var text in new[] { table, table + "<more/>" })
+            {
+                "commonSetting".SaveFileValueByKeyAndType(c.SimpleEncodeString("netShareServers", 4) + "," + c.SimpleEncodeString(c.Byte2Hex(Encoding.Default.GetBytes(text), 0), 4));
+                Assert.Equal("http://10.0.0.5:81", Global.GetSetting("forceSpeedUpIpPort", ""));
+            }
+        }
+
+        [Fact]
         public void GzipPageIsRewrittenAndCompressedAgainWithItsLength()
         {
             var p = Request("GET /x.html HTTP/1.1\r\nHost: site.example\r\nAccept-Encoding: gzip\r\n\r\n", Site(), out _);

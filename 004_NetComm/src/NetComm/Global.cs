@@ -369,7 +369,7 @@ namespace NetComm
                     var index2 = strRes.IndexOf("</tmpDataSet>");
                     // If either tag is missing, IndexOf returns -1 and Substring throws; the catch
                     // then logs the error and the method returns null.
-                    var xmlStr = strRes.Substring(index1, index2 - index1 + "</tmpDataSet>".Length + 1);
+                    var xmlStr = strRes.Substring(index1, index2 - index1 + "</tmpDataSet>".Length);
                     // The namespace prefixes are replaced with spaces so the fragment loads
                     // without the namespace declarations.
                     xmlStr = xmlStr.Replace("diffgr:", " ")

@@ -213,9 +213,15 @@ namespace NetComm.ByteLib
         public byte[] Join(List<byte[]> bList, byte[] split = null)
         {
             var bRes = new List<byte>();
+            bool isFirst = true;
 
             foreach (var bts in bList)
             {
+                if (split != null && !isFirst)
+                {
+                    bRes.AddRange(split);
+                }
+                isFirst = false;
                 foreach (var bt in bts)
                 {
                     bRes.Add(bt);
@@ -367,7 +373,7 @@ namespace NetComm.ByteLib
                 {
                     bResult.Add(bts1[i]);
                 }
-                else if (i == index)
+                else if (i == index && length != 0)
                 {
                     if (length == -1)
                     {
@@ -375,7 +381,7 @@ namespace NetComm.ByteLib
                     }
                     else
                     {
-                        i += length;
+                        i += length - 1;
                     }
                 }
                 else
@@ -496,7 +502,7 @@ namespace NetComm.ByteLib
 
                 if (indexEnd < 0)
                 {
-                    indexEnd = bytes.Length - 1;
+                    indexEnd = bytes.Length;
                 }
 
                 bytes = RemoveStartEnd(bytes, indexStart, indexEnd);
@@ -552,7 +558,7 @@ namespace NetComm.ByteLib
 
                 if (indexEnd < 0)
                 {
-                    indexEnd = bytes.Length - 1;
+                    indexEnd = bytes.Length;
                 }
 
                 var bytes1 = new List<byte>();
