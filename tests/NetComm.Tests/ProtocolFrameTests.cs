@@ -101,6 +101,14 @@ namespace NetComm.Tests
             Assert.Single(frames);
             Assert.Equal(Hex(good), frames[0]);
             Assert.Empty(buf);
+
+            // After lost sync the closing 7E of a cut frame sits right before the next frame's 7E.
+            buf = new List<byte> { 0x11, 0x7E };
+            buf.AddRange(good);
+            frames = Split(buf);
+            Assert.Single(frames);
+            Assert.Equal(Hex(good), frames[0]);
+            Assert.Empty(buf);
         }
 
         [Fact]
@@ -128,6 +136,15 @@ namespace NetComm.Tests
                 Assert.Equal(b4, (byte[])back[4]);
                 Assert.Equal("{z}", back[5]);
             }
+
+            // 7A and 7B count only as whole bytes, not as the nibbles of two neighbouring bytes.
+            var b = new byte[] { 0x17, 0xB0, 0x27, 0xA0 };
+            Assert.Equal("66" + "7A" + "74" + "7A" + "6E" + "7A" + "17B027A0" + "7A" + "" + "7A" + "7B01", Hex(p.EncodeString(new object[] { "f", "t", "n", b, new byte[0], "{" })));
+            var split = p.DecodeString("66" + "7A" + "74" + "7A" + "6E" + "7A" + "17B027A0" + "7A" + "07B02F" + "7A" + "78");
+            Assert.Equal(6, split.Length);
+            Assert.Equal(b, (byte[])split[3]);
+            Assert.Equal(new byte[] { 0x07, 0xB0, 0x2F }, (byte[])split[4]);
+            Assert.Equal("x", split[5]);
         }
     }
 }

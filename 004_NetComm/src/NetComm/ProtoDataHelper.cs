@@ -3,6 +3,7 @@ using UitilityFrameX.Tools;
 using System.Text;
 using System;
 using System.Runtime.CompilerServices;
+using NetComm.ByteLib;
 namespace NetComm
 {
     public class ProtoDataHelper
@@ -38,7 +39,7 @@ namespace NetComm
             int end = -1;
             for (int i = 0; i < byteList.Count; i++)
             {
-                if (start == -1)
+                if (start == -1 || i == start + 1)
                 {
                     if (byteList[i] == 0x7E)
                     {
@@ -155,10 +156,8 @@ namespace NetComm
                 StringBuilder sb1 = new StringBuilder();
                 foreach (byte b in byteData)
                 {
-                    sb1.Append(b.ToString("X2"));
+                    sb1.Append(b == 0x7B ? "7B01" : b == 0x7A ? "7B02" : b.ToString("X2"));
                 }
-                sb1.Replace("7B", "7B01");
-                sb1.Replace("7A", "7B02");
                 if (i > 0)
                 {
                     result.Append("7A");
@@ -171,15 +170,14 @@ namespace NetComm
         [MethodImpl(MethodImplOptions.NoInlining)]
         public object[] DecodeString(string hexString)
         {
-            hexString = hexString.Replace("7A", ",");
-            string[] vs = hexString.Split(',');
-            object[] objs = new object[vs.Length];
+            List<byte[]> vs = ByteHelper.Instance.Split(ByteDataConverter.Instance.ConvertHexString2Bytes(hexString), new byte[] { 0x7A });
+            object[] objs = new object[vs.Count];
 
-            for (int i = 0; i < vs.Length; i++)
+            for (int i = 0; i < vs.Count; i++)
             {
-                vs[i] = new StringBuilder(vs[i]).Replace("7B02", "7A").ToString();
-                vs[i] = new StringBuilder(vs[i]).Replace("7B01", "7B").ToString();
-                byte[] one = ByteDataConverter.Instance.ConvertHexString2Bytes(vs[i]);
+                vs[i] = ByteHelper.Instance.Replace(vs[i], new byte[] { 0x7B, 0x02 }, new byte[] { 0x7A });
+                vs[i] = ByteHelper.Instance.Replace(vs[i], new byte[] { 0x7B, 0x01 }, new byte[] { 0x7B });
+                byte[] one = vs[i];
                 if (i == 3 || i == 4)
                 {
                     objs[i] = one;
