@@ -153,6 +153,42 @@ namespace NetComm.Tests
         }
 
         [Fact]
+        public void LoginFrameOnTheControlChannelIsAnswered()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+                using var server = listener.AcceptTcpClient();
+                var user = new ClientUser(new ClientConnector(), client.GetStream(), client, "0");
+                new Thread(user.RevieveThead) { IsBackground = true }.Start();
+                var ns = server.GetStream();
+                ns.ReadTimeout = 5000;
+                ns.Write(ST<TcpMessageCreator>.Obj.GetSendMessageByParam("0", 7, new byte[] { 0x81, 0x00 }, null));
+
+                var buf = new System.Collections.Generic.List<byte>();
+                var read = new byte[1024];
+                var frames = ST<ProtoDataHelper>.Obj.ProccessEx(ref buf);
+                while (frames.Count == 0)
+                {
+                    int n = ns.Read(read, 0, read.Length);
+                    Assert.True(n > 0);
+                    buf.AddRange(read.Take(n));
+                    frames = ST<ProtoDataHelper>.Obj.ProccessEx(ref buf);
+                }
+                var reply = ST<TcpMessageAnalyser>.Obj.GetEtyBaseByHexString(frames[0]);
+                Assert.Equal("8100", reply.msgId);
+                Assert.StartsWith("000700", reply.msgContent);
+                user.StopCommunicate();
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void ServiceHostRunsWhileALoginIsStored()
         {
             Assert.True(Login("demo", "demo123"));

@@ -172,6 +172,7 @@ namespace NetComm
                 bytesDevNum.CopyTo(dataInContent, 3);//成功用户登陆后反馈运行配置给客户端 长度 2+1+13字（13是可能的gbk长度，发数据的时候是自适应长度）
 
                 byte[] bytes = ST<TcpMessageCreator>.Obj2.GetSendMessageByParam(devNum, sendSN, dataInResult, dataInContent, "");
+                SendByte(bytes);
 
                 try
                 {
