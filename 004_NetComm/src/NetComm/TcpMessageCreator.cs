@@ -67,7 +67,7 @@ namespace NetComm
             message[0] = messageId[0];
             message[1] = messageId[1];
             byte[] temp = BitConverter.GetBytes(content.Length);
-            message[2] = 0x00;
+            message[2] = (byte)(temp[1] & 0x03);
             message[3] = temp[0];
 
             string temp2 = "";

@@ -22,10 +22,10 @@ namespace NetComm.ByteLib
             lock (lockThisLock)
             {
 
-                string addencode = "";
+                string addencode = encode == null ? "" : encode.WebName;
                 if (isEncode)
                 {
-                    addencode = "encode";
+                    addencode = addencode + "encode";
                 }
                 if (!dictionaryBytes.ContainsKey(name + addencode))
                 {
