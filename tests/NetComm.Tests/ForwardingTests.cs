@@ -28,6 +28,7 @@ namespace NetComm.Tests
         private readonly TcpListener closing = new TcpListener(IPAddress.Loopback, 0);
         private readonly TcpListener second = new TcpListener(IPAddress.Loopback, 0);
         private readonly UdpClient udpEcho = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        public IPEndPoint UdpSender;
 
         public ForwardingFixture()
         {
@@ -41,7 +42,7 @@ namespace NetComm.Tests
             new Thread(() =>
             {
                 var from = new IPEndPoint(IPAddress.Any, 0);
-                try { while (true) { var d = udpEcho.Receive(ref from); udpEcho.Send(d, d.Length, from); } } catch { }
+                try { while (true) { var d = udpEcho.Receive(ref from); UdpSender = from; udpEcho.Send(d, d.Length, from); } } catch { }
             }) { IsBackground = true }.Start();
             var config = new StandInConfig { controlPort = 0, tunnelPort = 0 };
             config.users["fwd"] = "pw";
@@ -152,12 +153,84 @@ namespace NetComm.Tests
         }
 
         [Fact]
+        public void StoppedUdpLinkClosesItsSocketToTheLocalService()
+        {
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            udp.Client.ReceiveTimeout = 10000;
+            var sent = Encoding.ASCII.GetBytes("once");
+            udp.Send(sent, sent.Length, new IPEndPoint(IPAddress.Loopback, f.Port("udp")));
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            udp.Receive(ref from);
+            var inner = f.UdpSender;
+            foreach (var link in connector.GetUsedClientUserList().Where(u => u.isUdp)) link.StopCommunicate();
+            Assert.True(SpinWait.SpinUntil(() => { try { new UdpClient(inner).Close(); return true; } catch (SocketException) { return false; } }, 5000));
+        }
+
+        [Fact]
         public void ClientNatFansOutToEveryTargetAndOnlyTheMainOneAnswers()
         {
             using var v = Visit(f.Port("nat"));
             Assert.Equal("fan", Ask(v, "fan"));
             Assert.True(SpinWait.SpinUntil(() => f.SecondTarget.Contains("fan"), 10000));
             Assert.Equal("again", Ask(v, "again"));
+        }
+
+        [Fact]
+        public void ClientNatKeepsALongStreamWholeAndInOrder()
+        {
+            var text = string.Concat(Enumerable.Range(0, 40000).Select(i => i.ToString("D5") + ","));
+            for (int i = 0; i < 3; i++)
+            {
+                f.SecondTarget.Clear();
+                using var v = Visit(f.Port("nat"));
+                Assert.Equal(text, Ask(v, text));
+                Assert.True(SpinWait.SpinUntil(() => string.Concat(f.SecondTarget) == text, 5000));
+            }
+        }
+
+        [Fact]
+        public void EndedClientNatVisitorClosesTheConnectionsToEveryTarget()
+        {
+            NatDirectClientUser[] targets;
+            using (var v = Visit(f.Port("nat")))
+            {
+                Assert.Equal("bye", Ask(v, "bye"));
+                var link = connector.GetUsedClientUserList().Single(u => u.configItem?.name == "nat" && !u.isStop);
+                Assert.True(SpinWait.SpinUntil(() => link.dicNat.Count == 2, 5000));
+                targets = link.dicNat.Values.ToArray();
+            }
+            Assert.True(SpinWait.SpinUntil(() => targets.All(t => t.isStop), 5000));
+        }
+
+        [Fact]
+        public void NatTargetThatEndedIsReopenedOnceForTheDataThatFollows()
+        {
+            var target = new TcpListener(IPAddress.Loopback, 0);
+            target.Start();
+            var accepted = new ConcurrentQueue<TcpClient>();
+            new Thread(() => { try { while (true) accepted.Enqueue(target.AcceptTcpClient()); } catch { } }) { IsBackground = true }.Start();
+            try
+            {
+                var nat = new NatDirectClientUser(new IpPort { ip = "127.0.0.1", port = ((IPEndPoint)target.LocalEndpoint).Port.ToString() }, null, null, (b, s) => { });
+                nat.SendByte(Encoding.ASCII.GetBytes("one"));
+                Assert.True(SpinWait.SpinUntil(() => accepted.Count == 1, 5000));
+                accepted.First().Close();
+                Assert.True(SpinWait.SpinUntil(() => nat.isStop, 5000));
+                nat.SendByte(Encoding.ASCII.GetBytes("two"));
+                nat.SendByte(Encoding.ASCII.GetBytes("three"));
+                Assert.True(SpinWait.SpinUntil(() => accepted.Count >= 2, 5000));
+                var ns = accepted.ElementAt(1).GetStream();
+                ns.ReadTimeout = 3000;
+                var got = new byte[8];
+                int read = 0, n;
+                try { while (read < got.Length && (n = ns.Read(got, read, got.Length - read)) > 0) read += n; } catch (IOException) { }
+                Assert.Equal("twothree", Encoding.ASCII.GetString(got, 0, read));
+                Assert.Equal(2, accepted.Count);
+            }
+            finally
+            {
+                target.Stop();
+            }
         }
 
         [Fact]

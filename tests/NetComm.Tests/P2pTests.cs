@@ -61,6 +61,21 @@ namespace NetComm.Tests
         }
 
         [Fact]
+        public void ProviderForwardsEveryP2pPacketWhileMoreArrive()
+        {
+            // isStop keeps the check from queueing itself again: this test runs it in a loop.
+            var link = new PureClientUser { isP2p = true, isStop = true, SendEtyFunc = em => true };
+            const int count = 50000;
+            var arrive = new Thread(() => { for (int i = 1; i <= count; i++) link.SendByte2ObjectServerP2p(new byte[] { 1 }, "ToClient", i); });
+            arrive.Start();
+            var end = DateTime.Now.AddSeconds(20);
+            while (link.GetHasSendIndex() < count && DateTime.Now < end) link.CheckPacketAndSend2Object();
+            arrive.Join();
+            Assert.Equal(count, link.GetHasSendIndex());
+            Assert.Empty(link.dicRecPacketIndex2Bytes);
+        }
+
+        [Fact]
         public void EntryWithoutProviderOrPreferringTheRelayDoesNotTryP2p()
         {
             var lib = new UdpVisitorLib();

@@ -95,12 +95,16 @@ namespace NetComm.PureTcp
                 NetworkStream streamTemp = tcpTemp.GetStream();
 
                 // The new client and stream are only published once Connect and GetStream have
-                // both succeeded.
+                // both succeeded; the connection they replace is closed then.
+                TcpClient tcpOld = tcpClientTo;
                 tcpClientTo = tcpTemp;
                 streamTo = streamTemp;
-                // Each successful connect starts its own receive loop, which calls StopCommunicate
-                // when the connection ends.
-                ST<MyThreadPool>.Obj.QueueUserWorkItem(RevieveThead);
+                isStop = false;
+                if (tcpOld != null)
+                    tcpOld.Close();
+                // Each successful connect starts its own receive loop on its own stream, which
+                // calls StopCommunicate when the connection ends while it is still the current one.
+                ST<MyThreadPool>.Obj.QueueUserWorkItem(o => RevieveThead(streamTemp));
                 devNum = ST<TcpFunctionHelper>.Obj.GetIpPortInfo(tcpClientTo);
                 Loger.d(devNum, "NatFrom与内网服务器建立了连接");
             }
@@ -150,13 +154,14 @@ namespace NetComm.PureTcp
         /// </summary>
         public void RevieveThead(object o)
         {
+            NetworkStream stream = (NetworkStream)o;
             byte[] recievedBytes = new byte[1024];
             int count;
             while (true)
             {
                 try
                 {
-                    count = streamTo.Read(recievedBytes, 0, 1024);
+                    count = stream.Read(recievedBytes, 0, 1024);
                     // A zero-byte read means the inner server closed the connection in an orderly
                     // way.
                     if (count == 0)
@@ -196,7 +201,8 @@ namespace NetComm.PureTcp
             }
            
             // StopCommunicate sets isStop, so the next SendByte reconnects.
-            StopCommunicate();
+            if (stream == streamTo)
+                StopCommunicate();
             Loger.d(devNum, "NatTo连接关闭");
         }
 

@@ -189,6 +189,18 @@ namespace NetComm.PureTcp
             {
                 inUser.StopCommunicate();
             }
+            if (myUdpSocket != null)
+            {
+                myUdpSocket.Close();
+            }
+            lock (dicNat)
+            {
+                foreach (NatDirectClientUser natDirect in dicNat.Values)
+                {
+                    natDirect.StopCommunicate();
+                }
+                dicNat.Clear();
+            }
             if (!isP2p)
             {
                 cc.RemovePureServerUserInLock(this);
@@ -562,10 +574,7 @@ namespace NetComm.PureTcp
                                 {
                                     foreach (IpPort tmp in configItem.inOtherNatIpPortList)
                                     {
-                                        ST<MyThreadPool>.Obj.QueueUserWorkItem(new WaitCallback((state) =>
-                                        {
-                                            ForwardToNat(left_byteRecieve, tmp);
-                                        }));
+                                        ForwardToNat(left_byteRecieve, tmp);
                                     }
                                 }
                             }
@@ -723,15 +732,15 @@ namespace NetComm.PureTcp
             try
             {
                 NatDirectClientUser natDirect;
-                if (dicNat.ContainsKey(ipPort))
+                lock (dicNat)
                 {
-                    natDirect = dicNat[ipPort];
-                }
-                else
-                {
-                    natDirect = new NatDirectClientUser(ipPort, Connection_Error, tcpClient, null);
-                    lock (dicNat)
+                    if (dicNat.ContainsKey(ipPort))
                     {
+                        natDirect = dicNat[ipPort];
+                    }
+                    else
+                    {
+                        natDirect = new NatDirectClientUser(ipPort, Connection_Error, tcpClient, null);
                         dicNat.Add(ipPort, natDirect);
                     }
                 }
@@ -1022,7 +1031,7 @@ namespace NetComm.PureTcp
             {
                 SendAckToPair(packetIndex);
                 string errorLog = "";
-                lock (lockAddRec)
+                lock (lockPacket)
                 {
                     if (packetIndex > maxPacketIndex)
                     {
