@@ -698,10 +698,11 @@ using UitilityFrameX.Tools;
                     ST<TcpMessageCreator>.Obj2.isClient = true;
                     if (isNoConnect)
                     {
+                        TcpClient tcpClient = null;
                         try
                         {
                             DateTime connectStartTime = DateTime.Now;
-                            TcpClient tcpClient = new TcpClient(AddressFamily.InterNetwork);
+                            tcpClient = new TcpClient(AddressFamily.InterNetwork);
 
 
                             if (isRepeatUse)
@@ -711,6 +712,7 @@ using UitilityFrameX.Tools;
                                     IPEndPoint iep = new IPEndPoint(IPAddress.Any, localPort);
 
                                     tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                                    tcpClient.Client.Bind(iep);
                                 }
                             }
                        
@@ -813,6 +815,10 @@ using UitilityFrameX.Tools;
                         catch (System.Exception ex)
                         {
                             Loger.e("连接发生异常", ex);
+                            if (tcpClient != null)
+                            {
+                                tcpClient.Close();
+                            }
                             if (isConnected)
                             {
                                 Loger.i("已连接但发送初始化信息失败" + this.ip);

@@ -194,9 +194,12 @@ namespace NetComm.PureTcp
             try
             {
                 //计算计数器增量
-                dnsRequestCountHour++;
-                dnsRequestCountMin++;
-                dnsRequestCountDay++;
+                lock (lockObj)
+                {
+                    dnsRequestCountHour++;
+                    dnsRequestCountMin++;
+                    dnsRequestCountDay++;
+                }
 
             }
             catch (System.Exception e)

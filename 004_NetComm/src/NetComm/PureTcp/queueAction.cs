@@ -142,7 +142,7 @@ namespace NetComm.PureTcp
              
 
             // Duplicate check by uid across both queues; an empty uid skips the check. The check
-            // reads the collections without lockObj, and a failure during it is logged and the job
+            // copies the collections under lockObj, and a failure during it is logged and the job
             // is still queued.
             if (!ExtFunction.IsEmpty(uid))
             {
@@ -151,13 +151,16 @@ namespace NetComm.PureTcp
                     List<WorkItem> allList = new List<WorkItem>();
                     //去重检测
 
-                    if (actionQueue.Count > 0)
+                    lock (lockObj)
                     {
-                        allList = actionQueue.ToList();
-                    }
-                    if (actionList.Count > 0)
-                    {
-                        allList.AddRange(actionList);
+                        if (actionQueue.Count > 0)
+                        {
+                            allList = actionQueue.ToList();
+                        }
+                        if (actionList.Count > 0)
+                        {
+                            allList.AddRange(actionList);
+                        }
                     }
                     foreach (WorkItem item in allList)
                     {
