@@ -51,6 +51,9 @@ namespace NetComm.Tests
             config.mappings.Add(Map("nat", echo, "127.0.0.1:" + ((IPEndPoint)second.LocalEndpoint).Port));
             config.mappings.Add(Map("recycle", echo));
             config.mappings.Add(Map("tcp", closing));
+            var natClosing = Map("nat", closing, "127.0.0.1:" + ((IPEndPoint)second.LocalEndpoint).Port);
+            natClosing.name = "natclosing";
+            config.mappings.Add(natClosing);
             Server = new StandInServer(config) { Print = Printed.Enqueue };
             Server.Start();
         }
@@ -142,7 +145,7 @@ namespace NetComm.Tests
         }
 
         [Fact]
-        public void UdpDatagramReachesTheLocalServiceAndTheAnswerComesBack()
+        public void UdpDatagramIsAnsweredAndTheStoppedLinkClosesItsSocketToTheLocalService()
         {
             using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             udp.Client.ReceiveTimeout = 10000;
@@ -150,17 +153,6 @@ namespace NetComm.Tests
             udp.Send(sent, sent.Length, new IPEndPoint(IPAddress.Loopback, f.Port("udp")));
             var from = new IPEndPoint(IPAddress.Any, 0);
             Assert.Equal(sent, udp.Receive(ref from));
-        }
-
-        [Fact]
-        public void StoppedUdpLinkClosesItsSocketToTheLocalService()
-        {
-            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            udp.Client.ReceiveTimeout = 10000;
-            var sent = Encoding.ASCII.GetBytes("once");
-            udp.Send(sent, sent.Length, new IPEndPoint(IPAddress.Loopback, f.Port("udp")));
-            var from = new IPEndPoint(IPAddress.Any, 0);
-            udp.Receive(ref from);
             var inner = f.UdpSender;
             foreach (var link in connector.GetUsedClientUserList().Where(u => u.isUdp)) link.StopCommunicate();
             Assert.True(SpinWait.SpinUntil(() => { try { new UdpClient(inner).Close(); return true; } catch (SocketException) { return false; } }, 5000));
@@ -173,6 +165,16 @@ namespace NetComm.Tests
             Assert.Equal("fan", Ask(v, "fan"));
             Assert.True(SpinWait.SpinUntil(() => f.SecondTarget.Contains("fan"), 10000));
             Assert.Equal("again", Ask(v, "again"));
+        }
+
+        [Fact]
+        public void ClientNatMainTargetThatAnswersAndClosesEndsTheVisitorWithTheAnswerOnly()
+        {
+            using var v = Visit(f.Server.config.mappings.First(m => m.name == "natclosing").boundPort);
+            Assert.Equal("bye", Ask(v, "bye"));
+            var rest = new MemoryStream();
+            v.GetStream().CopyTo(rest);
+            Assert.Equal("", Encoding.ASCII.GetString(rest.ToArray()));
         }
 
         [Fact]

@@ -18,6 +18,7 @@ namespace NetComm.Tests
             {
                 Assert.Equal("OutPut", Path.GetFileName(log.LogDir));
                 Assert.Equal("程序日志" + DateTime.Now.ToString("yyyyMMdd") + ".log", Path.GetFileName(log.FilePath));
+                log.FlashLog2Disk(); // what earlier tests left queued, so this test's lines are not past a full queue
                 Loger.e("e1", new Exception("boom"));
                 Loger.d("d1");
                 Loger.i("i1");

@@ -731,7 +731,7 @@ namespace NetComm.PureTcp
         {
             try
             {
-                NatDirectClientUser natDirect;
+                NatDirectClientUser natDirect = null;
                 lock (dicNat)
                 {
                     if (dicNat.ContainsKey(ipPort))
@@ -740,7 +740,13 @@ namespace NetComm.PureTcp
                     }
                     else
                     {
-                        natDirect = new NatDirectClientUser(ipPort, Connection_Error, tcpClient, null);
+                        // A target's answer goes straight to the link; it counts as data sent, so no
+                        // "no data" message follows it when the link stops.
+                        natDirect = new NatDirectClientUser(ipPort, Connection_Error, tcpClient, (bts, dataType) =>
+                        {
+                            hasSendByte2Server = true;
+                            natDirect.SendByteFrom(bts, dataType);
+                        });
                         dicNat.Add(ipPort, natDirect);
                     }
                 }
