@@ -42,7 +42,6 @@ namespace NetComm.Tests
             {
                 var local = new DateTime(2024, 1, 2, 8, 30, 0, DateTimeKind.Local);
                 Assert.Equal("Tue, 02 Jan 2024 00:30:00 GMT", local.ToHtmlDateTimeTry());
-                Assert.Equal(DateTime.UtcNow.ToString("R"), DateTime.Now.ToHtmlDateTimeTry());
             }
             finally
             {

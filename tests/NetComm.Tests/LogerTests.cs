@@ -126,7 +126,7 @@ namespace NetComm.Tests
                 GlobalConfig.LogKeepDay = 1;
                 Loger.DeleteLoger();
                 Assert.Equal(new[] { "old0.log", "old1.log", "old2.log" }, Directory.GetFiles(outDir).Select(Path.GetFileName).OrderBy(n => n));
-                for (int i = 0; i < 4; i++) File.WriteAllText(Path.Combine(outDir, "today" + i + ".log"), "x"); // one a logger
+                for (int i = 0; i < 4; i++) File.WriteAllText(Path.Combine(outDir, "today" + i + ".log"), "x"); // today's files, one per logger
                 Loger.DeleteLoger();
                 Assert.Equal(7, Directory.GetFiles(outDir).Length);
             }

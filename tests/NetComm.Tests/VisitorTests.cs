@@ -147,8 +147,10 @@ namespace NetComm.Tests
         [Fact]
         public void TwoUdpClientsOfOneEntryEachGetTheirOwnAnswer()
         {
-            new Nat123VisitorConfig().AddItem("vis:" + f.EchoPort, f.Entry("127.0.0.26", f.EchoPort));
-            ConnectWhenListening("127.0.0.26", f.EchoPort).Close();
+            var entry = f.Entry("127.0.0.26", f.EchoPort);
+            var started = WhenStarted(entry); // the UDP socket opens after the TCP listener
+            new Nat123VisitorConfig().AddItem("vis:" + f.EchoPort, entry);
+            Assert.True(started.Wait(10000));
             using var a = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             using var b = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             a.Client.ReceiveTimeout = b.Client.ReceiveTimeout = 10000;
