@@ -460,7 +460,7 @@ namespace System
 
         private string WriteToFile(string msg)
         {
-            if (tyhskiedjgtls)
+            if (isStopWriteFile)
             {
                 return "";
             }
@@ -525,7 +525,7 @@ namespace System
             return "";
         }
         
-        public static bool tyhskiedjgtls = false;
+        public static bool isStopWriteFile = false;
 
 
         public void WriteDebugLog(string msg)

@@ -11,12 +11,12 @@ namespace Melmeza.UitilityFrame.Inits
         /// <summary>
         /// 数据库连接字符串
         /// </summary>
-        static string bz;
+        static string connectString;
         /// <summary>
         /// An empty value counts as unset, so each read retries the file load until a non-empty
         /// string is found or assigned.
         /// </summary>
-        public static string ConnectString { get { if (string.IsNullOrEmpty(bz)) initConnectString(); return bz; } set { bz = value; } }
+        public static string ConnectString { get { if (string.IsNullOrEmpty(connectString)) initConnectString(); return connectString; } set { connectString = value; } }
       
         private static void initConnectString()
         {
