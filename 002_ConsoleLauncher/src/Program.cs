@@ -9,154 +9,125 @@ namespace ConsoleLauncher
     class Program
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static void Main(string[] e)
+        public static void Main(string[] args)
         {
             try
             {
                 System.Console.WriteLine("**********nat123 for linux***************");
                 System.Console.WriteLine("initing...");
-                bool i = false;
-                MainActivity m = new MainActivity();
-                m.OnCreate();
+                bool isLogin = false;
+                MainActivity mainActivity = new MainActivity();
+                mainActivity.OnCreate();
                 System.Threading.Thread.Sleep(3000);
                 System.Console.WriteLine("init sucess");
                 System.Console.WriteLine("loading login...");
                 System.Threading.Thread.Sleep(3000);
-                LoginActivity x = new LoginActivity();
-                string y = "", z = "", aa = "", ab, ac;
-                // e[0] is the mode or relaunch command, e[1] the username and e[2] the password; when
-                // only the username is given (as a relaunch gives it) the password is that of the
-                // stored login of the same user.
-                bool ad = e.Length >= 1;
-                bool ae = e.Length >= 2;
-                bool af;
-                bool ai;
-                bool aj;
-                bool ak;
-                bool al;
-                bool am;
-                bool an;
-                bool ao;
-                bool ap;
-                bool aq;
-                bool ar;
-                bool at;
-                bool au;
-                bool aww;
-                if (ad)
+                LoginActivity loginActivity = new LoginActivity();
+                string userName = "", passWord = "", command = "", versionName, input;
+                // args[0] is the mode or relaunch command, args[1] the username and args[2] the
+                // password; when only the username is given (as a relaunch gives it) the password
+                // is that of the stored login of the same user.
+                if (args.Length >= 1)
                 {
-                    aa = e[0].Trim();
+                    command = args[0].Trim();
                 }
-                if (ae)
+                if (args.Length >= 2)
                 {
-                    y = e[1].Trim();
-                    z = e.Length >= 3 ? e[2].Trim() : StoredPassword(y);
+                    userName = args[1].Trim();
+                    passWord = args.Length >= 3 ? args[2].Trim() : StoredPassword(userName);
                 }
                 // In service mode the service starts and then the stored encodeInfo is checked
                 // every 10 seconds; once it is empty the loop ends and control falls through to
                 // the interactive login below.
-                af = aa == "service";
-                if (af)
+                if (command == "service")
                 {
                     System.Console.WriteLine("garvador is running....");
-                    MainService ag = new MainService();
-                    ag.OnStartCommand(null, null, 0);
-                    while (aww = true)
+                    MainService mainService = new MainService();
+                    mainService.OnStartCommand(null, null, 0);
+                    while (true)
                     {
                         System.Threading.Thread.Sleep(10000);
-                        string ah = ExtFunction.FileKeyValue("encodeInfo", ".ec");
-                        ai = ExtFunction.IsEmpty(ah);
-                        if (ai)
+                        string encodeInfo = ExtFunction.FileKeyValue("encodeInfo", ".ec");
+                        if (ExtFunction.IsEmpty(encodeInfo))
                         {
                             System.Console.WriteLine("garvador not login,login please....");
                             break;
                         }
                     }
                 }
-                ab = string.Format("nat123linux{0}", AppInfo.VersionInfo.t);
-                System.Console.WriteLine("Thank you for using " + ab);
-                while (!i)
+                versionName = string.Format("nat123linux{0}", AppInfo.VersionInfo.t);
+                System.Console.WriteLine("Thank you for using " + versionName);
+                while (!isLogin)
                 {
                     System.Console.WriteLine("please enter your nat123 username(enter x to exit):");
                     // Argument values are used only on the first pass; after a failed login both
                     // are cleared, so later passes prompt.
-                    aj = ExtFunction.IsEmpty(y);
-                    if (aj)
+                    if (ExtFunction.IsEmpty(userName))
                     {
-                        y = System.Console.ReadLine();
+                        userName = System.Console.ReadLine();
                     }
-                    // Entering x ends the loop with i still false, so the running loop and the
+                    // Entering x ends the loop with isLogin still false, so the running loop and the
                     // relaunch are both skipped.
-                    ak = y == "x";
-                    if (ak)
+                    if (userName == "x")
                     {
                         break;
                     }
                     System.Console.WriteLine("please enter your nat123 password(enter x to exit):");
-                    al = ExtFunction.IsEmpty(z);
-                    if (al)
+                    if (ExtFunction.IsEmpty(passWord))
                     {
-                        z = System.Console.ReadLine();
+                        passWord = System.Console.ReadLine();
                     }
-                    am = z == "x";
-                    if (am)
+                    if (passWord == "x")
                     {
                         break;
                     }
-                    an = !ExtFunction.IsEmpty(y) && !ExtFunction.IsEmpty(z);
-                    if (an)
+                    if (!ExtFunction.IsEmpty(userName) && !ExtFunction.IsEmpty(passWord))
                     {
-                        x.OnCreate(y, z);
-                        i = x.btnDl_Click();
+                        loginActivity.OnCreate(userName, passWord);
+                        isLogin = loginActivity.btnDl_Click();
                     }
                     else
                     {
                         System.Console.WriteLine("input error! username and password cannot be empty!");
                     }
-                    ao = !i;
-                    if (ao)
+                    if (!isLogin)
                     {
-                        ab = string.Format("nat123linux{0}", AppInfo.VersionInfo.t);
+                        versionName = string.Format("nat123linux{0}", AppInfo.VersionInfo.t);
                         System.Console.WriteLine("press any key to Continue...");
                         System.Console.ReadKey();
                         System.Console.Clear();
                         System.Console.WriteLine("**********nat123 for linux***************");
-                        System.Console.WriteLine("Thank you for using " + ab);
-                        y = "";
-                        z = "";
+                        System.Console.WriteLine("Thank you for using " + versionName);
+                        userName = "";
+                        passWord = "";
                     }
                 }
                 // Cleared so that a failed or cancelled login never reaches the relaunch step.
-                ac = "";
-                ap = i;
-                if (ap)
+                input = "";
+                if (isLogin)
                 {
-                    aww = true;
-                    while (aww)
+                    while (true)
                     {
                         try
                         {
                             System.Console.Clear();
                             System.Console.WriteLine("**********nat123 for linux***************");
                             System.Console.WriteLine("**********Thank you for using nat123");
-                            System.Console.WriteLine(DateTime.Now.ToString() + ":" + ab + " service is running...");
-                            System.Console.WriteLine("welcome for " + y + "!");
+                            System.Console.WriteLine(DateTime.Now.ToString() + ":" + versionName + " service is running...");
+                            System.Console.WriteLine("welcome for " + userName + "!");
                             System.Console.WriteLine("remote manage nat or dns please visit http://www.tunnel-portal.example/");
                             System.Console.WriteLine("enter x to exit, Press Ctrl+a d(Hold Ctrl, in turn according to the A, D) to hide nat123 to backgroup");
-                            ac = System.Console.ReadLine().ToLower();
-                            aq = ac == "x";
-                            if (aq)
+                            input = System.Console.ReadLine().ToLower();
+                            if (input == "x")
                             {
                                 break;
                             }
-                            // h leaves the loop with ac set to h, which triggers the background
+                            // h leaves the loop with input set to h, which triggers the background
                             // relaunch further down.
-                            ar = ac == "h";
-                            if (ar)
+                            if (input == "h")
                             {
                                 break;
                             }
-                            aww = true;
                         }
                         catch (Exception ex)
                         {
@@ -168,30 +139,28 @@ namespace ConsoleLauncher
                         System.Threading.Thread.Sleep(1000);
                     }
                 }
-                at = ac == "h";
-                if (at)
+                if (input == "h")
                 {
                     // A first argument that is empty, at most 4 characters long or a single word (a
                     // mode such as service or autologin, not a command) is replaced by the default
                     // relaunch command in autologin mode.
-                    au = ExtFunction.IsEmpty(aa) || !(aa.Length > 4) || aa.IndexOf(' ') < 0;
-                    if (au)
+                    if (ExtFunction.IsEmpty(command) || !(command.Length > 4) || command.IndexOf(' ') < 0)
                     {
-                        aa = "mono nat123linux.sh autologin";
+                        command = "mono nat123linux.sh autologin";
                     }
                     // Character 34 is the double quote; this strips double quotes from both ends
                     // of the command before the arguments are appended.
-                    aa = aa.Trim(System.Convert.ToChar(34));
+                    command = command.Trim(System.Convert.ToChar(34));
                     // Appends the username as the second argument; the relaunched process takes the
                     // password of the stored login, so it is not shown on a command line.
-                    aa += string.Format(" {0}", QuoteShellArgument(y));
-                    RunShellCommand(aa);
+                    command += string.Format(" {0}", QuoteShellArgument(userName));
+                    RunShellCommand(command);
                 }
             }
-            catch (Exception z)
+            catch (Exception ex)
             {
-                Loger.e("main启动出错", z);
-                System.Console.WriteLine("启动出错" + ExtFunction.ToStringTry(z.Message) + ExtFunction.ToStringTry(z.StackTrace));
+                Loger.e("main启动出错", ex);
+                System.Console.WriteLine("启动出错" + ExtFunction.ToStringTry(ex.Message) + ExtFunction.ToStringTry(ex.StackTrace));
             }
         }
 
@@ -213,30 +182,30 @@ namespace ConsoleLauncher
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static void RunShellCommand(string e)
+        public static void RunShellCommand(string command)
         {
             try
             {
-                Process i = new Process();
-                i.StartInfo.FileName = "sh";
-                i.StartInfo.UseShellExecute = false;
-                i.StartInfo.RedirectStandardInput = true;
-                i.StartInfo.RedirectStandardOutput = false;
-                i.StartInfo.RedirectStandardError = false;
-                i.StartInfo.CreateNoWindow = true;
-                i.Start();
+                Process process = new Process();
+                process.StartInfo.FileName = "sh";
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.RedirectStandardInput = true;
+                process.StartInfo.RedirectStandardOutput = false;
+                process.StartInfo.RedirectStandardError = false;
+                process.StartInfo.CreateNoWindow = true;
+                process.Start();
                 // The command goes to sh on standard input, and the following exit makes the shell
                 // end once it has run.
-                i.StandardInput.WriteLine(e);
-                i.StandardInput.WriteLine("exit");
+                process.StandardInput.WriteLine(command);
+                process.StandardInput.WriteLine("exit");
                 // Waits for the shell only, not for a program it started in the background, which
                 // keeps the console's output and not a pipe of this process.
-                i.WaitForExit();
-                i.Close();
+                process.WaitForExit();
+                process.Close();
             }
-            catch (Exception z)
+            catch (Exception ex)
             {
-                Loger.e("RunSh出错", z);
+                Loger.e("RunSh出错", ex);
             }
         }
     }
