@@ -59,7 +59,7 @@ namespace NetComm
                         }
                         lastHeartTime = DateTime.Now;
                     }
-                    else if ((DateTime.Now - lastHeartTime).TotalSeconds >= Global.FileKeyValueEx11("heartBagIntevals", "45").ToIntTry())
+                    else if ((DateTime.Now - lastHeartTime).TotalSeconds >= Global.SettingValue("heartBagIntevals", "45").ToIntTry())
                     {
                         lastHeartTime = DateTime.Now;
                         user.SendByte(ST<TcpMessageCreator>.Obj2.GetHeartBag(user.devNum, user.sendSN), "控制通道心跳包");

@@ -50,11 +50,9 @@ namespace NetComm
         /// <summary>
         /// 从文件中加载配置
         /// </summary>
-        public static string FileKeyValueEx11(this string name, string value)
+        public static string SettingValue(this string name, string value)
         {
-            var resultStr = Global.GetSetting(name, value);
-
-            return resultStr;
+            return Global.GetSetting(name, value);
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace NetComm
             {
                 // Priority order: this single host, then defineSpeedUpIp, then forceSpeedUpIpPort,
                 // then speedUpDefaultIp. The first non-empty pick wins.
-                if ("isEnableThisSingleIpSpeedUp".FileKeyValueEx11(true.ToString()).ToBoolTry())
+                if ("isEnableThisSingleIpSpeedUp".SettingValue(true.ToString()).ToBoolTry())
                 {
                     if (!Global.thisSingleIp.IsEmpty() && Global.canVisitPortList.Count > 0)
                     {
@@ -58,9 +58,9 @@ namespace NetComm
                     }
                 }
                 //如果强制加速
-                if ("isEnableBuyIpSpeedUp".FileKeyValueEx11(true.ToString()).ToBoolTry())
+                if ("isEnableBuyIpSpeedUp".SettingValue(true.ToString()).ToBoolTry())
                 {
-                    var forceSpeedUpIpPort = "forceSpeedUpIpPort".FileKeyValueEx11("");
+                    var forceSpeedUpIpPort = "forceSpeedUpIpPort".SettingValue("");
                     if (!forceSpeedUpIpPort.IsEmpty())
                     {
                         var rr = parseDefineSpeedUpIp(a, onlineIpList, forceSpeedUpIpPort, true);
@@ -77,7 +77,7 @@ namespace NetComm
                 Loger.e("处理强制IP加速出错", ex);
             }
 
-            var d = "speedUpDefaultIp".FileKeyValueEx11("http://203.0.113.95;http://127.0.0.1");
+            var d = "speedUpDefaultIp".SettingValue("http://203.0.113.95;http://127.0.0.1");
 
             // Called without isUseDefault, so this always yields some address even when every
             // entry is offline.
@@ -157,7 +157,7 @@ namespace NetComm
         {
             try
             {
-                if ("speedUpPartionIsEnable".FileKeyValueEx11("true").ToBoolTry())
+                if ("speedUpPartionIsEnable".SettingValue("true").ToBoolTry())
                 {
                     lock (lock_sUPart)
                     {
@@ -171,10 +171,10 @@ namespace NetComm
                             var partDic = new Dictionary<string, string>();
                             //文件类型与 路由的对应
                             //如果单ip优先 不做分离操作 
-                            if (!("isEnableThisSingleIpSpeedUp".FileKeyValueEx11(true.ToString()).ToBoolTry()))
+                            if (!("isEnableThisSingleIpSpeedUp".SettingValue(true.ToString()).ToBoolTry()))
                             {
                                 var onlineIpList = "onlineIP".FileKeyValueEx("").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                                var fileType2Route = "fileType2Route".FileKeyValueEx11("");
+                                var fileType2Route = "fileType2Route".SettingValue("");
                                 var fileType2RouteItem = fileType2Route.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                                 foreach (var item in fileType2RouteItem)
                                 {

@@ -55,7 +55,7 @@ namespace NetCommClient
             // any other port leaves the data untouched and the caller sends it as is.
             if (config.outport != "80") return false;//本地是80端口才进行加速
             //判断域名是否有效
-            string enableSpeedUpWebSite = Global.FileKeyValueEx11("enableSpeedUpWebSite", "ALL");
+            string enableSpeedUpWebSite = Global.SettingValue("enableSpeedUpWebSite", "ALL");
             // The setting defaults to "ALL"; otherwise it is matched as a plain substring, so a
             // site name contained in a longer listed name also passes.
             if (enableSpeedUpWebSite != "ALL")
@@ -69,7 +69,7 @@ namespace NetCommClient
             }
             // The deny list is checked after the allow list, so a site named in both is never
             // accelerated.
-            string disableSpeedUpWebSite = Global.FileKeyValueEx11("disableSpeedUpWebSite", "");
+            string disableSpeedUpWebSite = Global.SettingValue("disableSpeedUpWebSite", "");
             if (!disableSpeedUpWebSite.IsEmpty()) if (disableSpeedUpWebSite.Contains(config.visitSiteName))
                 {
                     isProcessing = false;
@@ -249,11 +249,11 @@ namespace NetCommClient
                         {
 
                             //判断是否开启301重定向
-                            string is80WebRedirectType = Global.FileKeyValueEx11("is80WebRedirectType", "HTTP/1.1 301 Moved fornat123");
+                            string is80WebRedirectType = Global.SettingValue("is80WebRedirectType", "HTTP/1.1 301 Moved fornat123");
                             // The key is read twice with different defaults: "-1" turns the
                             // redirect off, and the same value must also parse as true through
                             // ToBoolTry. Only the default response type is redirected.
-                            if (is80WebRedirectType != "-1" && Global.FileKeyValueEx11("is80WebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp))
+                            if (is80WebRedirectType != "-1" && Global.SettingValue("is80WebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp))
                             {
                                 string path = requestPath;
                                 // Only 200 responses are redirected; other statuses fall through
@@ -264,7 +264,7 @@ namespace NetCommClient
                                     if (!path.IsEmpty())
                                     {
                                         string temp = "";
-                                        temp = Global.FileKeyValueEx11("regexNoSpeedUpFileNameListFor301", "");
+                                        temp = Global.SettingValue("regexNoSpeedUpFileNameListFor301", "");
                                         // The configured regex and headerClient.isAjax each
                                         // exclude the path from redirection.
                                         if ((!temp.IsEmpty() && Regex.IsMatch(path, temp)) || headerClient.isAjax)
@@ -277,7 +277,7 @@ namespace NetCommClient
                                             bool isFile = false;
                                             if (!this.responseInfo.BECWD4UYV.IsEmpty())
                                             {
-                                                string regFile = Global.FileKeyValueEx11("redirectFileExtNamePattern", @"\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpeg|jpg|png|bmp|gif|ico|pdf|tar|rm|avi|mp3|mp4|flv|swf|mid|mdf|mov|mpg|gz|tif|psd|tar|gz|bz2|tgz|z|jar|apk|wav|rmvb|mpg|ppt|wma|wmv)$");
+                                                string regFile = Global.SettingValue("redirectFileExtNamePattern", @"\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpeg|jpg|png|bmp|gif|ico|pdf|tar|rm|avi|mp3|mp4|flv|swf|mid|mdf|mov|mpg|gz|tif|psd|tar|gz|bz2|tgz|z|jar|apk|wav|rmvb|mpg|ppt|wma|wmv)$");
                                                 if (Regex.IsMatch(this.responseInfo.BECWD4UYV, regFile, RegexOptions.IgnoreCase))
                                                 {
                                                     isFile = true;
@@ -292,8 +292,8 @@ namespace NetCommClient
 
                                                 isHeaderChecked = true;
 
-                                                bool isRedirectContentTypeCheck = Global.FileKeyValueEx11("isRedirectNeedHasContentType", "true").ToBoolTry();
-                                                string notRediect = Global.FileKeyValueEx11("notRediectContentTypePattern", "\r\nContent-type:\\s?(((text)/(html|xml|javascript|plain|json))|((application)/(json|x)))");
+                                                bool isRedirectContentTypeCheck = Global.SettingValue("isRedirectNeedHasContentType", "true").ToBoolTry();
+                                                string notRediect = Global.SettingValue("notRediectContentTypePattern", "\r\nContent-type:\\s?(((text)/(html|xml|javascript|plain|json))|((application)/(json|x)))");
                                                 string strCacheFile = Encoding.UTF8.GetString(cachFile);
                                                 bool notRed = Regex.IsMatch(strCacheFile, notRediect, RegexOptions.IgnoreCase);
 
@@ -310,7 +310,7 @@ namespace NetCommClient
                                                 try
                                                 {
                                                     //判断不重定向的文件
-                                                    string notRedFileName = Global.FileKeyValueEx11("notRedirectFileExtNamePattern", (@"\.(json)$"));
+                                                    string notRedFileName = Global.SettingValue("notRedirectFileExtNamePattern", (@"\.(json)$"));
                                                     // A pattern of two characters or fewer counts as
                                                     // disabled.
                                                     if (notRedFileName.Length > 2)
@@ -327,10 +327,10 @@ namespace NetCommClient
                                                             // images, stay unredirected unless the backend
                                                             // address is listed in webIpEx. Limits outside 1 to
                                                             // 19999 disable this check.
-                                                            int maxFileLength = Global.FileKeyValueEx11("imageCodeMaxLength", "5000").ToIntTry();
+                                                            int maxFileLength = Global.SettingValue("imageCodeMaxLength", "5000").ToIntTry();
                                                             if (maxFileLength > 0 && maxFileLength < 20000)
                                                             {
-                                                                string net123ImageCodeExtensionEx = Global.FileKeyValueEx11("imageCodeFileExtNamePattern", @"\.(jsp|aspx|php|asp|ashx)$");
+                                                                string net123ImageCodeExtensionEx = Global.SettingValue("imageCodeFileExtNamePattern", @"\.(jsp|aspx|php|asp|ashx)$");
                                                                 if (Regex.IsMatch(this.responseInfo.BECWD4UYV, net123ImageCodeExtensionEx, RegexOptions.IgnoreCase))
                                                                 {
                                                                     string cc = "\r\nContent-Length: (?<length>\\d+)";
@@ -354,7 +354,7 @@ namespace NetCommClient
                                                     if (!isNotRed)
                                                         if (hasContentType && !notRed)
                                                         {
-                                                            int maxFileLength = Global.FileKeyValueEx11("imageCodeAllFileMaxLength", "3000").ToIntTry();
+                                                            int maxFileLength = Global.SettingValue("imageCodeAllFileMaxLength", "3000").ToIntTry();
                                                             if (maxFileLength > 0 && maxFileLength < 20000)
                                                             {
                                                                 string cc = "\r\nContent-Length: (?<length>\\d+)";
@@ -411,9 +411,9 @@ namespace NetCommClient
                         }
                 else
                 {
-                    string isSpeedUpWebRedirectType = Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "HTTP/1.1 301 Moved fornat123a80");
+                    string isSpeedUpWebRedirectType = Global.SettingValue("isSpeedUpWebRedirectType", "HTTP/1.1 301 Moved fornat123a80");
                     //判断是否开启301重定向
-                    if (isSpeedUpWebRedirectType != "-1" && Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp))
+                    if (isSpeedUpWebRedirectType != "-1" && Global.SettingValue("isSpeedUpWebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp))
                     {
                         string path = requestPath;
                         if (ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.1 200", null, false)) || ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.0 200", null, false)))
@@ -424,7 +424,7 @@ namespace NetCommClient
                                 bool isFile = false;
                                 if (!responseInfo.BECWD4UYV.IsEmpty())
                                 {
-                                    string regFile = Global.FileKeyValueEx11("redirectFileExtNamePattern", @"\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpeg|jpg|png|bmp|gif|ico|pdf|tar|rm|avi|mp3|mp4|flv|swf|mid|mdf|mov|mpg|gz|tif|psd)$");
+                                    string regFile = Global.SettingValue("redirectFileExtNamePattern", @"\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpeg|jpg|png|bmp|gif|ico|pdf|tar|rm|avi|mp3|mp4|flv|swf|mid|mdf|mov|mpg|gz|tif|psd)$");
                                     if (Regex.IsMatch(responseInfo.BECWD4UYV, regFile, RegexOptions.IgnoreCase))
                                     {
                                         isFile = true;
@@ -436,7 +436,7 @@ namespace NetCommClient
 
                                     //获取文件类型，如果是text/html的则重定向
 
-                                    string reg301speedUp80 = Global.FileKeyValueEx11("speedUpRediectContentTypePattern", "\r\nContent-type: text/(html)");
+                                    string reg301speedUp80 = Global.SettingValue("speedUpRediectContentTypePattern", "\r\nContent-type: text/(html)");
                                     string str = Encoding.UTF8.GetString(cachFile);
                                     if (Regex.IsMatch(str, reg301speedUp80, RegexOptions.IgnoreCase))
                                     {
@@ -468,7 +468,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
                         {
                             // Archives and office files are matched against the file path and sent
                             // on without waiting for the body to complete.
-                            string net123xxx = Global.FileKeyValueEx11("regexDirectSendFileTypes", (@"(exe|rar|iso|zip|doc|xls|docx|xlsx)$"));
+                            string net123xxx = Global.SettingValue("regexDirectSendFileTypes", (@"(exe|rar|iso|zip|doc|xls|docx|xlsx)$"));
                             if (Regex.IsMatch(responseInfo.rG78KOGEo.ToStringTry(), net123xxx, RegexOptions.IgnoreCase))
                             {
                                 is1kAnd2kByte = true;
@@ -545,11 +545,11 @@ Loger.d("已返回重定向for80" + forredirectSite);
                                 ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.1 5", null, false)) ||
                                 ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.0 5", null, false)))
                             {
-                                if (Global.FileKeyValueEx11("isEnableErrorPageDefine", "true").ToBoolTry())
+                                if (Global.SettingValue("isEnableErrorPageDefine", "true").ToBoolTry())
                                 {
                                     bool is80WebValue = IsWebServerAddress();
 
-                                    if (is80WebValue || Global.FileKeyValueEx11("errorPageRebuildHtmlIsEnable", "true").ToBoolTry())
+                                    if (is80WebValue || Global.SettingValue("errorPageRebuildHtmlIsEnable", "true").ToBoolTry())
                                     {
                                         bool isForceCheck = true;
                                         bool isWhile = ST<IsResponseEndChecker>.Obj.CheckByte(ref cachFile, true, ref isForceCheck, true);
@@ -615,7 +615,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
             string[] resultks = result1.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
             string address = resultks[0];
             string port = resultks[1];
-            string isWebServer80 = Global.FileKeyValueEx11("webIpEx", "");
+            string isWebServer80 = Global.SettingValue("webIpEx", "");
             bool is80WebValue = isWebServer80.Contains(address);
             return is80WebValue;
         }

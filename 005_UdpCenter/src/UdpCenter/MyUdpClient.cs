@@ -410,12 +410,12 @@ namespace UdpCenter
             {
                 try
                 {
-                    int heartInter = ExtFunction.ToIntTry( Global.FileKeyValueEx11("heartBagIntevalsClientUdp", "5"));
+                    int heartInter = ExtFunction.ToIntTry( Global.SettingValue("heartBagIntevalsClientUdp", "5"));
                     if (intevalSet > 0)
                     {
                         heartInter = intevalSet;
                     }
-                    int heartBag4udp2ServerLevel = ExtFunction.ToIntTry(Global.FileKeyValueEx11("heartBag4udp2ServerLevel", "1"));
+                    int heartBag4udp2ServerLevel = ExtFunction.ToIntTry(Global.SettingValue("heartBag4udp2ServerLevel", "1"));
                     if (heartInter <= 0 || heartInter > 10000)
                     {
                         heartInter = 60;//默认60秒

@@ -66,7 +66,7 @@ namespace NetComm.Biz
 
             if (!serverIp.IsEmpty())
             {
-                var extIpPortBuy = Global.FileKeyValueEx11("extIpPortBuy", "");
+                var extIpPortBuy = Global.SettingValue("extIpPortBuy", "");
                 if (extIpPortBuy.Contains(serverIp))
                 {
                     var strEncodeInfoRes = Encoder.Instance.Decode(strEncodeInfo);
@@ -82,7 +82,7 @@ namespace NetComm.Biz
 
             var strOut = userName + "|" + version + ExtFunction.FileKeyValueEx("clientVesionInfo", "") + "|" + strEncodeInfo + "|" + ST<TcpFunctionHelper>.Obj.GetHardwareId();
 
-            if (ExtFunction.ToBoolTry(Global.FileKeyValueEx11("isEnableNatMultiLogin", "true")))
+            if (ExtFunction.ToBoolTry(Global.SettingValue("isEnableNatMultiLogin", "true")))
             {
                 var NatLocalSettings = userName + "NatLocalSettings";
                 var file1 = ExtFunction.FileKeyValueEx(NatLocalSettings, "");

@@ -162,7 +162,7 @@ namespace NetComm.Biz
                     // The interval is in minutes and is compared with leftSecond, which also holds
                     // minutes. An unparseable value or anything below 2, such as "0", becomes 1
                     // minute.
-                    int mnus= ExtFunction.ToIntTry(Global.FileKeyValueEx11("autoCommitDaIpMin", "10"));
+                    int mnus= ExtFunction.ToIntTry(Global.SettingValue("autoCommitDaIpMin", "10"));
                     if (mnus < 2)
                     {
                         mnus = 1;
@@ -215,7 +215,7 @@ namespace NetComm.Biz
                                     cc.SendMessage(mm, true);
                                 }
                                 //然后再等待一段时间后重新发送DA信息
-                                int daReconnectSleepSecond = ExtFunction.ToIntTry(Global.FileKeyValueEx11("daReconnectSleepSecond", "30"));
+                                int daReconnectSleepSecond = ExtFunction.ToIntTry(Global.SettingValue("daReconnectSleepSecond", "30"));
                                 // Random.Next excludes its upper bound. With the default of 30,
                                 // the wait is 60 to 89 seconds.
                                 daReconnectSleepSecond += new Random().Next(30, 60);

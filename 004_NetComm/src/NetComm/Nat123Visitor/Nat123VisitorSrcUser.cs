@@ -763,12 +763,12 @@ namespace NetComm.Nat123Visitor
         DateTime visitorStartTime = DateTime.Now;
 
 
-        public int maxPacketWaitConfirmCount = Global.FileKeyValueEx11("maxPacketWaitConfirmCount", "45").ToIntTry();
+        public int maxPacketWaitConfirmCount = Global.SettingValue("maxPacketWaitConfirmCount", "45").ToIntTry();
 
         /// <summary>
         /// 编码包大小
         /// </summary>
-        public int packetAmountK = Global.FileKeyValueEx11("packetAmountK", "1").ToIntTry();
+        public int packetAmountK = Global.SettingValue("packetAmountK", "1").ToIntTry();
 
 
         DateTime lastSendTime = DateTime.Now;

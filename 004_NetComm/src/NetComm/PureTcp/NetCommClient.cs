@@ -142,7 +142,7 @@ using UitilityFrameX.Tools;
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void GetHeartBagInteval()
         {
-            int _heartBagInteval = Global.FileKeyValueEx11("heartBagIntevals", "45").ToIntTry();
+            int _heartBagInteval = Global.SettingValue("heartBagIntevals", "45").ToIntTry();
             // The non-short-circuit "|" evaluates both sides, which is harmless because both are
             // plain comparisons. A missing, zero, negative or larger-than-10000 value falls back
             // to 30 seconds, not to the 45 default passed in.
@@ -185,7 +185,7 @@ using UitilityFrameX.Tools;
                 Java.Lang.Thread.Sleep(1000 * heartBagInteval);
                 try
                 {
-                    bool isCheckOutOnline = Global.FileKeyValueEx11("outInConvertedIsCheckOutOnline", "true").ToBoolTry();
+                    bool isCheckOutOnline = Global.SettingValue("outInConvertedIsCheckOutOnline", "true").ToBoolTry();
                     if (isCheckOutOnline)
                     {
                         if (this.isOutInConverted)
@@ -208,13 +208,13 @@ using UitilityFrameX.Tools;
                     //保持数、心跳间隔、关闭连接间隔;
                     GetHeartBagInteval();
 
-                    int clearClientIdleNotCommTimeOutMin = Global.FileKeyValueEx11("clientStopConnectNotCommTimeOutMin", "8").ToIntTry();
+                    int clearClientIdleNotCommTimeOutMin = Global.SettingValue("clientStopConnectNotCommTimeOutMin", "8").ToIntTry();
                     if (clearClientIdleNotCommTimeOutMin < 1 | clearClientIdleNotCommTimeOutMin > 10000)
                     {
                         clearClientIdleNotCommTimeOutMin = 8;
                     }
 
-                    int clientStopConnectNotRecieveTimeOutMin = Global.FileKeyValueEx11("clientStopConnectNotRecieveTimeOutMin", "13").ToIntTry();
+                    int clientStopConnectNotRecieveTimeOutMin = Global.SettingValue("clientStopConnectNotRecieveTimeOutMin", "13").ToIntTry();
                     if (clientStopConnectNotRecieveTimeOutMin < 1 | clientStopConnectNotRecieveTimeOutMin > 10000)
                     {
                         // An out-of-range value falls back to 8, not to the default of 13 passed
@@ -259,7 +259,7 @@ using UitilityFrameX.Tools;
                         // then raised to the configured minimum, and never allowed below 1.
                         // Example: a target of 5 with 3 stale links and a minimum of 1 gives 2.
                         int needKeepFreeConnect = keepFreeeConnectCount - clientNotCommList.Count;
-                        int minFreeConnectCount = Global.FileKeyValueEx11("pureClientKeepFreeConnectCount", "1").ToIntTry();
+                        int minFreeConnectCount = Global.SettingValue("pureClientKeepFreeConnectCount", "1").ToIntTry();
                         if (needKeepFreeConnect < minFreeConnectCount)
                         {
                             needKeepFreeConnect = minFreeConnectCount;
@@ -303,8 +303,8 @@ using UitilityFrameX.Tools;
                     }
 
 
-                    bool isPureClientSendHearBag = Global.FileKeyValueEx11("isPureClientSendHearBag", "true").ToBoolTry();
-                    bool isPureClientSendHearBagNew = Global.FileKeyValueEx11("isPureClientSendHearBagNew", "true").ToBoolTry();
+                    bool isPureClientSendHearBag = Global.SettingValue("isPureClientSendHearBag", "true").ToBoolTry();
+                    bool isPureClientSendHearBagNew = Global.SettingValue("isPureClientSendHearBagNew", "true").ToBoolTry();
                     // The older and the newer switch are combined, so heartbeats are on if either
                     // one is true.
                     if (!isPureClientSendHearBag)
@@ -326,7 +326,7 @@ using UitilityFrameX.Tools;
                             if(isUse80Connect)
                             {
                                 //是80端口服务器，客户端是代理模式。自动发送心跳包
-                                bool is80 = Global.FileKeyValueEx11("is80NatPureClientSendHearBag", true.ToString()).ToBoolTry();
+                                bool is80 = Global.SettingValue("is80NatPureClientSendHearBag", true.ToString()).ToBoolTry();
                                 isPureClientSendHearBag = is80;
 
                             }
@@ -336,10 +336,10 @@ using UitilityFrameX.Tools;
 
                         if (!isPureClientSendHearBag)
                         {
-                            bool isYingJi = Global.FileKeyValueEx11("yingJiIsEnable", "true").ToBoolTry();
+                            bool isYingJi = Global.SettingValue("yingJiIsEnable", "true").ToBoolTry();
                             if (isYingJi)
                             {
-                                bool yingJiIsServer = Global.FileKeyValueEx11("isYingJi", "false").ToBoolTry();
+                                bool yingJiIsServer = Global.SettingValue("isYingJi", "false").ToBoolTry();
                                 if (yingJiIsServer)
                                 {
                                     isPureClientSendHearBag = true;
@@ -350,11 +350,11 @@ using UitilityFrameX.Tools;
 
                         if (!isPureClientSendHearBag) 
                         {
-                            bool isVipSendHeartBag = Global.FileKeyValueEx11("isEnableVipSendHeartBag", "true").ToBoolTry();
+                            bool isVipSendHeartBag = Global.SettingValue("isEnableVipSendHeartBag", "true").ToBoolTry();
                             if (isVipSendHeartBag)
                             {
-                                string extIpPortBuy = Global.FileKeyValueEx11("extIpPortBuy", "");
-                                string vipExtIps = Global.FileKeyValueEx11("vipExtIps", "");
+                                string extIpPortBuy = Global.SettingValue("extIpPortBuy", "");
+                                string vipExtIps = Global.SettingValue("vipExtIps", "");
 
                                 // This uses substring matching, so an ip that appears inside a
                                 // longer address in the list also counts as a match.
@@ -405,7 +405,7 @@ using UitilityFrameX.Tools;
                         try
                         {
                             List<PureClientUser> usedUserList = GetUsedClientUserList();
-                            int clearClientWorkingNotCommTimeOutMin = Global.FileKeyValueEx11("clientStopUsedConnectNotCommMinute", "15").ToIntTry();
+                            int clearClientWorkingNotCommTimeOutMin = Global.SettingValue("clientStopUsedConnectNotCommMinute", "15").ToIntTry();
                             // There is no upper bound here, unlike the other timeouts. Zero or a
                             // negative value falls back to 15 minutes.
                             if (clearClientWorkingNotCommTimeOutMin < 1)
@@ -644,7 +644,7 @@ using UitilityFrameX.Tools;
             bool isNoConnect = true;
             try
             {
-                if (Global.FileKeyValueEx11("noConnectWhenNoNat", "true").ToBoolTry())
+                if (Global.SettingValue("noConnectWhenNoNat", "true").ToBoolTry())
                 {
                     int natSumCount = ExtFunction.FileKeyValueEx("natSumCount", "", ".txt").ToIntTry();
                     if (natSumCount <= 0)
@@ -658,7 +658,7 @@ using UitilityFrameX.Tools;
                     else
                     {
 
-                        bool isNeedDoWeb = Global.FileKeyValueEx11("onlyWebIp", "").Contains(ip);
+                        bool isNeedDoWeb = Global.SettingValue("onlyWebIp", "").Contains(ip);
                         if (isNeedDoWeb)
                         {
                             int natWebCount = ExtFunction.FileKeyValueEx("natWebCount", "", ".txt").ToIntTry();
@@ -725,7 +725,7 @@ using UitilityFrameX.Tools;
                             string outConvertInIp = ip;
                             bool isOutIp2InIpConvert = false;
 
-                            if (Global.FileKeyValueEx11("out2InIpListIsEnable", "false").ToBoolTry())
+                            if (Global.SettingValue("out2InIpListIsEnable", "false").ToBoolTry())
                             {
                                 string inIp = ST<TcpFunctionHelper>.Obj.getInIpByOutIp(outConvertInIp);
                                 if (outConvertInIp != inIp)
@@ -943,7 +943,7 @@ using UitilityFrameX.Tools;
 
                     bool isLongerSleep = false;
 
-                    bool isLongConnectIsUse80 = Global.FileKeyValueEx11("isEanble80Nat14000", true.ToString()).ToBoolTry() ;
+                    bool isLongConnectIsUse80 = Global.SettingValue("isEanble80Nat14000", true.ToString()).ToBoolTry() ;
 
                     List<PureClientUser> freeUserList = new List<PureClientUser>();
                     if (keepFreeeConnectCount < 1)
@@ -984,7 +984,7 @@ using UitilityFrameX.Tools;
                     // target grows by one, up to maxAutoConnectCount.
                     if (oldFreeCount == 0 && isLongerSleep)
                     {
-                        int doMaxCount = Global.FileKeyValueEx11("maxAutoConnectCount", "20").ToIntTry();
+                        int doMaxCount = Global.SettingValue("maxAutoConnectCount", "20").ToIntTry();
                         if (this.keepFreeeConnectCount < doMaxCount)
                         {
                             this.keepFreeeConnectCount = this.keepFreeeConnectCount + 1;
@@ -1025,7 +1025,7 @@ using UitilityFrameX.Tools;
                 {
                     this.keepFreeeConnectCount = 1;
 
-                    int randomWaiteTimeSec = Global.FileKeyValueEx11("connectFailRandomWaiteTime", "20").ToIntTry();
+                    int randomWaiteTimeSec = Global.SettingValue("connectFailRandomWaiteTime", "20").ToIntTry();
                     if (randomWaiteTimeSec <= 0 || randomWaiteTimeSec > 10000)
                     {
                         randomWaiteTimeSec = 60;
@@ -1077,7 +1077,7 @@ using UitilityFrameX.Tools;
                 bool isVipIp = false;
                 try
                 {
-                    string vipExtIps = Global.FileKeyValueEx11("vipExtIps", "");
+                    string vipExtIps = Global.SettingValue("vipExtIps", "");
                     if (vipExtIps.Contains(this.ip))
                     {
                         isVipIp = true;
@@ -1092,8 +1092,8 @@ using UitilityFrameX.Tools;
                 // zero or less means there is no cap.
                 if (this.port == 14001 || isVipIp)
                 {
-                    bool flag = Global.FileKeyValueEx11("neverUseConnectCountCheckIsEnable", "true").ToBoolTry();
-                    int maxMaxConnectCount = Global.FileKeyValueEx11("neverUseConnectCountCheckMaxCounts", "50").ToIntTry();
+                    bool flag = Global.SettingValue("neverUseConnectCountCheckIsEnable", "true").ToBoolTry();
+                    int maxMaxConnectCount = Global.SettingValue("neverUseConnectCountCheckMaxCounts", "50").ToIntTry();
                     List<PureClientUser> freeUserList = GetFreeClientUserList();
                     if (flag && (freeUserList.Count < maxMaxConnectCount || maxMaxConnectCount <= 0))
                     {

@@ -59,8 +59,8 @@ namespace NetComm.PureTcp
         private static WorkStatistic stcNeedSendAck = new WorkStatistic("包确认次数");
         private static WorkStatistic stcReSendIndex = new WorkStatistic("重传次数");
         public EtyMessage msg = null;
-        public int maxPacketWaitConfirmCount = ExtFunction.ToIntTry(Global.FileKeyValueEx11("maxPacketWaitConfirmCount", "45"));
-        public int packetAmountK = ExtFunction.ToIntTry(Global.FileKeyValueEx11("packetAmountK", "1"));
+        public int maxPacketWaitConfirmCount = ExtFunction.ToIntTry(Global.SettingValue("maxPacketWaitConfirmCount", "45"));
+        public int packetAmountK = ExtFunction.ToIntTry(Global.SettingValue("packetAmountK", "1"));
         DateTime lastRecieveCmdTime = DateTime.Now;
         public bool needSendStopP2p = true;
         public Dictionary<int, byte[]> dicSendPacketIndex2Bytes = new Dictionary<int, byte[]>();
@@ -298,7 +298,7 @@ namespace NetComm.PureTcp
 
                         if (configItem == null)
                         {
-                            bool autoIgnoreServerHeartBag = ExtFunction.ToBoolTry(Global.FileKeyValueEx11("autoIgnoreServerHeartBag", "true"));
+                            bool autoIgnoreServerHeartBag = ExtFunction.ToBoolTry(Global.SettingValue("autoIgnoreServerHeartBag", "true"));
                             if (autoIgnoreServerHeartBag)
                             {
                                 if (_ByteRecieve.Length <= 15)
@@ -597,7 +597,7 @@ namespace NetComm.PureTcp
                         }
                         if ((DateTime.Now - newTime).TotalSeconds < 10 && configItem == null)
                         {
-                            bool closeTooFastSleep = ExtFunction.ToBoolTry(Global.FileKeyValueEx11("closeTooFastSleep", true.ToString()));
+                            bool closeTooFastSleep = ExtFunction.ToBoolTry(Global.SettingValue("closeTooFastSleep", true.ToString()));
                             if (closeTooFastSleep)
                             {
                                 cc.isLongerSleep = true;
@@ -1267,7 +1267,7 @@ namespace NetComm.PureTcp
         Socket myUdpSocket;
         public void StartUdpConnect(string serverIP, int port)
         {
-            bool isEnableGamePortConvert = ExtFunction.ToBoolTry(Global.FileKeyValueEx11("isEnableGamePortConvert", "true"));
+            bool isEnableGamePortConvert = ExtFunction.ToBoolTry(Global.SettingValue("isEnableGamePortConvert", "true"));
             if (isEnableGamePortConvert)
             {
                 if (port == 56112)

@@ -375,7 +375,7 @@ namespace NetCommClient.VirtualDriver
                                         else
                                         {
                                             string testText = System.Text.Encoding.GetEncoding(headerCharset).GetString(mss.xd4wrMJ58);
-                                            string errorChars = Global.FileKeyValueEx11("errorEncodeChars", "��,锟斤,");
+                                            string errorChars = Global.SettingValue("errorEncodeChars", "��,锟斤,");
                                             List<string> errorCharList = errorChars.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                                             foreach (string gj in errorCharList)
                                             {
@@ -411,7 +411,7 @@ namespace NetCommClient.VirtualDriver
                                 }
                                 if (mss.ECwoWcUod || mss.XW8Kn1Fym)
                                 {
-                                    if (!mss.kqcf6SMvi && Global.FileKeyValueEx11("autoTestEncodingWhenUnknown", true.ToString()).ToBoolTry())
+                                    if (!mss.kqcf6SMvi && Global.SettingValue("autoTestEncodingWhenUnknown", true.ToString()).ToBoolTry())
                                     {
                                         try
                                         {
@@ -498,7 +498,7 @@ namespace NetCommClient.VirtualDriver
             #region 插入客户端ip
             try
             {
-                bool isEnableClientIpInsrt = Global.FileKeyValueEx11("isEnableClientIpInsrt", true.ToString()).ToBoolTry();
+                bool isEnableClientIpInsrt = Global.SettingValue("isEnableClientIpInsrt", true.ToString()).ToBoolTry();
                 if (isEnableClientIpInsrt)
                 {
                     string tagIp = _configItem.tagIp;
@@ -744,7 +744,7 @@ namespace NetCommClient.VirtualDriver
             {
                 if (_configItem.is80WebServer)
                 {
-                    bool isResetCookieId = Global.FileKeyValueEx11("isEnableResetCookieId", "true").ToBoolTry();
+                    bool isResetCookieId = Global.SettingValue("isEnableResetCookieId", "true").ToBoolTry();
                     if (isResetCookieId)
                     {
                         if (cookieID.ToStringTry().Contains("_") && !cookieID.EndsWith(NetComm.Biz.BizCommonFunction.HardMd5))
@@ -761,7 +761,7 @@ namespace NetCommClient.VirtualDriver
             }
             if (cookieID.IsEmpty() || isRebuildCookieId)
             {
-                string dataTimeFormat = Global.FileKeyValueEx11("dataTimeFormat", "");
+                string dataTimeFormat = Global.SettingValue("dataTimeFormat", "");
                 cookieID = Guid.NewGuid().ToString("n") + UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString(DateTime.Now.ToString(dataTimeFormat), 2) + "_" + NetComm.Biz.BizCommonFunction.HardMd5;
                 isSetCookie = true;
             }
@@ -777,7 +777,7 @@ namespace NetCommClient.VirtualDriver
         {
             try
             {
-                string notHtmlTypes = Global.FileKeyValueEx11("regexIsNotHtmlFileTypes", @"^\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpg|png|bmp|gif){1}$");
+                string notHtmlTypes = Global.SettingValue("regexIsNotHtmlFileTypes", @"^\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpg|png|bmp|gif){1}$");
                 if (!(mss.BECWD4UYV.IsEmpty()) && !(notHtmlTypes.Trim().IsEmpty()))
                 {
                     if (System.Text.RegularExpressions.Regex.IsMatch(mss.BECWD4UYV.ToStringTry(), notHtmlTypes, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
@@ -797,7 +797,7 @@ namespace NetCommClient.VirtualDriver
             {
                 return false;
             }
-            string file = Global.FileKeyValueEx11("regexIsHtml", @"(<html|</html>)");
+            string file = Global.SettingValue("regexIsHtml", @"(<html|</html>)");
             bool isHtml = System.Text.RegularExpressions.Regex.IsMatch(htmlOrValueInfo, file, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             if (isHtml)
             {
@@ -813,7 +813,7 @@ namespace NetCommClient.VirtualDriver
         {
             try
             {
-                string file = Global.FileKeyValueEx11("regexIsNotCompressFileTypes", @"^\.(rar|zip|swf|jpg|gif|png|bmp)");
+                string file = Global.SettingValue("regexIsNotCompressFileTypes", @"^\.(rar|zip|swf|jpg|gif|png|bmp)");
                 if (!(mss.BECWD4UYV.IsEmpty()) && !(file.Trim().IsEmpty()))
                 {
                     if (System.Text.RegularExpressions.Regex.IsMatch(mss.BECWD4UYV.ToStringTry(), file, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
@@ -849,13 +849,13 @@ namespace NetCommClient.VirtualDriver
                     }
                 }
                 #region 定义基础数据
-                string speedUpFileType = Global.FileKeyValueEx11("speedUpFileType", ".jpg,.gif,.png,.js,.css,.ico,.flv,.mp3,.bmp,.exe");
-                string cacheFileType = Global.FileKeyValueEx11("regexCacheFileType", @"(\.(css|js|jpg|gif|png)\?[\w=]+)");
+                string speedUpFileType = Global.SettingValue("speedUpFileType", ".jpg,.gif,.png,.js,.css,.ico,.flv,.mp3,.bmp,.exe");
+                string cacheFileType = Global.SettingValue("regexCacheFileType", @"(\.(css|js|jpg|gif|png)\?[\w=]+)");
                 List<string> speedUpFileTypeList = speedUpFileType.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                string adCodes = Global.FileKeyValueEx11("adCodes", "");
-                string defaultSpeedUpDomain = Global.FileKeyValueEx11("speedUpDefaultIp", "");
-                bool isCompress = Global.FileKeyValueEx11("isClientCompress", true.ToString()).ToBoolTry();
-                bool isSpeedUp = Global.FileKeyValueEx11("isSpeedUp", true.ToString()).ToBoolTry();
+                string adCodes = Global.SettingValue("adCodes", "");
+                string defaultSpeedUpDomain = Global.SettingValue("speedUpDefaultIp", "");
+                bool isCompress = Global.SettingValue("isClientCompress", true.ToString()).ToBoolTry();
+                bool isSpeedUp = Global.SettingValue("isSpeedUp", true.ToString()).ToBoolTry();
                 string hostPath = Encoding.UTF8.GetString(mss.di);
                 if(hostPath.Contains(nat123CacheFolder))
                 {
@@ -872,7 +872,7 @@ namespace NetCommClient.VirtualDriver
                 #endregion
                 bool is_Rule = buildRuleWithExtTagAndLengthAndHeader(html);
                 bool isCompress_Rule = false;
-                if (is_Rule || Global.FileKeyValueEx11("isCompressAllFile","true").ToBoolTry())
+                if (is_Rule || Global.SettingValue("isCompressAllFile","true").ToBoolTry())
                 {
                     isCompress_Rule = isCompressFileType(mss.xd4wrMJ58.Length);
                 }
@@ -929,7 +929,7 @@ namespace NetCommClient.VirtualDriver
                         {
                             cacheFileHeader = cacheFileHeader + "\r\n";
                             cacheFileHeader = cacheFileHeader + "Set-Cookie: " + cookieName + "=" + cookieID + ";Path=/";
-                            int cookieKeepDay = Global.FileKeyValueEx11("cookieKeepDay", "7").ToIntTry();
+                            int cookieKeepDay = Global.SettingValue("cookieKeepDay", "7").ToIntTry();
                             if (cookieKeepDay > 0)
                             {
                                 DateTime time = DateTime.Now;
@@ -937,14 +937,14 @@ namespace NetCommClient.VirtualDriver
                                 string expiresTime = System.ExtFunction.ToHtmlDateTimeTry(time2);
                                 cacheFileHeader = cacheFileHeader + "; Expires=" + expiresTime;
                             }
-                            cacheFileHeader = cacheFileHeader + Global.FileKeyValueEx11("cookieTags", "");
+                            cacheFileHeader = cacheFileHeader + Global.SettingValue("cookieTags", "");
                         }
-                        bool _isSetIpCookie = Global.FileKeyValueEx11("isSetIpCookie", false.ToString()).ToBoolTry();
+                        bool _isSetIpCookie = Global.SettingValue("isSetIpCookie", false.ToString()).ToBoolTry();
                         if (_isSetIpCookie)
                         {
                             cacheFileHeader = cacheFileHeader + "\r\n";
                             cacheFileHeader = cacheFileHeader + "Set-Cookie: " + UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString("nat123cookie") + "=" + cookieName + "|" + cookieID + ";Path=/";
-                            int cookieKeepDay = Global.FileKeyValueEx11("cookieKeepDayForIp", "7").ToIntTry();
+                            int cookieKeepDay = Global.SettingValue("cookieKeepDayForIp", "7").ToIntTry();
                             if (cookieKeepDay > 0)
                             {
                                 DateTime time = DateTime.Now;
@@ -953,7 +953,7 @@ namespace NetCommClient.VirtualDriver
                                 cacheFileHeader = cacheFileHeader + "; Expires=" + expiresTime;
                             }
                         }
-                        bool isSetSessionCookie = Global.FileKeyValueEx11("isSetSessionCookie", true.ToString()).ToBoolTry();
+                        bool isSetSessionCookie = Global.SettingValue("isSetSessionCookie", true.ToString()).ToBoolTry();
                         if (isSetSessionCookie)
                         {
                             cacheFileHeader = cacheFileHeader + "\r\n";
@@ -965,10 +965,10 @@ namespace NetCommClient.VirtualDriver
                         {
                             try
                             {
-                                string nat123CacheUrl = Global.FileKeyValueEx11("nat123CacheUrl", "{nat123CacheUrl}");
+                                string nat123CacheUrl = Global.SettingValue("nat123CacheUrl", "{nat123CacheUrl}");
                                 html = html.Replace(nat123CacheUrl, cacheSiteUrl.TrimEnd(new char[] { '/' }));
 
-                                string notNat123SpeedUpPage = Global.FileKeyValueEx11("nat123SpeedUpPage", @"<meta name=""nat123SpeedUpPage"" content=""false"" />");
+                                string notNat123SpeedUpPage = Global.SettingValue("nat123SpeedUpPage", @"<meta name=""nat123SpeedUpPage"" content=""false"" />");
                                 bool isSpeedUpPage = true;
                                 if (html.Contains(notNat123SpeedUpPage))
                                 {
@@ -982,10 +982,10 @@ namespace NetCommClient.VirtualDriver
                                     MatchCollection matchsLevel1 = System.Text.RegularExpressions.Regex.Matches(html, regexRule1, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                     List<Group> level1Groups = new List<Group>();
                                     List<string> level1Values = new List<string>();
-                                    string regexNoSpeedUpControl = Global.FileKeyValueEx11("regexNoSpeedUpControlNameList", "^(input)");
+                                    string regexNoSpeedUpControl = Global.SettingValue("regexNoSpeedUpControlNameList", "^(input)");
 
                                     #region 获取javascript脚本中的内容将不再处理
-                                    string scriptPattern = Global.FileKeyValueEx11("scriptPattern", @"<script[^>]*?>(?<content>[\w\W]*?)</script>");
+                                    string scriptPattern = Global.SettingValue("scriptPattern", @"<script[^>]*?>(?<content>[\w\W]*?)</script>");
                                     MatchCollection matchScript = System.Text.RegularExpressions.Regex.Matches(html, scriptPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                     List<Group> scriptGroups = new List<Group>();
                                     foreach (Match item in matchScript)
@@ -997,12 +997,12 @@ namespace NetCommClient.VirtualDriver
                                         }
                                     }
                                     #endregion
-                                    bool isNotSpeedUpFilter = Global.FileKeyValueEx11("isEnableNotSpeedUpFilter", "true").ToBoolTry();
+                                    bool isNotSpeedUpFilter = Global.SettingValue("isEnableNotSpeedUpFilter", "true").ToBoolTry();
                                     Regex regexNotSpeedUp = null;
                                     if (isNotSpeedUpFilter)
                                     {
                                         regexNoSpeedUpControl = "";
-                                        string notFirstProccess = Global.FileKeyValueEx11("notSpeedUpFilter", "div|span|div|li|h1|h2|h3|h4|h5|br|ul|body|html|title|head|table|th|td|form|input|select|option|textarea|iframe");
+                                        string notFirstProccess = Global.SettingValue("notSpeedUpFilter", "div|span|div|li|h1|h2|h3|h4|h5|br|ul|body|html|title|head|table|th|td|form|input|select|option|textarea|iframe");
                                         regexNotSpeedUp = new Regex(@"^[/]?(" + notFirstProccess + @")", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                                     }
@@ -1041,7 +1041,7 @@ namespace NetCommClient.VirtualDriver
                                         }
                                         #endregion
                                         #region 提取下的键值对
-                                        string regexSpeedUp = Global.FileKeyValueEx11("regexSpeedUp", @"(?<keyname>[^'""\s;,=]+)=[""'\\]*(?<level2>[^'""\s;,]+)[""'\\]*");
+                                        string regexSpeedUp = Global.SettingValue("regexSpeedUp", @"(?<keyname>[^'""\s;,=]+)=[""'\\]*(?<level2>[^'""\s;,]+)[""'\\]*");
                                         List<Group> matchsLevel2 = SpeedUpMatches(cacheFileType, speedUpFileTypeList, hostPath, hostname, ref level1Value, regexSpeedUp, false, false);
                                         if (matchsLevel2.Count > 0)
                                         {
@@ -1053,21 +1053,21 @@ namespace NetCommClient.VirtualDriver
                                     Loger.d("2RebuildResponse用时" + (DateTime.Now - s).TotalMilliseconds);
                                     html = html.ReplaceGroups(level1Groups, level1Values);
                                     #region 处理css文件,带单引号的前后后可能有空格
-                                    string regexRule2 = Global.FileKeyValueEx11("regexSpeedUpCss", @"url\([""']?(?<level2>[^'"")]+)['""]?\)");
+                                    string regexRule2 = Global.SettingValue("regexSpeedUpCss", @"url\([""']?(?<level2>[^'"")]+)['""]?\)");
                                     SpeedUpMatches(cacheFileType, speedUpFileTypeList, hostPath, hostname, ref html, regexRule2, false, true);
                                     #endregion
 
                                     #region 提取可能的图片地址
-                                    string imgPattern = Global.FileKeyValueEx11("regexJsPicPattern", @"<script [^>]*src=[""'\\]*(?<level2>[^'""\s;,]+)[""'\s\\]*[^>]*>|<img[^>]* src=[""'\\]*(?<level2>[^'""\s;,\\+]+)[""'\s\\]*[^>]*>|<link [^>]*href=[""'\\]*(?<level2>[^'""\s;,]+)[""'\s\\]*[^>]*>");
+                                    string imgPattern = Global.SettingValue("regexJsPicPattern", @"<script [^>]*src=[""'\\]*(?<level2>[^'""\s;,]+)[""'\s\\]*[^>]*>|<img[^>]* src=[""'\\]*(?<level2>[^'""\s;,\\+]+)[""'\s\\]*[^>]*>|<link [^>]*href=[""'\\]*(?<level2>[^'""\s;,]+)[""'\s\\]*[^>]*>");
                                     SpeedUpMatches(cacheFileType, speedUpFileTypeList, hostPath, hostname, ref html, imgPattern, true, true);
                                     #endregion
-                                    string fromFlashJs = Global.FileKeyValueEx11("fromFlashJs", @"<param name=""movie""");
-                                    string toFlashJs = Global.FileKeyValueEx11("toFlashJs", @"<param name=""allowScriptAccess"" value=""always"" /> <param name=""movie""");
+                                    string fromFlashJs = Global.SettingValue("fromFlashJs", @"<param name=""movie""");
+                                    string toFlashJs = Global.SettingValue("toFlashJs", @"<param name=""allowScriptAccess"" value=""always"" /> <param name=""movie""");
                                     int oldlength = html.Length;
                                     html = html.Replace(fromFlashJs, toFlashJs);
                                     if (html.Length != oldlength)
                                     {
-                                        bool isEnableFlashAllowScriptAccessRp = Global.FileKeyValueEx11("isEnableFlashAllowScriptAccessRp", "true").ToBoolTry();
+                                        bool isEnableFlashAllowScriptAccessRp = Global.SettingValue("isEnableFlashAllowScriptAccessRp", "true").ToBoolTry();
                                         if (isEnableFlashAllowScriptAccessRp)
                                         {
                                             html = html.Replace(@"<param name=""allowScriptAccess"" value=""sameDomain"" />", " ");
@@ -1079,7 +1079,7 @@ namespace NetCommClient.VirtualDriver
                                     if (matchRebuildHeader.Success)
                                     {
                                         string newFirstHeader = "HTTP/1.1 200 OK\r\nIsHtml: true\r\nIsSpeedUp: true\r\nSpeed-Up-By: service.example/l." + ExtFunction.FileKeyValueEx("clientVesionInfo", "", ".txt") + "\r\n";
-                                        bool isEnableAccessControlAllowOrigin = Global.FileKeyValueEx11("AccessControlAllowOriginIsEnable", "true").ToBoolTry();
+                                        bool isEnableAccessControlAllowOrigin = Global.SettingValue("AccessControlAllowOriginIsEnable", "true").ToBoolTry();
                                         if (isEnableAccessControlAllowOrigin)//跨域访问的问题
                                         {
                                             if(!cacheFileHeader.Contains("Access-Control-Allow-Origin:"))
@@ -1100,7 +1100,7 @@ namespace NetCommClient.VirtualDriver
                             {
                                 if (hasServerError)//如果此时是服务器错误的话
                                 {
-                                    string serverErrorPattern = Global.FileKeyValueEx11("errorPagePattern", @"(?<key></body>)!@#$%<hr><center>galdaza</center></body>");
+                                    string serverErrorPattern = Global.SettingValue("errorPagePattern", @"(?<key></body>)!@#$%<hr><center>galdaza</center></body>");
                                     if (!serverErrorPattern.IsEmpty())
                                     {
                                         html = InsertByPattern(html, serverErrorPattern);
@@ -1122,7 +1122,7 @@ namespace NetCommClient.VirtualDriver
                             {
                                 try
                                 {
-                                    string snapshotTitle = Global.FileKeyValueEx11("kuaiZhaoAd", @"(?<key><html)!@#$%<center><b>你查看的是nat123快照，你访问的网站已掉线，<u><a href='http://www.service.example' target='_blank'>点击这里了解更多</a></u></b></center><html");
+                                    string snapshotTitle = Global.SettingValue("kuaiZhaoAd", @"(?<key><html)!@#$%<center><b>你查看的是nat123快照，你访问的网站已掉线，<u><a href='http://www.service.example' target='_blank'>点击这里了解更多</a></u></b></center><html");
                                     if (!snapshotTitle.IsEmpty())
                                     {
                                         if (_configItem.showAdIndex == "-3")
@@ -1175,8 +1175,8 @@ namespace NetCommClient.VirtualDriver
                                 #region 让截屏也有会员id
                                 try
                                 {
-                                    bool isUseSingleMode = Global.FileKeyValueEx11("isUseSingleMode", true.ToStringTry()).ToBoolTry();
-                                    string singleModeMainPath = Global.FileKeyValueEx11("singleModeMainPath", @"http://cachecompatibility.service.example/UsersCacheCompatibility.jsp");
+                                    bool isUseSingleMode = Global.SettingValue("isUseSingleMode", true.ToStringTry()).ToBoolTry();
+                                    string singleModeMainPath = Global.SettingValue("singleModeMainPath", @"http://cachecompatibility.service.example/UsersCacheCompatibility.jsp");
                                     string snapshotInfos = UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString(cacheSiteUrl + "{split}" + _configItem.id + "`" + _configItem.showAdIndex + "`" + speedUpCount + "`" + NetComm.Biz.BizCommonFunction.version, 3);
                                     string singleScriptUrl = "";
                                     if (isUseSingleMode && !singleModeMainPath.IsEmpty() && singleModeMainPath != "none")
@@ -1251,10 +1251,10 @@ namespace NetCommClient.VirtualDriver
                 {
                     if (mss.XW8Kn1Fym && mss.kqcf6SMvi)
                     {
-                        bool isEnableCssSpeedUp = Global.FileKeyValueEx11("isEnableCssSpeedUp", "true").ToBoolTry();
+                        bool isEnableCssSpeedUp = Global.SettingValue("isEnableCssSpeedUp", "true").ToBoolTry();
                         if (isEnableCssSpeedUp)
                         {
-                            string cssPatterns = Global.FileKeyValueEx11("regexSpeedUpCss", @"url\([""']?(?<level2>[^'"")]+)['""]?\)");
+                            string cssPatterns = Global.SettingValue("regexSpeedUpCss", @"url\([""']?(?<level2>[^'"")]+)['""]?\)");
                             List<Group> cssMonitors = SpeedUpMatches(cacheFileType, speedUpFileTypeList, hostPath, hostname, ref html, cssPatterns, false, false);
                         }
                     }
@@ -1303,7 +1303,7 @@ namespace NetCommClient.VirtualDriver
                 if ((isCompress && mss.EvrnMJrJQ && isCompress_Rule) || mss.AaIha5rI3)
                 {
                     #region 新的网络判断法,提高网速
-                    if (bodyBytes.Length >= Global.FileKeyValueEx11("minClientCompressBytesCount","100").ToIntTry())
+                    if (bodyBytes.Length >= Global.SettingValue("minClientCompressBytesCount","100").ToIntTry())
                     {
                         bodyBytes = Melmeza.UitilityFrame.Tools.ByteSerial.Compress(bodyBytes);
                         string gzipHeader = "Content-Encoding: gzip";
@@ -1339,7 +1339,7 @@ namespace NetCommClient.VirtualDriver
                 {
                     if (isHeaderExceptionProccessed == false)
                     {
-                        bool headerCheckAndInsertConfig = Global.FileKeyValueEx11("headerCheckAndInsertConfig", "true").ToBoolTry();
+                        bool headerCheckAndInsertConfig = Global.SettingValue("headerCheckAndInsertConfig", "true").ToBoolTry();
                         if (headerCheckAndInsertConfig)//是否插入检查header的配置项
                         {
                             string regexRule3 = @"(?<headers>^HTTP/1.\d 200 OK\r\n)";
@@ -1347,7 +1347,7 @@ namespace NetCommClient.VirtualDriver
                             if (matchRebuildHeader.Success)
                             {
                                 string newFirstHeader = "HTTP/1.1 200 OK\r\nIsHtml: false\r\nIsSpeedUp: false\r\nProxy-By: service.example/a." + ExtFunction.FileKeyValueEx("clientVesionInfo","",".txt")+ "\r\n";
-                                bool isEnableAccessControlAllowOrigin = Global.FileKeyValueEx11("AccessControlAllowOriginIsEnable", "true").ToBoolTry();
+                                bool isEnableAccessControlAllowOrigin = Global.SettingValue("AccessControlAllowOriginIsEnable", "true").ToBoolTry();
                                 if (isEnableAccessControlAllowOrigin)//跨域访问的问题
                                 {
                                     if (!cacheFileHeader.Contains("Access-Control-Allow-Origin:"))
@@ -1396,7 +1396,7 @@ namespace NetCommClient.VirtualDriver
                 {
                     if (!_configItem.is80WebServer)
                     {
-                        bool isProccessIpCookie = Global.FileKeyValueEx11("isProccessIpCookie", "true").ToBoolTry();
+                        bool isProccessIpCookie = Global.SettingValue("isProccessIpCookie", "true").ToBoolTry();
                         if (isProccessIpCookie && dicCookieMcRequest.ContainsKey(cookieID))
                         {
                             string dicCookieMcResponseStrPattern = @"\r\nSet-Cookie:[\s]*(?<key>[^=,;\r\n\s]+)=(?<value>[^=,;\r\n\s]+)";
@@ -1422,7 +1422,7 @@ namespace NetCommClient.VirtualDriver
                         }
 
                     }
-                    bool isProccessHtmlSetCookie = Global.FileKeyValueEx11("isProccessHtmlSetCookie", "true").ToBoolTry();
+                    bool isProccessHtmlSetCookie = Global.SettingValue("isProccessHtmlSetCookie", "true").ToBoolTry();
                     if(isProccessHtmlSetCookie && dicCookieMcRequest.ContainsKey(cookieID))
                     {
                         string requestCookies = dicCookieMcRequest[cookieID];
@@ -1486,16 +1486,16 @@ namespace NetCommClient.VirtualDriver
         private List<Group> SpeedUpMatches(string cacheFileTypePattern, List<string> fileTypeList, string hostPath, string hostname, ref string txtResult, string regex, bool isAllFileTypes = false, bool isSkipScriptContent = false)
         {
             List<Group> scriptGroups = null;
-            string regexNoSpeedUp = Global.FileKeyValueEx11("regexNoSpeedUpKeyNameList", "^(title)$");
+            string regexNoSpeedUp = Global.SettingValue("regexNoSpeedUpKeyNameList", "^(title)$");
             string regexNoSpeedUp2 = "";
-            regexNoSpeedUp2 = Global.FileKeyValueEx11("regexNoSpeedUpFileNameList2", @"(/inc/banner/banner\d\.jpg)$");
-            string patternNoSpeedUp3 = Global.FileKeyValueEx11("patternNoSpeedUpFileNameListHeader", "^(data:)");
-            int speedUpMinLength = Global.FileKeyValueEx11("speedUpMinLength", "4").ToIntTry();
-            bool isSpeedUpWithNoHttp = Global.FileKeyValueEx11("speedUpWithHasNoHttp", "true").ToBoolTry();
+            regexNoSpeedUp2 = Global.SettingValue("regexNoSpeedUpFileNameList2", @"(/inc/banner/banner\d\.jpg)$");
+            string patternNoSpeedUp3 = Global.SettingValue("patternNoSpeedUpFileNameListHeader", "^(data:)");
+            int speedUpMinLength = Global.SettingValue("speedUpMinLength", "4").ToIntTry();
+            bool isSpeedUpWithNoHttp = Global.SettingValue("speedUpWithHasNoHttp", "true").ToBoolTry();
             if (isSkipScriptContent)
             {
                 scriptGroups = new List<Group>();
-                string scriptPattern = Global.FileKeyValueEx11("scriptPattern", @"<(script|textarea)[^>]*?>(?<content>[\w\W]*?)</(script|textarea)>");
+                string scriptPattern = Global.SettingValue("scriptPattern", @"<(script|textarea)[^>]*?>(?<content>[\w\W]*?)</(script|textarea)>");
                 MatchCollection matchScript1 = System.Text.RegularExpressions.Regex.Matches(txtResult, scriptPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 foreach (Match item in matchScript1)
                 {

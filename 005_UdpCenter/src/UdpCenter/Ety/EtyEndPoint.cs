@@ -347,7 +347,7 @@ namespace UdpCenter.Ety
                     }
                     if (b9)
                     {
-                        pcu.packetAmountK = Global.FileKeyValueEx11("lanpacketAmountK", "25").ToIntTry();
+                        pcu.packetAmountK = Global.SettingValue("lanpacketAmountK", "25").ToIntTry();
                     }
                     
                 }

@@ -241,7 +241,7 @@ namespace UdpCenter.UdpLibVisitor
 
                         if (LanIpTrans)
                         {
-                            p2pEty.srcUser.packetAmountK = NetComm.Global.FileKeyValueEx11("lanpacketAmountK", "25").ToIntTry();
+                            p2pEty.srcUser.packetAmountK = NetComm.Global.SettingValue("lanpacketAmountK", "25").ToIntTry();
                         }
 
                         WriteHeadMsg(p2pEty, string.Format("P2P穿透成功" + serverIp));
