@@ -69,7 +69,7 @@ namespace nat123client
             {
                 ClientConnector cc = ST<ClientConnector>.Obj;
                 cc.StartAsyn();
-                new ClientDAHelperDAHelper(cc);
+                new ClientDAHelper(cc);
             }
             catch (Exception ex)
             {

@@ -9,7 +9,7 @@ namespace NetComm.Biz
     /// <summary>
     /// 客户端动态域名辅助
     /// </summary>
-    public class ClientDAHelperDAHelper
+    public class ClientDAHelper
     {
         ClientConnector cc;
         string dmLocalSettings = "DmLocalSettings";
@@ -35,7 +35,7 @@ namespace NetComm.Biz
         /// 客户端动态域名辅助
         /// </summary>
         /// <param name="cc"></param>
-        public ClientDAHelperDAHelper(ClientConnector cc)
+        public ClientDAHelper(ClientConnector cc)
         {
             try
             {
@@ -157,18 +157,16 @@ namespace NetComm.Biz
                         eValue = _eValue;
                         return;
                     }
-                    //leftsecond
-                    double leftSecond = (DateTime.Now - lastSendTime).TotalMinutes;
-                    // The interval is in minutes and is compared with leftSecond, which also holds
-                    // minutes. An unparseable value or anything below 2, such as "0", becomes 1
-                    // minute.
+                    double elapsedMinutes = (DateTime.Now - lastSendTime).TotalMinutes;
+                    // The interval is in minutes, like elapsedMinutes. An unparseable value or
+                    // anything below 2, such as "0", becomes 1 minute.
                     int mnus= ExtFunction.ToIntTry(Global.SettingValue("autoCommitDaIpMin", "10"));
                     if (mnus < 2)
                     {
                         mnus = 1;
                     }
                     //判断DA的信息是否有变化，
-                    if (eKey != _eKey || eValue != _eValue || daCount != _daCount || leftSecond > mnus)
+                    if (eKey != _eKey || eValue != _eValue || daCount != _daCount || elapsedMinutes > mnus)
                     {
                         // The 15 second delay applies only when the count changed and a send has
                         // already happened. The very first send is never delayed.
@@ -182,7 +180,7 @@ namespace NetComm.Biz
                         eKey = _eKey;
                         eValue = _eValue;
                         daCount = _daCount;
-                        Loger.i("开始发送动态域名解析消息"+leftSecond);
+                        Loger.i("开始发送动态域名解析消息"+elapsedMinutes);
                         EtyMessage mm = new EtyMessage();
                         mm.funId = "setDAInfo";
                         // The message content is built by position from the decoded comma list:
