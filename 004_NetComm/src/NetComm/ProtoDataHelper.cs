@@ -127,7 +127,7 @@ namespace NetComm
             byte v = Convert.ToByte(rv ^ rv1);
             for (int i = 3; i < buf.Length - 2; i++)
             {
-                v = Convert.ToByte(v ^ Convert.ToByte(buf[i]));
+                v = Convert.ToByte(v ^ buf[i]);
             }
             return v;
         }
@@ -164,8 +164,7 @@ namespace NetComm
                 }
                 result.Append(sb1);
             }
-            byte[] data2 = ByteDataConverter.Instance.ConvertHexString2Bytes(result.ToString());
-            return data2;
+            return ByteDataConverter.Instance.ConvertHexString2Bytes(result.ToString());
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public object[] DecodeString(string hexString)

@@ -11,8 +11,7 @@ namespace NetComm
         [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] GetBytesByteMsgArray(string str)
         {
-            byte[] bytes = Nat123Encoding.Default.GetBytes(str);
-            return bytes;
+            return Nat123Encoding.Default.GetBytes(str);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -98,7 +97,7 @@ namespace NetComm
 
             for (int i = 2; i < message.Length; i++)
             {
-                checkSum = Convert.ToByte(checkSum ^ Convert.ToByte(message[i]));
+                checkSum = Convert.ToByte(checkSum ^ message[i]);
             }
 
             byte[] message2 = new byte[message.Length + 1];
@@ -138,7 +137,7 @@ namespace NetComm
                 StringBuilder sb = new StringBuilder("创建下发消息");
                 foreach (var one in finalBuf)
                 {
-                    sb.Append(((byte)one).ToString("X2"));
+                    sb.Append(one.ToString("X2"));
                 }
                 Loger.d(devNum, sb.ToString());
             }

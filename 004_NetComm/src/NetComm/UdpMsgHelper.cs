@@ -21,7 +21,7 @@ namespace NetComm
             //'#nat123#'+协议指令+'#nat123#'+信号+序列号+'#nat123#'+设备号+'#nat123#'+功能代码+'#nat123#'+时间戳(格式为 201601140856001-15位数字格式)+'#nat123#'+参数1(+#nat123#+参数2+#nat123#+......）
             StringBuilder sb = new StringBuilder();
             sb.Append("#nat123#");
-            sb.Append(((byte)(tailHeader[0])).ToString("X2") + ((byte)(tailHeader[1])).ToString("X2"));
+            sb.Append(tailHeader[0].ToString("X2") + tailHeader[1].ToString("X2"));
             sb.Append("#nat123#");
             sb.Append(sendSN);
             sb.Append("#nat123#");
