@@ -101,10 +101,10 @@ namespace NetComm
                 var ss = "";
                 // useIpIndex selects a preferred entry; out of range or unparsable values skip to
                 // the scan.
-                var etr = a.useIpIndex.ToIntTry();
-                if (etr >= 0 && etr < ads.Length)
+                var ipIndex = a.useIpIndex.ToIntTry();
+                if (ipIndex >= 0 && ipIndex < ads.Length)
                 {
-                    var ip = ads[etr].Replace("http://", "");
+                    var ip = ads[ipIndex].Replace("http://", "");
                     var idx1 = ip.IndexOf(":");
                     if (idx1 > 0)
                     {
@@ -112,8 +112,8 @@ namespace NetComm
                     }
                     if (onlineIpList.Contains(ip))
                     {
-                        speedUpIp = ads[etr];
-                        result = ads[etr];
+                        speedUpIp = ads[ipIndex];
+                        result = ads[ipIndex];
                         return result;
                     }
                 }
