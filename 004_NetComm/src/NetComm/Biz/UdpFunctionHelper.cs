@@ -55,8 +55,7 @@ public class UdpFunctionHelper
         try{
         // The result is marker + data + marker.
         var o1 = ByteHelper.Instance.Concat(_splitBytes, bts);
-        var o2 =ByteHelper.Instance.Concat(o1, _splitBytes);
-        bts = o2;
+        bts =ByteHelper.Instance.Concat(o1, _splitBytes);
         } catch(Exception ex)
         {
             Loger.e("UdpFunctionHelper.AddSplit出错",ex);
@@ -144,8 +143,8 @@ public class UdpFunctionHelper
     p.WaitForExit();
     // The trailing space stops port 80 from matching ":8080"; a port bound on every address
     // (0.0.0.0) is open for ip too.
-    var i = ouput.IndexOf(" "+ip+":"+port + " ") >=0 || ouput.IndexOf(" 0.0.0.0:"+port + " ") >=0;
-    if(i)
+    var isOpen = ouput.IndexOf(" "+ip+":"+port + " ") >=0 || ouput.IndexOf(" 0.0.0.0:"+port + " ") >=0;
+    if(isOpen)
     {
         return true;
     }
