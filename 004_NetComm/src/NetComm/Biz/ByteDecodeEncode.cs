@@ -31,8 +31,7 @@ namespace NetComm.Biz
         /// </summary>
         public static void  Compress(ref byte[] bts)
         {
-            var bRes = ByteSerial.Compress(bts);
-            bts = bRes;
+            bts = ByteSerial.Compress(bts);
         }
 
         /// <summary>
@@ -43,8 +42,7 @@ namespace NetComm.Biz
         /// <returns></returns>
         public static void Decompress(ref byte[] bts)
         {
-            var bRes = ByteSerial.Decompress(bts, false);
-            bts = bRes;
+            bts = ByteSerial.Decompress(bts, false);
         }
 
 
@@ -55,9 +53,8 @@ namespace NetComm.Biz
         /// </summary>
         public static List<byte[]> SplitBytes(byte[] bytes)
         {
-            var acceptZip = true;
-            acceptZip = ExtFunction.ToBoolTry(ExtFunction.FileKeyValueEx("开启分包功能", "false"));
-            if (acceptZip)
+            var isSplitEnabled = ExtFunction.ToBoolTry(ExtFunction.FileKeyValueEx("开启分包功能", "false"));
+            if (isSplitEnabled)
             {
                 return SplitBytesForce(bytes);
             }
