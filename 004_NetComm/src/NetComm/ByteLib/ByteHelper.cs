@@ -283,8 +283,7 @@ namespace NetComm.ByteLib
                 loc++;
             }
 
-            byte[] result = newbts.ToArray();
-            return result;
+            return newbts.ToArray();
         }
         #endregion
 
@@ -353,8 +352,7 @@ namespace NetComm.ByteLib
         public byte[] RemoveEnds(byte[] bts1, byte[] bts2)
         {
             int index = LastIndexOf(bts1, bts2);
-            byte[] bResult = Remove(bts1, index);
-            return bResult;
+            return Remove(bts1, index);
         }
 
         /// <summary>
@@ -421,14 +419,14 @@ namespace NetComm.ByteLib
                 bts2 = StaticByteText.Instance.GetByName("\r\n\r\n");
             }
 
-            List<byte[]> bytesss = new List<byte[]>();
-            List<byte> bytesss12 = new List<byte>();
+            List<byte[]> parts = new List<byte[]>();
+            List<byte> partBytes = new List<byte>();
 
             bool everFoundBts2 = false;
 
             for (int i = 0; i < bts1.Length; i++)
             {
-                bytesss12.Add(bts1[i]);
+                partBytes.Add(bts1[i]);
                 bool find = true;
 
                 //只匹配第一次出现的结尾符（请求头结尾）
@@ -459,28 +457,28 @@ namespace NetComm.ByteLib
                 }
 
                 //找到匹配项会打包先发走，缓冲区满了也会打包先发送。
-                if (find || bytesss12.Count >= maxSize)
+                if (find || partBytes.Count >= maxSize)
                 {
                     if (find)
                     {
                         for (int j = 1; j < bts2.Length; j++)
                         {
-                            bytesss12.Add(bts2[j]);
+                            partBytes.Add(bts2[j]);
                         }
                         i += bts2.Length - 1;
                     }
 
-                    bytesss.Add(bytesss12.ToArray());
-                    bytesss12 = new List<byte>();
+                    parts.Add(partBytes.ToArray());
+                    partBytes = new List<byte>();
                 }
             }
 
-            if (bytesss12.Count >= 0)
+            if (partBytes.Count >= 0)
             {
-                bytesss.Add(bytesss12.ToArray());
+                parts.Add(partBytes.ToArray());
             }
 
-            return bytesss;
+            return parts;
         }
         #endregion
 
@@ -516,13 +514,13 @@ namespace NetComm.ByteLib
         /// 起止的索引位置
         /// </summary>
         /// <param name="bytes"></param>
-        public byte[] RemoveStartEnd(byte[] bytes, int acceptZipIndex, int acceptZipIndexEnd)
+        public byte[] RemoveStartEnd(byte[] bytes, int indexStart, int indexEnd)
         {
             List<byte> bytes1 = new List<byte>();
 
             for (int i = 0; i < bytes.Length; i++)
             {
-                if (i >= acceptZipIndex && i < acceptZipIndexEnd)
+                if (i >= indexStart && i < indexEnd)
                 {
                 }
                 else
@@ -588,12 +586,11 @@ namespace NetComm.ByteLib
         /// <param name="bytes"></param>
         public byte[] GetStartEndByLength(byte[] bytes, int start, int length)
         {
-            int acceptZipIndex, acceptZipIndexEnd;
-            acceptZipIndex = start;
-            acceptZipIndexEnd = start + length;
+            int indexStart, indexEnd;
+            indexStart = start;
+            indexEnd = start + length;
 
-            var bResult =  GetStartEndByIndex( bytes,  acceptZipIndex,  acceptZipIndexEnd);
-            return bResult;
+            return GetStartEndByIndex( bytes,  indexStart,  indexEnd);
 
         }
 
@@ -602,17 +599,17 @@ namespace NetComm.ByteLib
         /// 起止的索引位置
         /// </summary>
         /// <param name="bytes"></param>
-        public byte[] GetStartEndByIndex(byte[] bytes, int acceptZipIndex, int acceptZipIndexEnd)
+        public byte[] GetStartEndByIndex(byte[] bytes, int indexStart, int indexEnd)
         {
             var bResult = new byte[0];
 
-            if (acceptZipIndex >= 0)
+            if (indexStart >= 0)
             {
                 var bytes1 = new List<byte>();
 
-                for (int i = acceptZipIndex; i < bytes.Length && i < acceptZipIndexEnd; i++)
+                for (int i = indexStart; i < bytes.Length && i < indexEnd; i++)
                 {
-                    if (i >= acceptZipIndex && i < acceptZipIndexEnd)
+                    if (i >= indexStart && i < indexEnd)
                     {
                         bytes1.Add(bytes[i]);
                     }
@@ -643,8 +640,7 @@ namespace NetComm.ByteLib
             var list = bytes.ToList();
             list.InsertRange(index, bytesForInsert);
 
-            var bNewBytes = list.ToArray();
-            return bNewBytes;
+            return list.ToArray();
         }
         #endregion
 
