@@ -34,18 +34,18 @@ namespace NetComm.ByteLib
                         encode = Encoding.UTF8;
                     }
 
-                    byte[] btsGet1 = encode.GetBytes(name);
+                    byte[] nameBytes = encode.GetBytes(name);
                     if (isEncode)
                     {
-                        for (int i = 0; i < btsGet1.Length; i++)
+                        for (int i = 0; i < nameBytes.Length; i++)
                         {
-                            btsGet1[i] = (byte)(~btsGet1[i]);
+                            nameBytes[i] = (byte)(~nameBytes[i]);
 
                         }
                     }
-                    dictionaryBytes.Add(name + addencode, btsGet1);
+                    dictionaryBytes.Add(name + addencode, nameBytes);
 
-                    return btsGet1;
+                    return nameBytes;
                 }
                 else
                 {
