@@ -17,8 +17,7 @@ namespace NetComm.Cache
         public byte[] CheckCache(string fileFullPath, byte[] modifyTime, byte[] etags)
         {
             // Always null, so every lookup behaves as a cache miss.
-            byte[] rebts = null;
-            return rebts;
+            return null;
         }
         public void SaveFileCache(string fileFullPath, byte[] modifyTime, byte[] etags, byte[] datas)
         {
