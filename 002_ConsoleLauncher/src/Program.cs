@@ -73,7 +73,7 @@ namespace ConsoleLauncher
                         }
                     }
                 }
-                ab = string.Format("nat123linux{0}", AppInfo.VersionInfo.t);
+                ab = string.Format("nat123linux{0}", AppInfo.VersionInfo.text);
                 System.Console.WriteLine("Thank you for using " + ab);
                 while (!i)
                 {
@@ -116,7 +116,7 @@ namespace ConsoleLauncher
                     ao = !i;
                     if (ao)
                     {
-                        ab = string.Format("nat123linux{0}", AppInfo.VersionInfo.t);
+                        ab = string.Format("nat123linux{0}", AppInfo.VersionInfo.text);
                         System.Console.WriteLine("press any key to Continue...");
                         System.Console.ReadKey();
                         System.Console.Clear();

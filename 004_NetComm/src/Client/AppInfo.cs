@@ -12,7 +12,7 @@ namespace nat123client
             /// <summary>
             /// 版本文字
             /// </summary>
-            public static string t = BizCommonFunction.version;
+            public static string text = BizCommonFunction.version;
         }
     }
 }

@@ -16,7 +16,7 @@ namespace nat123client
             {
                 Loger.LogPath = Common.StartUpPath;
                 KeyValueDal.CheckDir(true);
-                Loger.i("程序启动" + AppInfo.VersionInfo.t);
+                Loger.i("程序启动" + AppInfo.VersionInfo.text);
                 ST<ClientConnector>.Obj.StartAsyn();
             }
             catch (Exception ex)
