@@ -55,7 +55,7 @@ namespace ConsoleLauncher
                         }
                     }
                 }
-                versionName = string.Format("nat123linux{0}", AppInfo.VersionInfo.t);
+                versionName = string.Format("nat123linux{0}", AppInfo.VersionInfo.text);
                 System.Console.WriteLine("Thank you for using " + versionName);
                 while (!isLogin)
                 {
@@ -92,7 +92,7 @@ namespace ConsoleLauncher
                     }
                     if (!isLogin)
                     {
-                        versionName = string.Format("nat123linux{0}", AppInfo.VersionInfo.t);
+                        versionName = string.Format("nat123linux{0}", AppInfo.VersionInfo.text);
                         System.Console.WriteLine("press any key to Continue...");
                         System.Console.ReadKey();
                         System.Console.Clear();
