@@ -1,6 +1,6 @@
 using System.Text;
 using NetComm.PureTcp;
-using NetCommClient.SB5po5PotTQcgDPiVX;
+using NetCommClient;
 using NetCommClient.VirtualDriver;
 using Xunit;
 
@@ -39,7 +39,7 @@ namespace NetComm.Tests
         {
             var post = Request("site.example",
                 "POST /shop/item.html?id=3&u=/x/y HTTP/1.1\r\nHost: 127.0.0.1:5000\r\nCookie: a=1; b=2\r\nContent-Length: 7\r\n\r\nname=ab").mss;
-            Assert.Equal(D4HmM3BwZIqpMIkSNp.POST, post.dh);
+            Assert.Equal(RequestMethod.POST, post.dh);
             // The path is the folder part: the file name and the query are cut off.
             Assert.Equal("/shop", post.SspUX8ho4);
             Assert.Equal(".html", post.BECWD4UYV);
@@ -49,7 +49,7 @@ namespace NetComm.Tests
             Assert.Equal("a=1; b=2", post.ygoGwhUax.Trim());
 
             var get = Request("", "GET /js/app.js?v=1.2 HTTP/1.1\r\nHost:  127.0.0.1:5000 \r\n\r\n").mss;
-            Assert.Equal(D4HmM3BwZIqpMIkSNp.GET, get.dh);
+            Assert.Equal(RequestMethod.GET, get.dh);
             Assert.Equal("/js", get.SspUX8ho4);
             // A dot after the '?' is not taken as the extension.
             Assert.Equal(".js", get.BECWD4UYV);

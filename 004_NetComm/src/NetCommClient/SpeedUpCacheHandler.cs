@@ -253,7 +253,7 @@ namespace NetCommClient
                             // The key is read twice with different defaults: "-1" turns the
                             // redirect off, and the same value must also parse as true through
                             // ToBoolTry. Only the default response type is redirected.
-                            if (is80WebRedirectType != "-1" && Global.FileKeyValueEx11("is80WebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp))
+                            if (is80WebRedirectType != "-1" && Global.FileKeyValueEx11("is80WebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(RequestMethod))
                             {
                                 string path = requestPath;
                                 // Only 200 responses are redirected; other statuses fall through
@@ -413,7 +413,7 @@ namespace NetCommClient
                 {
                     string isSpeedUpWebRedirectType = Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "HTTP/1.1 301 Moved fornat123a80");
                     //判断是否开启301重定向
-                    if (isSpeedUpWebRedirectType != "-1" && Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp))
+                    if (isSpeedUpWebRedirectType != "-1" && Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(RequestMethod))
                     {
                         string path = requestPath;
                         if (ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.1 200", null, false)) || ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.0 200", null, false)))

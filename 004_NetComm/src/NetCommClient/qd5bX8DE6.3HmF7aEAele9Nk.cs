@@ -10,7 +10,7 @@ namespace NetCommClient
     /// </summary>
     class ResponseHeadInfo
     {
-        public SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp ResponseType;
+        public RequestMethod ResponseType;
         /// <summary>
         /// Stays 0 when no length is declared, so a request with only a header counts as complete
         /// as soon as its terminator arrives.

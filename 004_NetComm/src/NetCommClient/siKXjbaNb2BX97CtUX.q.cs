@@ -11,7 +11,7 @@ namespace NetCommClient.siKXjbaNb2BX97CtUX
         //--------------------请求
         public byte[] NOdTH6x6x = new byte[0];
         public byte[] WU7yFuuXo = new byte[0];
-        public SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp dh;
+        public RequestMethod dh;
         public byte[] di = new byte[0];
         public byte[] cIIYCRPLk = new byte[0];
         public string SspUX8ho4;

@@ -63,15 +63,15 @@ namespace NetCommClient.VirtualDriver
                 #region 请求类型
                 if (byteFun.Compare(firstLine[0], this.sbt.GetByName("GET")))
                 {
-                    mss.dh = SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp.GET;
+                    mss.dh = RequestMethod.GET;
                 }
                 else if(byteFun.Compare(firstLine[0], this.sbt.GetByName("POST")))
                 {
-                    mss.dh = SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp.POST; 
+                    mss.dh = RequestMethod.POST; 
                 }
                 else
                 {
-                    mss.dh = SB5po5PotTQcgDPiVX.D4HmM3BwZIqpMIkSNp.Other;
+                    mss.dh = RequestMethod.Other;
                 }
                 #endregion
 

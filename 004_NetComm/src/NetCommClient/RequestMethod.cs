@@ -1,9 +1,9 @@
-namespace NetCommClient.SB5po5PotTQcgDPiVX
+namespace NetCommClient
 {
     /// <summary>
     /// 请求类型
     /// </summary>
-    public enum D4HmM3BwZIqpMIkSNp
+    public enum RequestMethod
     {
         GET,
         POST,
