@@ -16,7 +16,7 @@ namespace NetCommClient
     class SpeedUpCacheHandler
     {
         private bool isProcessing = false;//是否处理输入数据
-        private siKXjbaNb2BX97CtUX.q responseInfo = null;
+        private HttpMessageInfo responseInfo = null;
         int requestCount = 0;
         InPureClientUser clientUser;
         HttpCacheProcessor headerClient;

@@ -27,7 +27,7 @@ namespace NetCommClient.VirtualDriver
         private static Dictionary<string, Dictionary<string, string>> dicCookieMcResponse = new Dictionary<string, Dictionary<string, string>>();
         private static object cookieHash = new object();
         //--------------------成对信息缓存
-        public siKXjbaNb2BX97CtUX.q mss = new siKXjbaNb2BX97CtUX.q();
+        public HttpMessageInfo mss = new HttpMessageInfo();
         private NetComm.ByteLib.ByteHelper byteFun = NetComm.ByteLib.ByteHelper.Instance; //加速引擎类
         private NetComm.ByteLib.StaticByteText sbt = StaticByteText.Instance;//加速引擎用静态类
         private bool isSetCookie = false; //是否是第一次访问的标记

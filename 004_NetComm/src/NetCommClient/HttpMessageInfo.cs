@@ -1,12 +1,12 @@
 using System;
 using System.Text;
 
-namespace NetCommClient.siKXjbaNb2BX97CtUX
+namespace NetCommClient
 {
     /// <summary>
     /// HttpCacheProcessor解析出的请求与响应（字段按其用法）
     /// </summary>
-    public class q
+    public class HttpMessageInfo
     {
         //--------------------请求
         public byte[] NOdTH6x6x = new byte[0];
