@@ -155,7 +155,7 @@ namespace NetCommClient
                     }else
                     {
                         // The header is parsed only once per buffered request so that
-                        // responseInfo.TFRahPYn0 stays fixed while later frames arrive.
+                        // responseInfo.requestContentLength stays fixed while later frames arrive.
                         if (!isHeaderParsed)
                         {
                             headerClient.analyseRequest(ref info);
@@ -163,7 +163,7 @@ namespace NetCommClient
                             isHeaderParsed = true;
                         }
                         //如果收到的数据长度大于这个长度说明收到数据体就不再接收了
-                        if (info.Length - posEnd-4 < responseInfo.TFRahPYn0) { retRet = true; }
+                        if (info.Length - posEnd-4 < responseInfo.requestContentLength) { retRet = true; }
                         else { Loger.d("已完整:" + text); retRet = false;}
                     }
                     
@@ -253,7 +253,7 @@ namespace NetCommClient
                             // The key is read twice with different defaults: "-1" turns the
                             // redirect off, and the same value must also parse as true through
                             // ToBoolTry. Only the default response type is redirected.
-                            if (is80WebRedirectType != "-1" && Global.FileKeyValueEx11("is80WebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(RequestMethod))
+                            if (is80WebRedirectType != "-1" && Global.FileKeyValueEx11("is80WebRedirectType", "true").ToBoolTry() && responseInfo.requestMethod == default(RequestMethod))
                             {
                                 string path = requestPath;
                                 // Only 200 responses are redirected; other statuses fall through
@@ -275,10 +275,10 @@ namespace NetCommClient
                                         {
 
                                             bool isFile = false;
-                                            if (!this.responseInfo.BECWD4UYV.IsEmpty())
+                                            if (!this.responseInfo.fileExtension.IsEmpty())
                                             {
                                                 string regFile = Global.FileKeyValueEx11("redirectFileExtNamePattern", @"\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpeg|jpg|png|bmp|gif|ico|pdf|tar|rm|avi|mp3|mp4|flv|swf|mid|mdf|mov|mpg|gz|tif|psd|tar|gz|bz2|tgz|z|jar|apk|wav|rmvb|mpg|ppt|wma|wmv)$");
-                                                if (Regex.IsMatch(this.responseInfo.BECWD4UYV, regFile, RegexOptions.IgnoreCase))
+                                                if (Regex.IsMatch(this.responseInfo.fileExtension, regFile, RegexOptions.IgnoreCase))
                                                 {
                                                     isFile = true;
                                                 }
@@ -315,7 +315,7 @@ namespace NetCommClient
                                                     // disabled.
                                                     if (notRedFileName.Length > 2)
                                                     {
-                                                        if (Regex.IsMatch(this.responseInfo.BECWD4UYV, notRedFileName, RegexOptions.IgnoreCase))
+                                                        if (Regex.IsMatch(this.responseInfo.fileExtension, notRedFileName, RegexOptions.IgnoreCase))
                                                         {
                                                             isNotRed = true;//根据类型不重定向
                                                         }
@@ -331,7 +331,7 @@ namespace NetCommClient
                                                             if (maxFileLength > 0 && maxFileLength < 20000)
                                                             {
                                                                 string net123ImageCodeExtensionEx = Global.FileKeyValueEx11("imageCodeFileExtNamePattern", @"\.(jsp|aspx|php|asp|ashx)$");
-                                                                if (Regex.IsMatch(this.responseInfo.BECWD4UYV, net123ImageCodeExtensionEx, RegexOptions.IgnoreCase))
+                                                                if (Regex.IsMatch(this.responseInfo.fileExtension, net123ImageCodeExtensionEx, RegexOptions.IgnoreCase))
                                                                 {
                                                                     string cc = "\r\nContent-Length: (?<length>\\d+)";
                                                                     Match mcc = Regex.Match(strCacheFile, cc, RegexOptions.IgnoreCase);
@@ -413,7 +413,7 @@ namespace NetCommClient
                 {
                     string isSpeedUpWebRedirectType = Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "HTTP/1.1 301 Moved fornat123a80");
                     //判断是否开启301重定向
-                    if (isSpeedUpWebRedirectType != "-1" && Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "true").ToBoolTry() && responseInfo.dh == default(RequestMethod))
+                    if (isSpeedUpWebRedirectType != "-1" && Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "true").ToBoolTry() && responseInfo.requestMethod == default(RequestMethod))
                     {
                         string path = requestPath;
                         if (ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.1 200", null, false)) || ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.0 200", null, false)))
@@ -422,10 +422,10 @@ namespace NetCommClient
                             if (!path.IsEmpty())
                             {
                                 bool isFile = false;
-                                if (!responseInfo.BECWD4UYV.IsEmpty())
+                                if (!responseInfo.fileExtension.IsEmpty())
                                 {
                                     string regFile = Global.FileKeyValueEx11("redirectFileExtNamePattern", @"\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpeg|jpg|png|bmp|gif|ico|pdf|tar|rm|avi|mp3|mp4|flv|swf|mid|mdf|mov|mpg|gz|tif|psd)$");
-                                    if (Regex.IsMatch(responseInfo.BECWD4UYV, regFile, RegexOptions.IgnoreCase))
+                                    if (Regex.IsMatch(responseInfo.fileExtension, regFile, RegexOptions.IgnoreCase))
                                     {
                                         isFile = true;
                                     }
@@ -469,7 +469,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
                             // Archives and office files are matched against the file path and sent
                             // on without waiting for the body to complete.
                             string net123xxx = Global.FileKeyValueEx11("regexDirectSendFileTypes", (@"(exe|rar|iso|zip|doc|xls|docx|xlsx)$"));
-                            if (Regex.IsMatch(responseInfo.rG78KOGEo.ToStringTry(), net123xxx, RegexOptions.IgnoreCase))
+                            if (Regex.IsMatch(responseInfo.pathAndQuery.ToStringTry(), net123xxx, RegexOptions.IgnoreCase))
                             {
                                 is1kAnd2kByte = true;
                                 Loger.d("直接发送");

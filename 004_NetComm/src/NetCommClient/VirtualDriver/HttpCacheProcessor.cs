@@ -52,35 +52,35 @@ namespace NetCommClient.VirtualDriver
                 DateTime s = DateTime.Now;
                 #region 分割出协议头部分和内容部分
                 List<byte[]> protocalLevel1 = byteFun.Split(inBuff, this.sbt.GetByName("\r\n\r\n"), 2);
-                mss.NOdTH6x6x = protocalLevel1[0];
+                mss.requestHeaderBytes = protocalLevel1[0];
                 if (protocalLevel1.Count >= 2)
                 {
-                    mss.WU7yFuuXo = protocalLevel1[1];
+                    mss.requestBodyBytes = protocalLevel1[1];
                 }
-                List<byte[]> reqHeaderList = byteFun.Split(mss.NOdTH6x6x, this.sbt.GetByName("\r\n"));//协议头列表
+                List<byte[]> reqHeaderList = byteFun.Split(mss.requestHeaderBytes, this.sbt.GetByName("\r\n"));//协议头列表
                 List<byte[]> firstLine = byteFun.Split(reqHeaderList[0], this.sbt.GetByName(" "), 3);//第一行
                 #endregion
                 #region 请求类型
                 if (byteFun.Compare(firstLine[0], this.sbt.GetByName("GET")))
                 {
-                    mss.dh = RequestMethod.GET;
+                    mss.requestMethod = RequestMethod.GET;
                 }
                 else if(byteFun.Compare(firstLine[0], this.sbt.GetByName("POST")))
                 {
-                    mss.dh = RequestMethod.POST; 
+                    mss.requestMethod = RequestMethod.POST; 
                 }
                 else
                 {
-                    mss.dh = RequestMethod.Other;
+                    mss.requestMethod = RequestMethod.Other;
                 }
                 #endregion
 
                 #region 路径处理
                 byte[] cut = byteFun.RemoveEnds(firstLine[1], this.sbt.GetByName("?")); //去除问号后的查询字符串,以获取实际资源路径
-                mss.di = byteFun.RemoveEnds(cut, this.sbt.GetByName("/")); //仅去除最后的斜线结尾,方便与配置做匹配
-                mss.cIIYCRPLk = firstLine[1];//包含?号查询字符的路径
-                mss.SspUX8ho4 = Encoding.UTF8.GetString(mss.di);
-                mss.rG78KOGEo = Encoding.UTF8.GetString(mss.cIIYCRPLk);
+                mss.folderPathBytes = byteFun.RemoveEnds(cut, this.sbt.GetByName("/")); //仅去除最后的斜线结尾,方便与配置做匹配
+                mss.pathAndQueryBytes = firstLine[1];//包含?号查询字符的路径
+                mss.folderPath = Encoding.UTF8.GetString(mss.folderPathBytes);
+                mss.pathAndQuery = Encoding.UTF8.GetString(mss.pathAndQueryBytes);
                 string lastStartName = Encoding.UTF8.GetString(firstLine[1]);
                 int lastIndexOfLine = lastStartName.LastIndexOf("/");
                 try
@@ -94,8 +94,8 @@ namespace NetCommClient.VirtualDriver
                             {
                                 lastIndexOfLine = i;//问号出现前的访问文件
                                 string minLocation = lastStartName.Remove(lastIndexOfLine);
-                                mss.di = Encoding.UTF8.GetBytes(minLocation);
-                                mss.SspUX8ho4 = minLocation;
+                                mss.folderPathBytes = Encoding.UTF8.GetBytes(minLocation);
+                                mss.folderPath = minLocation;
                                 break;
                             }
                         }
@@ -130,16 +130,16 @@ namespace NetCommClient.VirtualDriver
                         //--------
                         if (pointIndex > 0)
                         {
-                            mss.BECWD4UYV = tempStr.Substring(pointIndex);
-                            int extQuestionIndex = mss.BECWD4UYV.IndexOf("?");
+                            mss.fileExtension = tempStr.Substring(pointIndex);
+                            int extQuestionIndex = mss.fileExtension.IndexOf("?");
                             if (extQuestionIndex > 0)//此问题是这样的#/banner/banner.png?nt=999999
                             {
-                                mss.BECWD4UYV = mss.BECWD4UYV.Remove(extQuestionIndex);
+                                mss.fileExtension = mss.fileExtension.Remove(extQuestionIndex);
                             }
                         }
                         else
                         {
-                            mss.BECWD4UYV = "";
+                            mss.fileExtension = "";
                         }
                     }
                     catch (Exception e)
@@ -164,34 +164,34 @@ namespace NetCommClient.VirtualDriver
                             {
                                 if (byteFun.Contains(kvInfo[1], this.sbt.GetByName("gzip")))
                                 {
-                                    mss.EvrnMJrJQ = true;
+                                    mss.acceptsGzip = true;
                                 }
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("If-Modified-Since")))
                             {
                                 string modifiedSince = Encoding.UTF8.GetString(kvInfo[1]);
-                                mss.xBT7bZQav = modifiedSince.ToDateTimeTry();
+                                mss.ifModifiedSince = modifiedSince.ToDateTimeTry();
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("If-None-Match")))
                             {
-                                mss.dk = kvInfo[1];
+                                mss.ifNoneMatchBytes = kvInfo[1];
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("Content-Length")))
                             {
-                                mss.dj = kvInfo[1];
-                                mss.TFRahPYn0 = Encoding.UTF8.GetString(kvInfo[1]).ToIntTry();
+                                mss.requestContentLengthBytes = kvInfo[1];
+                                mss.requestContentLength = Encoding.UTF8.GetString(kvInfo[1]).ToIntTry();
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("Host")))
                             {
-                                mss.JqyRcYTHJ = kvInfo[1];
-                                mss.dl = Encoding.UTF8.GetString(mss.JqyRcYTHJ).Trim();
+                                mss.hostBytes = kvInfo[1];
+                                mss.host = Encoding.UTF8.GetString(mss.hostBytes).Trim();
                                 if (!_configItem.visitSiteName.IsEmpty())
-                                    mss.dl = _configItem.visitSiteName;
+                                    mss.host = _configItem.visitSiteName;
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("Cookie")))
                             {
-                                mss.dm = kvInfo[1];
-                                mss.ygoGwhUax = Encoding.UTF8.GetString(mss.dm);
+                                mss.cookieBytes = kvInfo[1];
+                                mss.cookie = Encoding.UTF8.GetString(mss.cookieBytes);
                             }
                         }
                     }
@@ -221,28 +221,28 @@ namespace NetCommClient.VirtualDriver
                 DateTime s = DateTime.Now;
                 string value = Encoding.UTF8.GetString(inBuff);
                 List<byte[]> protocalLevel1 = byteFun.Split(inBuff, this.sbt.GetByName("\r\n\r\n"), 2);
-                mss.NPAsEnn0Q = protocalLevel1[0];
+                mss.responseHeaderBytes = protocalLevel1[0];
                 if (protocalLevel1.Count >= 2)
                 {
-                    mss.xd4wrMJ58 = protocalLevel1[1];
+                    mss.responseBodyBytes = protocalLevel1[1];
                 }
-                List<byte[]> reqHeaderList = byteFun.Split(mss.NPAsEnn0Q, this.sbt.GetByName("\r\n"));//协议头列表
+                List<byte[]> reqHeaderList = byteFun.Split(mss.responseHeaderBytes, this.sbt.GetByName("\r\n"));//协议头列表
 
                 List<byte[]> firstLine = byteFun.Split(reqHeaderList[0], this.sbt.GetByName(" "), 3);//第一行
                 #endregion
                 #region 返回状态码
-                mss.XSE6q6SIs = firstLine[1];
+                mss.statusCodeBytes = firstLine[1];
                 if (byteFun.Compare(firstLine[1], this.sbt.GetByName("200")))
                 {
-                    mss.ds = true;
+                    mss.isOk = true;
                 }
                 else if (byteFun.Compare(firstLine[1], this.sbt.GetByName("304")))
                 {
-                    mss.TGNmxMkyP = true;
+                    mss.isNotModified = true;
                 }
                 else if (byteFun.Compare(firstLine[1], this.sbt.GetByName("404")))
                 {
-                    mss.dt = true;
+                    mss.isNotFound = true;
                 }
                 #endregion
                 #region 获取是否压缩参数
@@ -257,7 +257,7 @@ namespace NetCommClient.VirtualDriver
                             {
                                 if (byteFun.Contains(kvInfo[1], this.sbt.GetByName("gzip")))
                                 {
-                                    mss.AaIha5rI3 = true;
+                                    mss.isGzip = true;
                                 }
                             }
                         }
@@ -269,15 +269,15 @@ namespace NetCommClient.VirtualDriver
                 }
                 #endregion
                 #region 字节解压
-                if (mss.AaIha5rI3)
+                if (mss.isGzip)
                 {
-                    mss.xd4wrMJ58 = Melmeza.UitilityFrame.Tools.ByteSerial.Decompress(mss.xd4wrMJ58, true);
+                    mss.responseBodyBytes = Melmeza.UitilityFrame.Tools.ByteSerial.Decompress(mss.responseBodyBytes, true);
                 }
                 #endregion
                 string contentText = value;
-                if (mss.AaIha5rI3)
+                if (mss.isGzip)
                 {
-                    contentText = Encoding.UTF8.GetString(mss.xd4wrMJ58);
+                    contentText = Encoding.UTF8.GetString(mss.responseBodyBytes);
                 }
 
                 foreach (byte[] item in reqHeaderList)
@@ -291,52 +291,52 @@ namespace NetCommClient.VirtualDriver
                             {
                                 if (byteFun.Contains(kvInfo[1], this.sbt.GetByName("gzip")))
                                 {
-                                    mss.AaIha5rI3 = true;
+                                    mss.isGzip = true;
                                 }
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("Last-Modified")))
                             {
                                 string lastModified = Encoding.UTF8.GetString(kvInfo[1]);
-                                mss.dr = DateTime.Parse(lastModified);
+                                mss.lastModified = DateTime.Parse(lastModified);
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("ETag")))
                             {
-                                mss.NPnHa5wAu = kvInfo[1];
+                                mss.eTagBytes = kvInfo[1];
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("Content-Length")))
                             {
-                                mss.L9P9DtsrM = kvInfo[1];
-                                mss.P6kLcUrmJ = Encoding.UTF8.GetString(kvInfo[1]).ToIntTry();
+                                mss.responseContentLengthBytes = kvInfo[1];
+                                mss.responseContentLength = Encoding.UTF8.GetString(kvInfo[1]).ToIntTry();
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("Set-Cookie")) || byteFun.Compare(kvInfo[0], this.sbt.GetByName("Set-cookie")) || byteFun.Compare(kvInfo[0], this.sbt.GetByName("set-cookie")))
                             {
-                                mss.O0YPNVAQR = kvInfo[1];
-                                mss.S39A24igI = Encoding.UTF8.GetString(mss.O0YPNVAQR);
+                                mss.setCookieBytes = kvInfo[1];
+                                mss.setCookie = Encoding.UTF8.GetString(mss.setCookieBytes);
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("Transfer-Encoding")) || byteFun.Compare(kvInfo[0], this.sbt.GetByName("Transfer-encoding")) || byteFun.Compare(kvInfo[0], this.sbt.GetByName("transfer-encoding")))
                             {
                                 if (byteFun.Contains(kvInfo[1], this.sbt.GetByName("chunked")))
                                 {
-                                    mss.D3qxFTgXA = true;
+                                    mss.isChunked = true;
                                 }
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("Content-Disposition")) || byteFun.Compare(kvInfo[0], this.sbt.GetByName("Content-disposition")) || byteFun.Compare(kvInfo[0], this.sbt.GetByName("content-disposition")))
                             {
-                                mss.AImckNnH9 = true;
+                                mss.hasContentDisposition = true;
                             }
                             else if (byteFun.Compare(kvInfo[0], this.sbt.GetByName("Content-Type")) || byteFun.Compare(kvInfo[0], this.sbt.GetByName("Content-type")) || byteFun.Compare(kvInfo[0], this.sbt.GetByName("content-type")))
                             {
-                                mss.dp = kvInfo[1];
-                                string contentType = Encoding.UTF8.GetString(mss.dp);
-                                if (byteFun.Contains(mss.dp, this.sbt.GetByName("text/html")))
+                                mss.contentTypeBytes = kvInfo[1];
+                                string contentType = Encoding.UTF8.GetString(mss.contentTypeBytes);
+                                if (byteFun.Contains(mss.contentTypeBytes, this.sbt.GetByName("text/html")))
                                 {
-                                    mss.ECwoWcUod = true;
+                                    mss.isHtml = true;
                                 }
-                                else if (byteFun.Contains(mss.dp, this.sbt.GetByName("text/css")))
+                                else if (byteFun.Contains(mss.contentTypeBytes, this.sbt.GetByName("text/css")))
                                 {
-                                    mss.XW8Kn1Fym = true;
+                                    mss.isCss = true;
                                 }
-                                if (mss.ECwoWcUod || mss.XW8Kn1Fym)
+                                if (mss.isHtml || mss.isCss)
                                 {
                                     try
                                     {
@@ -374,7 +374,7 @@ namespace NetCommClient.VirtualDriver
                                         }
                                         else
                                         {
-                                            string testText = System.Text.Encoding.GetEncoding(headerCharset).GetString(mss.xd4wrMJ58);
+                                            string testText = System.Text.Encoding.GetEncoding(headerCharset).GetString(mss.responseBodyBytes);
                                             string errorChars = Global.FileKeyValueEx11("errorEncodeChars", "��,锟斤,");
                                             List<string> errorCharList = errorChars.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                                             foreach (string gj in errorCharList)
@@ -395,8 +395,8 @@ namespace NetCommClient.VirtualDriver
                                         if (!charset.IsEmpty())
                                         {
                                             Loger.d("最终使用" + charset);
-                                            mss.F5kNvtNsv = System.Text.Encoding.GetEncoding(charset);
-                                            mss.kqcf6SMvi = true;
+                                            mss.responseEncoding = System.Text.Encoding.GetEncoding(charset);
+                                            mss.isEncodingKnown = true;
                                         }
                                         else
                                         {
@@ -409,21 +409,21 @@ namespace NetCommClient.VirtualDriver
                                     }
 
                                 }
-                                if (mss.ECwoWcUod || mss.XW8Kn1Fym)
+                                if (mss.isHtml || mss.isCss)
                                 {
-                                    if (!mss.kqcf6SMvi && Global.FileKeyValueEx11("autoTestEncodingWhenUnknown", true.ToString()).ToBoolTry())
+                                    if (!mss.isEncodingKnown && Global.FileKeyValueEx11("autoTestEncodingWhenUnknown", true.ToString()).ToBoolTry())
                                     {
                                         try
                                         {
-                                            byte[] bytes = mss.xd4wrMJ58;
+                                            byte[] bytes = mss.responseBodyBytes;
                                             if (ST<Utf8Validation.Utf8Validator>.Obj.ContainsHighBitByte(bytes))
                                             {
                                                 bool isUtf8;
                                                 bool isUtf8Test = ST<Utf8Validation.Utf8Validator>.Obj.ValidateUtf8(bytes, out isUtf8);
                                                 if (isUtf8Test && isUtf8)//utf8-nobom
                                                 {
-                                                    mss.F5kNvtNsv = Encoding.UTF8;
-                                                    mss.kqcf6SMvi = true;
+                                                    mss.responseEncoding = Encoding.UTF8;
+                                                    mss.isEncodingKnown = true;
                                                     Loger.d("ByteLib.EncodingTester获得了utf8编码");
                                                 }
                                                 else
@@ -432,20 +432,20 @@ namespace NetCommClient.VirtualDriver
                                                     bool gbkTest2 = ST<Utf8Validation.Utf8Validator>.Obj.ValidateDoubleByteLayout(bytes, out gbk2);
                                                     if (gbkTest2 && gbk2)
                                                     {
-                                                        mss.F5kNvtNsv = Encoding.GetEncoding("gbk");
-                                                        mss.kqcf6SMvi = true;
+                                                        mss.responseEncoding = Encoding.GetEncoding("gbk");
+                                                        mss.isEncodingKnown = true;
                                                         Loger.d("ByteLib.EncodingTester获得了gbk编码");
                                                     }
                                                     else
                                                     {
-                                                        Loger.i("无法识别编码" + mss.XW8Kn1Fym.ToStringTry());
+                                                        Loger.i("无法识别编码" + mss.isCss.ToStringTry());
                                                     }
                                                 }
                                             }
                                             else
                                             {
-                                                mss.F5kNvtNsv = Encoding.UTF8;
-                                                mss.kqcf6SMvi = true;
+                                                mss.responseEncoding = Encoding.UTF8;
+                                                mss.isEncodingKnown = true;
                                                 Loger.d("ByteLib.EncodingTester获得测试不含中文，所以使用utf8");
                                             }
                                         }
@@ -456,16 +456,16 @@ namespace NetCommClient.VirtualDriver
                                     }
                                 }
                             }
-                            if (mss.L9P9DtsrM.Length == 0)
+                            if (mss.responseContentLengthBytes.Length == 0)
                             {
                                 string chunkPattern = @"\r\n\r\n(?<length>[0-9A-F]+)\r\n";
                                 Match match = System.Text.RegularExpressions.Regex.Match(value, chunkPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                 if (match.Success)
                                 {
-                                    mss.du = true;
+                                    mss.hasChunkedBody = true;
                                     string lengthStr = match.Groups["length"].Value;
                                     int bytesLenght = Convert.ToInt32(lengthStr, 16);
-                                    mss.P6kLcUrmJ = bytesLenght;
+                                    mss.responseContentLength = bytesLenght;
                                 }
                             }
                         }
@@ -493,7 +493,7 @@ namespace NetCommClient.VirtualDriver
             string startLinkR = "\r\nAccept-Encoding";
             string endLink = "\r\n";
             inBuff = NetComm.ByteLib.ByteHelper.Instance.RemoveStartEnd(inBuff, startLinkR, endLink);
-            mss.NOdTH6x6x = NetComm.ByteLib.ByteHelper.Instance.RemoveStartEnd(mss.NOdTH6x6x, startLinkR, endLink);
+            mss.requestHeaderBytes = NetComm.ByteLib.ByteHelper.Instance.RemoveStartEnd(mss.requestHeaderBytes, startLinkR, endLink);
 
             #region 插入客户端ip
             try
@@ -509,7 +509,7 @@ namespace NetCommClient.VirtualDriver
                     string remotePort = remoteIPinfoArray[1];
 
                     ST<NetComm.WebServer.WebContentConvert>.Obj.UpdateProxyIp(ref inBuff, remoteIP, true, "", remotePort.ToIntTry(),_configItem.userName);
-                    ST<NetComm.WebServer.WebContentConvert>.Obj.UpdateProxyIp(ref mss.NOdTH6x6x, remoteIP, true, "", remotePort.ToIntTry(), _configItem.userName);
+                    ST<NetComm.WebServer.WebContentConvert>.Obj.UpdateProxyIp(ref mss.requestHeaderBytes, remoteIP, true, "", remotePort.ToIntTry(), _configItem.userName);
                 }
             }
             catch (Exception e)
@@ -521,10 +521,10 @@ namespace NetCommClient.VirtualDriver
             try
             {
                 cookieName = UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString("galdaza"+_configItem.visitSiteName);
-                string cookie = mss.ygoGwhUax;
+                string cookie = mss.cookie;
                 Loger.d("cookieaanat123" + _configItem.visitSiteName + cookieName);
-                string reqBigHeader1 = Encoding.UTF8.GetString(mss.NOdTH6x6x);
-                if (!mss.rG78KOGEo.Contains(nat123CacheFolder))
+                string reqBigHeader1 = Encoding.UTF8.GetString(mss.requestHeaderBytes);
+                if (!mss.pathAndQuery.Contains(nat123CacheFolder))
                 {
                     #region  当路径不属于缓存
                     if (!cookie.IsEmpty())
@@ -537,9 +537,9 @@ namespace NetCommClient.VirtualDriver
                             string newImp = cookieName + "=" + cookieID;
                             byte[] newImpBytes = Encoding.UTF8.GetBytes(newImp);
                             inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, newImpBytes, new byte[0]);
-                            mss.NOdTH6x6x = NetComm.ByteLib.ByteHelper.Instance.Replace(mss.NOdTH6x6x, newImpBytes, new byte[0]);
-                            reqBigHeader1 = Encoding.UTF8.GetString(mss.NOdTH6x6x);
-                            mss.ygoGwhUax = mss.ygoGwhUax.Replace("cookieToReplace", "");
+                            mss.requestHeaderBytes = NetComm.ByteLib.ByteHelper.Instance.Replace(mss.requestHeaderBytes, newImpBytes, new byte[0]);
+                            reqBigHeader1 = Encoding.UTF8.GetString(mss.requestHeaderBytes);
+                            mss.cookie = mss.cookie.Replace("cookieToReplace", "");
                         }
                     }
                     ResetCookieId();
@@ -554,7 +554,7 @@ namespace NetCommClient.VirtualDriver
                 {
                     #region 当路径属于缓存时
                     string dicCookieMcRequestPattern = "(?<tagPart>" + nat123CacheFolder + "(?<hostName>[^/]+)/(?<cookieId>[^/]{30,}))(?<path>.*)/";
-                    Match dicCookieMcRequestMatch = System.Text.RegularExpressions.Regex.Match(mss.rG78KOGEo, dicCookieMcRequestPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    Match dicCookieMcRequestMatch = System.Text.RegularExpressions.Regex.Match(mss.pathAndQuery, dicCookieMcRequestPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     if (dicCookieMcRequestMatch.Success)
                     {
                         string cookId = dicCookieMcRequestMatch.Groups["cookieId"].Value;
@@ -577,7 +577,7 @@ namespace NetCommClient.VirtualDriver
                             }
                         }
                         #region 清理现场
-                        int lengthValue = mss.WU7yFuuXo.Length;
+                        int lengthValue = mss.requestBodyBytes.Length;
 
                         string contentLengrhStr = @"Content-Length: (?<length>\d+)";
                         Match match = System.Text.RegularExpressions.Regex.Match(reqBigHeader1, contentLengrhStr, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
@@ -600,7 +600,7 @@ namespace NetCommClient.VirtualDriver
                         }
 
                         byte[] totalBytes = Encoding.UTF8.GetBytes(reqBigHeader1 + "\r\n\r\n");
-                        inBuff = NetComm.ByteLib.ByteHelper.Instance.Concat(totalBytes, mss.WU7yFuuXo);
+                        inBuff = NetComm.ByteLib.ByteHelper.Instance.Concat(totalBytes, mss.requestBodyBytes);
                         #endregion
                     }
                     else
@@ -610,7 +610,7 @@ namespace NetCommClient.VirtualDriver
                             int tagIndex = NetComm.ByteLib.ByteHelper.Instance.IndexOf(inBuff, NetComm.ByteLib.StaticByteText.Instance.GetByName(nat123CacheFolder));
                             if (tagIndex >= 0)
                             {
-                                inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, NetComm.ByteLib.StaticByteText.Instance.GetByName(nat123CacheFolder + UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString(mss.dl)), new byte[0]);
+                                inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, NetComm.ByteLib.StaticByteText.Instance.GetByName(nat123CacheFolder + UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString(mss.host)), new byte[0]);
                                 inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, NetComm.ByteLib.StaticByteText.Instance.GetByName(nat123CacheFolder), NetComm.ByteLib.StaticByteText.Instance.GetByName("/"));
                             }
 
@@ -636,7 +636,7 @@ namespace NetCommClient.VirtualDriver
                             reqBigHeader1 = reqBigHeader1.ReplaceGroup(matchHost.Groups["hostName"], _configItem.visitSiteName);
 
                             byte[] totalBytes = Encoding.UTF8.GetBytes(reqBigHeader1 + "\r\n\r\n");
-                            inBuff = NetComm.ByteLib.ByteHelper.Instance.Concat(totalBytes, mss.WU7yFuuXo);
+                            inBuff = NetComm.ByteLib.ByteHelper.Instance.Concat(totalBytes, mss.requestBodyBytes);
                         }
                     }
                 }
@@ -721,7 +721,7 @@ namespace NetCommClient.VirtualDriver
                             {
                                 reqBigHeader = reqBigHeader.ReplaceGroup(cookiesGroup, cookies);
                                 byte[] totalBytes = Encoding.UTF8.GetBytes(reqBigHeader + "\r\n\r\n");
-                                inBuff = NetComm.ByteLib.ByteHelper.Instance.Concat(totalBytes, mss.WU7yFuuXo);
+                                inBuff = NetComm.ByteLib.ByteHelper.Instance.Concat(totalBytes, mss.requestBodyBytes);
                             }
                         }
                     }
@@ -766,7 +766,7 @@ namespace NetCommClient.VirtualDriver
                 isSetCookie = true;
             }
             string serverSidefix = ST<SpeedUpHelper>.Obj.GetSpeedUpIp(_configItem);
-            htmlString = nat123CacheFolder + UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString(mss.dl) + "/" + cookieID;
+            htmlString = nat123CacheFolder + UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString(mss.host) + "/" + cookieID;
             cacheSiteUrl = serverSidefix + htmlString;
         }
         /// <summary>
@@ -778,9 +778,9 @@ namespace NetCommClient.VirtualDriver
             try
             {
                 string notHtmlTypes = Global.FileKeyValueEx11("regexIsNotHtmlFileTypes", @"^\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpg|png|bmp|gif){1}$");
-                if (!(mss.BECWD4UYV.IsEmpty()) && !(notHtmlTypes.Trim().IsEmpty()))
+                if (!(mss.fileExtension.IsEmpty()) && !(notHtmlTypes.Trim().IsEmpty()))
                 {
-                    if (System.Text.RegularExpressions.Regex.IsMatch(mss.BECWD4UYV.ToStringTry(), notHtmlTypes, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                    if (System.Text.RegularExpressions.Regex.IsMatch(mss.fileExtension.ToStringTry(), notHtmlTypes, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     {
                         Loger.d("不是html文件类型");
                         return false;
@@ -793,7 +793,7 @@ namespace NetCommClient.VirtualDriver
                 Loger.e("根据文件类型判断否是html出错", e);
             }
             //保证是一个网页
-            if (!mss.ECwoWcUod)
+            if (!mss.isHtml)
             {
                 return false;
             }
@@ -814,9 +814,9 @@ namespace NetCommClient.VirtualDriver
             try
             {
                 string file = Global.FileKeyValueEx11("regexIsNotCompressFileTypes", @"^\.(rar|zip|swf|jpg|gif|png|bmp)");
-                if (!(mss.BECWD4UYV.IsEmpty()) && !(file.Trim().IsEmpty()))
+                if (!(mss.fileExtension.IsEmpty()) && !(file.Trim().IsEmpty()))
                 {
-                    if (System.Text.RegularExpressions.Regex.IsMatch(mss.BECWD4UYV.ToStringTry(), file, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                    if (System.Text.RegularExpressions.Regex.IsMatch(mss.fileExtension.ToStringTry(), file, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     {
                         Loger.d("不压缩的文件类型" + xBytesLenght);
                         return false;
@@ -838,11 +838,11 @@ namespace NetCommClient.VirtualDriver
             try
             {
                 DateTime s = DateTime.Now;
-                if (mss.AaIha5rI3)
+                if (mss.isGzip)
                 {
                     if (ExtFunction.FileKeyValueEx("isNotProccessWhenIsGzip", "true", ".txt").ToBoolTry())
                     {
-                        if ((!mss.ECwoWcUod) && (!mss.XW8Kn1Fym))
+                        if ((!mss.isHtml) && (!mss.isCss))
                         {
                             return;
                         }
@@ -856,14 +856,14 @@ namespace NetCommClient.VirtualDriver
                 string defaultSpeedUpDomain = Global.FileKeyValueEx11("speedUpDefaultIp", "");
                 bool isCompress = Global.FileKeyValueEx11("isClientCompress", true.ToString()).ToBoolTry();
                 bool isSpeedUp = Global.FileKeyValueEx11("isSpeedUp", true.ToString()).ToBoolTry();
-                string hostPath = Encoding.UTF8.GetString(mss.di);
+                string hostPath = Encoding.UTF8.GetString(mss.folderPathBytes);
                 if(hostPath.Contains(nat123CacheFolder))
                 {
                     hostPath = hostPath.Replace(htmlString,"");
                 }
-                string hostname = mss.dl;
-                string cacheFileHeader = Encoding.UTF8.GetString(mss.NPAsEnn0Q);
-                string html = mss.F5kNvtNsv.GetString(mss.xd4wrMJ58);
+                string hostname = mss.host;
+                string cacheFileHeader = Encoding.UTF8.GetString(mss.responseHeaderBytes);
+                string html = mss.responseEncoding.GetString(mss.responseBodyBytes);
                 string htmlvalueBefor = html;
                 if (html.IsEmpty())
                 {
@@ -874,9 +874,9 @@ namespace NetCommClient.VirtualDriver
                 bool isCompress_Rule = false;
                 if (is_Rule || Global.FileKeyValueEx11("isCompressAllFile","true").ToBoolTry())
                 {
-                    isCompress_Rule = isCompressFileType(mss.xd4wrMJ58.Length);
+                    isCompress_Rule = isCompressFileType(mss.responseBodyBytes.Length);
                 }
-                if (mss.AImckNnH9) //如果类型是一个可以直接另存为的文件，就不压缩
+                if (mss.hasContentDisposition) //如果类型是一个可以直接另存为的文件，就不压缩
                 {
                     Loger.d("输出文件");
                     isCompress_Rule = false;
@@ -907,7 +907,7 @@ namespace NetCommClient.VirtualDriver
                     #endregion
                 }
                 #region 保存请求的cookie
-                if (!mss.ygoGwhUax.IsEmpty() && _configItem.is80WebServer)//处理cookieId
+                if (!mss.cookie.IsEmpty() && _configItem.is80WebServer)//处理cookieId
                 {
                     lock (cookieHash)
                     {
@@ -915,14 +915,14 @@ namespace NetCommClient.VirtualDriver
                         {
                             dicCookieMcRequest.Add(cookieID, "");
                         }
-                        dicCookieMcRequest[cookieID] = mss.ygoGwhUax;
+                        dicCookieMcRequest[cookieID] = mss.cookie;
                     }
                 }
                 #endregion
                 #region 如果格式是html这样处理
                 if (is_Rule)
                 {
-                    if (mss.kqcf6SMvi)
+                    if (mss.isEncodingKnown)
                     {
                         #region 处理cookie
                         if (isSetCookie)
@@ -1249,7 +1249,7 @@ namespace NetCommClient.VirtualDriver
                 #endregion
                 try
                 {
-                    if (mss.XW8Kn1Fym && mss.kqcf6SMvi)
+                    if (mss.isCss && mss.isEncodingKnown)
                     {
                         bool isEnableCssSpeedUp = Global.FileKeyValueEx11("isEnableCssSpeedUp", "true").ToBoolTry();
                         if (isEnableCssSpeedUp)
@@ -1263,14 +1263,14 @@ namespace NetCommClient.VirtualDriver
                 {
                     Loger.e("css加速出错",e);
                 }
-                byte[] bodyBytes = mss.xd4wrMJ58;
+                byte[] bodyBytes = mss.responseBodyBytes;
                 #region 将内容进行字节化
-                if (is_Rule || mss.XW8Kn1Fym)
+                if (is_Rule || mss.isCss)
                 {
                     #region 将可加速的替换后的内容转换成字节流
                     if (htmlvalueBefor.Length != html.Length) //如果有变化
                     {
-                        bodyBytes = mss.F5kNvtNsv.GetBytes(html);
+                        bodyBytes = mss.responseEncoding.GetBytes(html);
                     }
                     else
                     {
@@ -1279,9 +1279,9 @@ namespace NetCommClient.VirtualDriver
                     #endregion
                 }
                 #endregion
-                if (mss.D3qxFTgXA)
+                if (mss.isChunked)
                 {
-                    mss.du = true;
+                    mss.hasChunkedBody = true;
                     string chunkHeadPattern = @"^(?<length>[0-9A-F]+\r\n)";
                     Match lengthMatch = System.Text.RegularExpressions.Regex.Match(html, chunkHeadPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     if (lengthMatch.Success)
@@ -1300,7 +1300,7 @@ namespace NetCommClient.VirtualDriver
                 }
 
                 #region 如果是含有gzip的头部
-                if ((isCompress && mss.EvrnMJrJQ && isCompress_Rule) || mss.AaIha5rI3)
+                if ((isCompress && mss.acceptsGzip && isCompress_Rule) || mss.isGzip)
                 {
                     #region 新的网络判断法,提高网速
                     if (bodyBytes.Length >= Global.FileKeyValueEx11("minClientCompressBytesCount","100").ToIntTry())
@@ -1329,7 +1329,7 @@ namespace NetCommClient.VirtualDriver
                     cacheFileHeader = cacheFileHeader.ReplaceGroup(taconcMatch.Groups["length"], isDw.ToString());
                 }
                 cacheFileHeader = cacheFileHeader + "\r\n\r\n";
-                if (mss.D3qxFTgXA)
+                if (mss.isChunked)
                 {
                     string chunkLength = System.Convert.ToString(isDw, 16);
                     cacheFileHeader = cacheFileHeader + chunkLength + "\r\n";
@@ -1364,13 +1364,13 @@ namespace NetCommClient.VirtualDriver
                 }
                 byte[] headerBytes = Encoding.UTF8.GetBytes(cacheFileHeader);
                 byte[] resBytes = NetComm.ByteLib.ByteHelper.Instance.Concat(headerBytes, bodyBytes);
-                if (mss.D3qxFTgXA)
+                if (mss.isChunked)
                 {
                     resBytes = NetComm.ByteLib.ByteHelper.Instance.Concat(resBytes, new byte[7] { 13, 10, 48, 13, 10, 13, 10 });
                 }
                 inBuff = resBytes;
 
-                if (mss.AImckNnH9)
+                if (mss.hasContentDisposition)
                 {
                     inBuff = responseBytes;//直接下载的文件使用原来的内容
                 }
