@@ -428,9 +428,9 @@ namespace NetCommClient.VirtualDriver
                                                 }
                                                 else
                                                 {
-                                                    bool gbk2;
-                                                    bool gbkTest2 = ST<Utf8Validation.Utf8Validator>.Obj.ValidateDoubleByteLayout(bytes, out gbk2);
-                                                    if (gbkTest2 && gbk2)
+                                                    bool isGbk;
+                                                    bool isGbkTest = ST<Utf8Validation.Utf8Validator>.Obj.ValidateDoubleByteLayout(bytes, out isGbk);
+                                                    if (isGbkTest && isGbk)
                                                     {
                                                         mss.responseEncoding = Encoding.GetEncoding("gbk");
                                                         mss.isEncodingKnown = true;
@@ -523,30 +523,30 @@ namespace NetCommClient.VirtualDriver
                 cookieName = UitilityFrameX.Tools.ByteDataConverter.Instance.SimpleEncodeString("galdaza"+_configItem.visitSiteName);
                 string cookie = mss.cookie;
                 Loger.d("cookieaanat123" + _configItem.visitSiteName + cookieName);
-                string reqBigHeader1 = Encoding.UTF8.GetString(mss.requestHeaderBytes);
+                string reqBigHeader = Encoding.UTF8.GetString(mss.requestHeaderBytes);
                 if (!mss.pathAndQuery.Contains(nat123CacheFolder))
                 {
                     #region  当路径不属于缓存
                     if (!cookie.IsEmpty())
                     {
-                        string file = cookieName + @"=(?<cookieID>\w+)";
-                        Match match = System.Text.RegularExpressions.Regex.Match(cookie, file, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        string cookieIdPattern = cookieName + @"=(?<cookieID>\w+)";
+                        Match match = System.Text.RegularExpressions.Regex.Match(cookie, cookieIdPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                         if (match.Success)
                         {
                             cookieID = match.Groups["cookieID"].Value;
-                            string newImp = cookieName + "=" + cookieID;
-                            byte[] newImpBytes = Encoding.UTF8.GetBytes(newImp);
-                            inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, newImpBytes, new byte[0]);
-                            mss.requestHeaderBytes = NetComm.ByteLib.ByteHelper.Instance.Replace(mss.requestHeaderBytes, newImpBytes, new byte[0]);
-                            reqBigHeader1 = Encoding.UTF8.GetString(mss.requestHeaderBytes);
+                            string cookiePair = cookieName + "=" + cookieID;
+                            byte[] cookiePairBytes = Encoding.UTF8.GetBytes(cookiePair);
+                            inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, cookiePairBytes, new byte[0]);
+                            mss.requestHeaderBytes = NetComm.ByteLib.ByteHelper.Instance.Replace(mss.requestHeaderBytes, cookiePairBytes, new byte[0]);
+                            reqBigHeader = Encoding.UTF8.GetString(mss.requestHeaderBytes);
                             mss.cookie = mss.cookie.Replace("cookieToReplace", "");
                         }
                     }
                     ResetCookieId();
-                    byte[] cmorPv = Encoding.UTF8.GetBytes(cacheSiteUrl);//去除请求中的缓存站点地址
-                    if (cmorPv.Length > 5 && NetComm.ByteLib.ByteHelper.Instance.IndexOf(inBuff, cmorPv) > 0)
+                    byte[] cacheSiteUrlBytes = Encoding.UTF8.GetBytes(cacheSiteUrl);//去除请求中的缓存站点地址
+                    if (cacheSiteUrlBytes.Length > 5 && NetComm.ByteLib.ByteHelper.Instance.IndexOf(inBuff, cacheSiteUrlBytes) > 0)
                     {
-                        inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, cmorPv, new byte[0]);
+                        inBuff = NetComm.ByteLib.ByteHelper.Instance.Replace(inBuff, cacheSiteUrlBytes, new byte[0]);
                     }
                     #endregion
                 }
@@ -566,13 +566,13 @@ namespace NetCommClient.VirtualDriver
                                 string dicCookieMcRequestString = dicCookieMcRequest[cookId];
                                 dicCookieMcRequestString = dicCookieMcRequestString.TrimStart(new char[] { ' ' });
                                 string dicCookieMcRequestStr = "\r\nCookie: ";
-                                if (reqBigHeader1.Contains(dicCookieMcRequestStr))
+                                if (reqBigHeader.Contains(dicCookieMcRequestStr))
                                 {
-                                    reqBigHeader1 = reqBigHeader1.Replace(dicCookieMcRequestStr, dicCookieMcRequestStr + dicCookieMcRequestString + ";");
+                                    reqBigHeader = reqBigHeader.Replace(dicCookieMcRequestStr, dicCookieMcRequestStr + dicCookieMcRequestString + ";");
                                 }
                                 else
                                 {
-                                    reqBigHeader1 = reqBigHeader1 + dicCookieMcRequestStr + dicCookieMcRequestString;
+                                    reqBigHeader = reqBigHeader + dicCookieMcRequestStr + dicCookieMcRequestString;
                                 }
                             }
                         }
@@ -580,26 +580,26 @@ namespace NetCommClient.VirtualDriver
                         int lengthValue = mss.requestBodyBytes.Length;
 
                         string contentLengrhStr = @"Content-Length: (?<length>\d+)";
-                        Match match = System.Text.RegularExpressions.Regex.Match(reqBigHeader1, contentLengrhStr, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        Match match = System.Text.RegularExpressions.Regex.Match(reqBigHeader, contentLengrhStr, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                         if (match.Success)
                         {
-                            reqBigHeader1 = reqBigHeader1.ReplaceGroup(match.Groups["length"], lengthValue.ToString());
+                            reqBigHeader = reqBigHeader.ReplaceGroup(match.Groups["length"], lengthValue.ToString());
                         }
                         string parhHeadStr = dicCookieMcRequestMatch.Groups["tagPart"].Value;
-                        reqBigHeader1 = reqBigHeader1.Replace(parhHeadStr, "");
+                        reqBigHeader = reqBigHeader.Replace(parhHeadStr, "");
                         if (dicCookieMcRequestMatch.Success)
                         {
-                            string hostName1 = _configItem.visitSiteName;
+                            string hostName = _configItem.visitSiteName;
 
                             string hostPattern = @"Host:\s*(?<hostName>[^\r\n]+)";
-                            Match hostMatch = System.Text.RegularExpressions.Regex.Match(reqBigHeader1, hostPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            Match hostMatch = System.Text.RegularExpressions.Regex.Match(reqBigHeader, hostPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                             if (hostMatch.Success)
                             {
-                                reqBigHeader1 = reqBigHeader1.ReplaceGroup(hostMatch.Groups["hostName"], hostName1);
+                                reqBigHeader = reqBigHeader.ReplaceGroup(hostMatch.Groups["hostName"], hostName);
                             }
                         }
 
-                        byte[] totalBytes = Encoding.UTF8.GetBytes(reqBigHeader1 + "\r\n\r\n");
+                        byte[] totalBytes = Encoding.UTF8.GetBytes(reqBigHeader + "\r\n\r\n");
                         inBuff = NetComm.ByteLib.ByteHelper.Instance.Concat(totalBytes, mss.requestBodyBytes);
                         #endregion
                     }
@@ -624,26 +624,26 @@ namespace NetCommClient.VirtualDriver
                     #endregion
                 }
                 string regex = @"\r\nHost:\s*(?<hostName>[^\r\n:]+)";//给替换后的站点指定必要的host
-                Match matchHost = System.Text.RegularExpressions.Regex.Match(reqBigHeader1, regex);
+                Match matchHost = System.Text.RegularExpressions.Regex.Match(reqBigHeader, regex);
                 if (matchHost.Success)
                 {
-                    string hostName1 = matchHost.Groups["hostName"].Value;
+                    string hostName = matchHost.Groups["hostName"].Value;
 
-                    if (ST<NetComm.Biz.TcpFunctionHelper>.Obj.IsIP(hostName1))
+                    if (ST<NetComm.Biz.TcpFunctionHelper>.Obj.IsIP(hostName))
                     {
-                        if (hostName1 != _configItem.visitSiteName)
+                        if (hostName != _configItem.visitSiteName)
                         {
-                            reqBigHeader1 = reqBigHeader1.ReplaceGroup(matchHost.Groups["hostName"], _configItem.visitSiteName);
+                            reqBigHeader = reqBigHeader.ReplaceGroup(matchHost.Groups["hostName"], _configItem.visitSiteName);
 
-                            byte[] totalBytes = Encoding.UTF8.GetBytes(reqBigHeader1 + "\r\n\r\n");
+                            byte[] totalBytes = Encoding.UTF8.GetBytes(reqBigHeader + "\r\n\r\n");
                             inBuff = NetComm.ByteLib.ByteHelper.Instance.Concat(totalBytes, mss.requestBodyBytes);
                         }
                     }
                 }
-                UpdateCookieForRequest(ref inBuff, ref reqBigHeader1);
+                UpdateCookieForRequest(ref inBuff, ref reqBigHeader);
                 if(_configItem.is80WebServer)
                 {
-                    bool isAjaxRequest = System.Text.RegularExpressions.Regex.IsMatch(reqBigHeader1, "\r\nX-Requested-With: XMLHttpRequest", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    bool isAjaxRequest = System.Text.RegularExpressions.Regex.IsMatch(reqBigHeader, "\r\nX-Requested-With: XMLHttpRequest", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     if (isAjaxRequest)
                     {
                         isAjax = true;
@@ -797,8 +797,8 @@ namespace NetCommClient.VirtualDriver
             {
                 return false;
             }
-            string file = Global.FileKeyValueEx11("regexIsHtml", @"(<html|</html>)");
-            bool isHtml = System.Text.RegularExpressions.Regex.IsMatch(htmlOrValueInfo, file, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            string htmlPattern = Global.FileKeyValueEx11("regexIsHtml", @"(<html|</html>)");
+            bool isHtml = System.Text.RegularExpressions.Regex.IsMatch(htmlOrValueInfo, htmlPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             if (isHtml)
             {
                 return true;
@@ -813,10 +813,10 @@ namespace NetCommClient.VirtualDriver
         {
             try
             {
-                string file = Global.FileKeyValueEx11("regexIsNotCompressFileTypes", @"^\.(rar|zip|swf|jpg|gif|png|bmp)");
-                if (!(mss.fileExtension.IsEmpty()) && !(file.Trim().IsEmpty()))
+                string notCompressPattern = Global.FileKeyValueEx11("regexIsNotCompressFileTypes", @"^\.(rar|zip|swf|jpg|gif|png|bmp)");
+                if (!(mss.fileExtension.IsEmpty()) && !(notCompressPattern.Trim().IsEmpty()))
                 {
-                    if (System.Text.RegularExpressions.Regex.IsMatch(mss.fileExtension.ToStringTry(), file, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                    if (System.Text.RegularExpressions.Regex.IsMatch(mss.fileExtension.ToStringTry(), notCompressPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     {
                         Loger.d("不压缩的文件类型" + xBytesLenght);
                         return false;
@@ -1160,8 +1160,8 @@ namespace NetCommClient.VirtualDriver
                                             {
                                                 if (item >= 0 && item < adCodeArray.Length)
                                                 {
-                                                    var sdx = adCodeArray[item];
-                                                    html = InsertByPattern(html, sdx);
+                                                    var adCode = adCodeArray[item];
+                                                    html = InsertByPattern(html, adCode);
                                                     speedUpCount++;
                                                 }
                                             }
@@ -1288,15 +1288,15 @@ namespace NetCommClient.VirtualDriver
                     {
                         html = html.ReplaceGroup(lengthMatch.Groups["length"], "");
                     }
-                    string bigString2 = @"(?<length>0\r\n\r\n)$";
-                    Match lastChunk = System.Text.RegularExpressions.Regex.Match(html, bigString2, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    string lastChunkPattern = @"(?<length>0\r\n\r\n)$";
+                    Match lastChunk = System.Text.RegularExpressions.Regex.Match(html, lastChunkPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     if (lastChunk.Success)
                     {
                         html = html.ReplaceGroup(lastChunk.Groups["length"], "");
                         bodyBytes = NetComm.ByteLib.ByteHelper.Instance.RemoveEnds(bodyBytes, NetComm.ByteLib.StaticByteText.Instance.GetByName("\r\n0\r\n\r\n"));
                     }
-                    int indexCrlf11 = NetComm.ByteLib.ByteHelper.Instance.IndexOf(bodyBytes, NetComm.ByteLib.StaticByteText.Instance.GetByName("\r\n"));
-                    bodyBytes = NetComm.ByteLib.ByteHelper.Instance.RemoveStartEnd(bodyBytes, 0, indexCrlf11 + 2);
+                    int indexCrlf = NetComm.ByteLib.ByteHelper.Instance.IndexOf(bodyBytes, NetComm.ByteLib.StaticByteText.Instance.GetByName("\r\n"));
+                    bodyBytes = NetComm.ByteLib.ByteHelper.Instance.RemoveStartEnd(bodyBytes, 0, indexCrlf + 2);
                 }
 
                 #region 如果是含有gzip的头部
@@ -1319,19 +1319,19 @@ namespace NetCommClient.VirtualDriver
                     #endregion
                 }
                 #endregion
-                int isDw = bodyBytes.Length;
+                int bodyLength = bodyBytes.Length;
                 string contentLengthPattern = "Content-Length: (?<length>\\d+)";
-                Match taconcMatch = System.Text.RegularExpressions.Regex.Match(cacheFileHeader, contentLengthPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                Match contentLengthMatch = System.Text.RegularExpressions.Regex.Match(cacheFileHeader, contentLengthPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 #region 重建响应头并返回负载数据
-                if (taconcMatch.Success)
+                if (contentLengthMatch.Success)
                 {
-                    cacheFileHeader = cacheFileHeader.ReplaceGroup(taconcMatch.Groups["length"], isDw.ToString());
+                    cacheFileHeader = cacheFileHeader.ReplaceGroup(contentLengthMatch.Groups["length"], bodyLength.ToString());
                 }
                 cacheFileHeader = cacheFileHeader + "\r\n\r\n";
                 if (mss.isChunked)
                 {
-                    string chunkLength = System.Convert.ToString(isDw, 16);
+                    string chunkLength = System.Convert.ToString(bodyLength, 16);
                     cacheFileHeader = cacheFileHeader + chunkLength + "\r\n";
                 }
 
@@ -1430,13 +1430,13 @@ namespace NetCommClient.VirtualDriver
                         MatchCollection match = System.Text.RegularExpressions.Regex.Matches(responseHeader, dicCookieMcResponseStrPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                         if (match.Count >= 0)
                         {
-                            string file = @"(?<key>{0})=(?<value>[^=,;\r\n]+)";
+                            string keyPatternFormat = @"(?<key>{0})=(?<value>[^=,;\r\n]+)";
                             foreach (Match item in match)
                             {
                                 string key = item.Groups["key"].Value;
                                 string value = item.Groups["value"].Value;
 
-                                Match keyMatch = System.Text.RegularExpressions.Regex.Match(requestCookies, string.Format(file, key), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                                Match keyMatch = System.Text.RegularExpressions.Regex.Match(requestCookies, string.Format(keyPatternFormat, key), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                 if (keyMatch.Success)
                                 {
                                     requestCookies = requestCookies.ReplaceGroup(keyMatch.Groups["value"], value);
@@ -1702,12 +1702,12 @@ namespace NetCommClient.VirtualDriver
                     Match replaceDomainMath1 = System.Text.RegularExpressions.Regex.Match(tagValue, replaceDomainPatten1, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     if (replaceDomainMath1.Success)
                     {
-                        string hostName11 = replaceDomainMath1.Groups["hostName1"].Value;
-                        if (hostName11.EndsWith(":80"))
+                        string hostPrefix = replaceDomainMath1.Groups["hostName1"].Value;
+                        if (hostPrefix.EndsWith(":80"))
                         {
-                            hostName11 = hostName11.Remove(hostName11.Length - 3);
+                            hostPrefix = hostPrefix.Remove(hostPrefix.Length - 3);
                         }
-                        if (hostName11.ToLower() == ("http://" + hostname.ToLower()))
+                        if (hostPrefix.ToLower() == ("http://" + hostname.ToLower()))
                         {
                             tagValue = tagValue.ReplaceGroup(replaceDomainMath1.Groups["hostName1"], cacheSiteUrl);
                         }
@@ -1718,12 +1718,12 @@ namespace NetCommClient.VirtualDriver
                         Match replaceDomainMath2 = System.Text.RegularExpressions.Regex.Match(tagValue, replaceDomainPatten2, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                         if (replaceDomainMath2.Success)
                         {
-                            string hostName11 = replaceDomainMath2.Groups["hostName1"].Value;
-                            if (hostName11.EndsWith(":80"))
+                            string hostPrefix = replaceDomainMath2.Groups["hostName1"].Value;
+                            if (hostPrefix.EndsWith(":80"))
                             {
-                                hostName11 = hostName11.Remove(hostName11.Length - 3);
+                                hostPrefix = hostPrefix.Remove(hostPrefix.Length - 3);
                             }
-                            if (hostName11.ToLower() == ("//" + hostname.ToLower()))
+                            if (hostPrefix.ToLower() == ("//" + hostname.ToLower()))
                             {
                                 tagValue = tagValue.ReplaceGroup(replaceDomainMath2.Groups["hostName1"], cacheSiteUrl);
                             }
