@@ -16,7 +16,7 @@ namespace NetCommClient
     class SpeedUpCacheHandler
     {
         private bool isProcessing = false;//是否处理输入数据
-        private HttpMessageInfo responseInfo = null;
+        private HttpMessageInfo messageInfo = null;
         int requestCount = 0;
         InPureClientUser clientUser;
         HttpCacheProcessor headerClient;
@@ -155,15 +155,15 @@ namespace NetCommClient
                     }else
                     {
                         // The header is parsed only once per buffered request so that
-                        // responseInfo.requestContentLength stays fixed while later frames arrive.
+                        // messageInfo.requestContentLength stays fixed while later frames arrive.
                         if (!isHeaderParsed)
                         {
                             headerClient.analyseRequest(ref info);
-                            responseInfo = headerClient.mss;
+                            messageInfo = headerClient.mss;
                             isHeaderParsed = true;
                         }
                         //如果收到的数据长度大于这个长度说明收到数据体就不再接收了
-                        if (info.Length - posEnd-4 < responseInfo.requestContentLength) { retRet = true; }
+                        if (info.Length - posEnd-4 < messageInfo.requestContentLength) { retRet = true; }
                         else { Loger.d("已完整:" + text); retRet = false;}
                     }
                     
@@ -194,15 +194,14 @@ namespace NetCommClient
                 if (headerClient != null)
                 {
                     headerClient.analyseRequest(ref info);
-                    responseInfo = headerClient.mss;
+                    messageInfo = headerClient.mss;
                     headerClient.RebuildRequest(ref info);
                 }
 
                 // The caller receives the full rewritten request in place of the last frame, so
                 // the buffers are cleared for the next request.
                 data = info;
-                string ssss = Global.GetString(data);
-                Loger.d(ssss);
+                Loger.d(Global.GetString(data));
                 requestChunks = new List<byte[]>();
                 requestBytes = new List<byte>();
                 isHeaderParsed = false;
@@ -221,7 +220,7 @@ namespace NetCommClient
                 BufferByte(data, "数据");
                 // Without a parsed request header there is nothing to match the response against,
                 // so the data passes straight through.
-                if (responseInfo == null) { Loger.d("ae未初始化"); return false; }
+                if (messageInfo == null) { Loger.d("ae未初始化"); return false; }
                 //判断数据类型的合法性
                 if (this.isProcessing)
                 {
@@ -244,7 +243,6 @@ namespace NetCommClient
                         byte[] cachFile = cachedBytes.ToArray();
                         
                         //所有的替换都在CacheFile进行
-                        string sssss = Global.GetString(cachFile);
                         if (configItem.is80WebServer)
                         {
 
@@ -253,7 +251,7 @@ namespace NetCommClient
                             // The key is read twice with different defaults: "-1" turns the
                             // redirect off, and the same value must also parse as true through
                             // ToBoolTry. Only the default response type is redirected.
-                            if (is80WebRedirectType != "-1" && Global.FileKeyValueEx11("is80WebRedirectType", "true").ToBoolTry() && responseInfo.requestMethod == default(RequestMethod))
+                            if (is80WebRedirectType != "-1" && Global.FileKeyValueEx11("is80WebRedirectType", "true").ToBoolTry() && messageInfo.requestMethod == default(RequestMethod))
                             {
                                 string path = requestPath;
                                 // Only 200 responses are redirected; other statuses fall through
@@ -275,10 +273,10 @@ namespace NetCommClient
                                         {
 
                                             bool isFile = false;
-                                            if (!this.responseInfo.fileExtension.IsEmpty())
+                                            if (!this.messageInfo.fileExtension.IsEmpty())
                                             {
                                                 string regFile = Global.FileKeyValueEx11("redirectFileExtNamePattern", @"\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpeg|jpg|png|bmp|gif|ico|pdf|tar|rm|avi|mp3|mp4|flv|swf|mid|mdf|mov|mpg|gz|tif|psd|tar|gz|bz2|tgz|z|jar|apk|wav|rmvb|mpg|ppt|wma|wmv)$");
-                                                if (Regex.IsMatch(this.responseInfo.fileExtension, regFile, RegexOptions.IgnoreCase))
+                                                if (Regex.IsMatch(this.messageInfo.fileExtension, regFile, RegexOptions.IgnoreCase))
                                                 {
                                                     isFile = true;
                                                 }
@@ -315,7 +313,7 @@ namespace NetCommClient
                                                     // disabled.
                                                     if (notRedFileName.Length > 2)
                                                     {
-                                                        if (Regex.IsMatch(this.responseInfo.fileExtension, notRedFileName, RegexOptions.IgnoreCase))
+                                                        if (Regex.IsMatch(this.messageInfo.fileExtension, notRedFileName, RegexOptions.IgnoreCase))
                                                         {
                                                             isNotRed = true;//根据类型不重定向
                                                         }
@@ -331,7 +329,7 @@ namespace NetCommClient
                                                             if (maxFileLength > 0 && maxFileLength < 20000)
                                                             {
                                                                 string net123ImageCodeExtensionEx = Global.FileKeyValueEx11("imageCodeFileExtNamePattern", @"\.(jsp|aspx|php|asp|ashx)$");
-                                                                if (Regex.IsMatch(this.responseInfo.fileExtension, net123ImageCodeExtensionEx, RegexOptions.IgnoreCase))
+                                                                if (Regex.IsMatch(this.messageInfo.fileExtension, net123ImageCodeExtensionEx, RegexOptions.IgnoreCase))
                                                                 {
                                                                     string cc = "\r\nContent-Length: (?<length>\\d+)";
                                                                     Match mcc = Regex.Match(strCacheFile, cc, RegexOptions.IgnoreCase);
@@ -373,9 +371,9 @@ namespace NetCommClient
                                                             }
                                                         }
                                                 }
-                                                catch (Exception exaaa)
+                                                catch (Exception ex)
                                                 {
-                                                    Loger.e("处理不重定向文件类型出错", exaaa);
+                                                    Loger.e("处理不重定向文件类型出错", ex);
                                                 }
 
                                                 if (!isNotRed)
@@ -413,7 +411,7 @@ namespace NetCommClient
                 {
                     string isSpeedUpWebRedirectType = Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "HTTP/1.1 301 Moved fornat123a80");
                     //判断是否开启301重定向
-                    if (isSpeedUpWebRedirectType != "-1" && Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "true").ToBoolTry() && responseInfo.requestMethod == default(RequestMethod))
+                    if (isSpeedUpWebRedirectType != "-1" && Global.FileKeyValueEx11("isSpeedUpWebRedirectType", "true").ToBoolTry() && messageInfo.requestMethod == default(RequestMethod))
                     {
                         string path = requestPath;
                         if (ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.1 200", null, false)) || ByteHelper.Instance.IsStartWith(cachFile, StaticByteText.Instance.GetByName("HTTP/1.0 200", null, false)))
@@ -422,10 +420,10 @@ namespace NetCommClient
                             if (!path.IsEmpty())
                             {
                                 bool isFile = false;
-                                if (!responseInfo.fileExtension.IsEmpty())
+                                if (!messageInfo.fileExtension.IsEmpty())
                                 {
                                     string regFile = Global.FileKeyValueEx11("redirectFileExtNamePattern", @"\.(exe|rar|iso|zip|doc|xls|docx|xlsx|css|js|jpeg|jpg|png|bmp|gif|ico|pdf|tar|rm|avi|mp3|mp4|flv|swf|mid|mdf|mov|mpg|gz|tif|psd)$");
-                                    if (Regex.IsMatch(responseInfo.fileExtension, regFile, RegexOptions.IgnoreCase))
+                                    if (Regex.IsMatch(messageInfo.fileExtension, regFile, RegexOptions.IgnoreCase))
                                     {
                                         isFile = true;
                                     }
@@ -463,15 +461,15 @@ Loger.d("已返回重定向for80" + forredirectSite);
                     }
                 }
                         
-                        bool is1kAnd2kByte = false;
-                        if (responseInfo != null)
+                        bool isDirectSend = false;
+                        if (messageInfo != null)
                         {
                             // Archives and office files are matched against the file path and sent
                             // on without waiting for the body to complete.
                             string net123xxx = Global.FileKeyValueEx11("regexDirectSendFileTypes", (@"(exe|rar|iso|zip|doc|xls|docx|xlsx)$"));
-                            if (Regex.IsMatch(responseInfo.pathAndQuery.ToStringTry(), net123xxx, RegexOptions.IgnoreCase))
+                            if (Regex.IsMatch(messageInfo.pathAndQuery.ToStringTry(), net123xxx, RegexOptions.IgnoreCase))
                             {
-                                is1kAnd2kByte = true;
+                                isDirectSend = true;
                                 Loger.d("直接发送");
                             }
                         }
@@ -481,10 +479,10 @@ Loger.d("已返回重定向for80" + forredirectSite);
                         if (cachFile.Length > 2097152)
                         {
                             //大于2mb直接发送
-                            is1kAnd2kByte = true;
+                            isDirectSend = true;
                         }
                         
-                        if (is1kAnd2kByte)
+                        if (isDirectSend)
                         {
                             data = cachFile;
                             cachedBytes = new List<byte>();
@@ -516,7 +514,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
                                     // Only a complete 200 response is rewritten before sending; an
                                     // incomplete one returns true so the caller keeps caching.
                                     headerClient.AnalyseResponse(ref cachFile);
-                                    responseInfo = headerClient.mss;
+                                    messageInfo = headerClient.mss;
                                     headerClient.RebuildResponse(ref cachFile, false);
                                     data = cachFile;
                                     cachedBytes = new List<byte>();
@@ -562,7 +560,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
                                         if ((isWhile && isForceCheck) || isForce)
                                         {
                                             headerClient.AnalyseResponse(ref cachFile);
-                                            responseInfo = headerClient.mss;
+                                            messageInfo = headerClient.mss;
                                             // is80WebValue is passed to the rewrite, so error
                                             // pages from a listed web-server address are rebuilt
                                             // differently.
@@ -606,15 +604,15 @@ Loger.d("已返回重定向for80" + forredirectSite);
         /// <summary>
         /// The address is read from notConnectMsg as the text after the marker "远程" in
         /// "address:port" form. A missing marker gives index 1, and a value without a colon makes
-        /// resultks[1] throw. The address is matched as a substring of webIpEx.
+        /// addressParts[1] throw. The address is matched as a substring of webIpEx.
         /// </summary>
         private bool IsWebServerAddress() {
             string val = configItem.notConnectMsg;
             int ii=val.IndexOf("远程")+2;
-            string result1 = val.Substring(ii);
-            string[] resultks = result1.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-            string address = resultks[0];
-            string port = resultks[1];
+            string addressAndPort = val.Substring(ii);
+            string[] addressParts = addressAndPort.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+            string address = addressParts[0];
+            string port = addressParts[1];
             string isWebServer80 = Global.FileKeyValueEx11("webIpEx", "");
             bool is80WebValue = isWebServer80.Contains(address);
             return is80WebValue;
@@ -697,7 +695,7 @@ Loger.d("已返回重定向for80" + forredirectSite);
             string tag = "";
             string info = "";
             // The composed string is not written anywhere, so these debug hooks have no effect.
-            string h2432F3 = tag + title + "***" + info + "***---" + requestCount + "---[\r\n" + text + "\r\n]";
+            string debugText = tag + title + "***" + info + "***---" + requestCount + "---[\r\n" + text + "\r\n]";
         }
 
         /// <summary>
