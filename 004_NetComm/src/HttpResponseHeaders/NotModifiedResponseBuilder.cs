@@ -24,8 +24,8 @@ namespace HttpResponseHeaders
             var terminator = StaticByteText.Instance.GetByName("\r\n\r\n");
             // Order matters: each literal ends with a header name, so the next piece supplies its
             // value. The closing blank line ends the headers, and a 304 reply carries no body.
-            var ByteTuple = new List<byte[]>() { statusLine, lastModified, eTagHeader, eTag, serverHeader, dateBytes, terminator };
-            var response = ByteHelper.Instance.Join(ByteTuple);
+            var pieces = new List<byte[]>() { statusLine, lastModified, eTagHeader, eTag, serverHeader, dateBytes, terminator };
+            var response = ByteHelper.Instance.Join(pieces);
             return response;
         }
     }
