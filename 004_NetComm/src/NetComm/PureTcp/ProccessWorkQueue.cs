@@ -24,12 +24,12 @@ namespace NetComm.PureTcp
     /// </summary>
     public class ProccessWorkQueue 
     {
-        public WorkStatistic staOutPort; 
+        public WorkStatistic statistic; 
         /// <summary>
         /// Shared across every item: each Enque call overwrites it with its own argument.
         /// </summary>
         public bool isEnableCounter = false;
-        private int intNumber = 0;
+        private int queueNumber = 0;
         public string workName = "";
         public object lockObj = new object();
         public object lockObjCheckStart = new object();
@@ -49,11 +49,11 @@ namespace NetComm.PureTcp
         private bool isStart = false;
         private Thread queueThread;
         /// <summary>
-        /// 600000000 ticks is 60 s (one tick is 100 ns), the interval of the periodic status log.
+        /// One minute, the interval of the periodic status log.
         /// </summary>
-        long ticksToLogQueue = DateTime.Now.Ticks + 600000000;
+        long ticksToLogQueue = DateTime.Now.Ticks + TimeSpan.TicksPerMinute;
         /// <summary>
-        /// Static counter shared by all instances; intNumber takes the next value when a queue
+        /// Static counter shared by all instances; queueNumber takes the next value when a queue
         /// first starts.
         /// </summary>
         private static int count=0; 
@@ -110,14 +110,14 @@ namespace NetComm.PureTcp
             {
                 if (!isStart)
                 {
-                    if (staOutPort == null)
+                    if (statistic == null)
                     {
-                        staOutPort = new WorkStatistic(work.name); 
-                        staOutPort.workName = work.name;
+                        statistic = new WorkStatistic(work.name); 
+                        statistic.workName = work.name;
                     }
                    
                     workName = work.name; 
-                    intNumber = ++count;
+                    queueNumber = ++count;
                     isStart = true;
                     Start();
                 }
@@ -128,9 +128,9 @@ namespace NetComm.PureTcp
         {
             if (isEnableCounter)
             {
-                if (staOutPort != null)
+                if (statistic != null)
                 {
-                    staOutPort.CalCount();
+                    statistic.CalCount();
                 }
             }
         }
@@ -227,8 +227,7 @@ namespace NetComm.PureTcp
             {
                 if (actionQueue.Count > 0)
                 {
-                    WorkItem item = actionQueue.Dequeue();
-                    return item;
+                    return actionQueue.Dequeue();
                     
                 }
                 return null;
@@ -313,7 +312,7 @@ namespace NetComm.PureTcp
             }
             if (ticksToLogQueue < DateTime.Now.Ticks)
             {
-                ticksToLogQueue = DateTime.Now.Ticks + 600000000;
+                ticksToLogQueue = DateTime.Now.Ticks + TimeSpan.TicksPerMinute;
                 Loger.i("|||***qu**" + actionQueue.Count + workName + actionList.Count + "线程数"+ threadList.Count);
 
             }

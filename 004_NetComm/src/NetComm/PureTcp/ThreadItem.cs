@@ -58,7 +58,7 @@ namespace NetComm.PureTcp
                         {
                             if (work.isEnableCounter)
                             {
-                                work.staOutPort.CalCount();
+                                work.statistic.CalCount();
                             }
                             item.action();
                         }
