@@ -17,24 +17,24 @@ namespace NetComm.PureTcp
         public string workName = "";
 
 
-        public int dnsRequestCountHour = 0;//一小时内求次
-        public int dnsRequestCountMin = 0;//一分钟内请求次数
-        public int dnsRequestCountDay = 0;//一天内请求次数
+        public int taskCountHour = 0;//一小时内求次
+        public int taskCountMin = 0;//一分钟内请求次数
+        public int taskCountDay = 0;//一天内请求次数
 
 
         /// <summary>
         /// 上一小时的请求次数
         /// </summary>
-        public int dnsRequestCountLastHour = 0;
+        public int taskCountLastHour = 0;
 
         /// <summary>
         /// 上一分钟的请求次数
         /// </summary>
-        public int dnsRequestCountLastMin = 0;
+        public int taskCountLastMin = 0;
         /// <summary>
         /// 上一天的请求次数
         /// </summary>
-        public int dnsRequestCountLastDay = 0;
+        public int taskCountLastDay = 0;
         static Thread mainThread = null;
         /// <summary>
         /// The "last" values start at the previous period, so the first WriteCount call rolls over
@@ -116,9 +116,9 @@ namespace NetComm.PureTcp
 
                 try
                 {
-                    var now1 = DateTime.Now;
+                    var now = DateTime.Now;
                     {
-                        int currenthour = now1.Hour;
+                        int currenthour = now.Hour;
 
                         if (currenthour == lastHour)
                         {
@@ -129,14 +129,14 @@ namespace NetComm.PureTcp
                             lastHour = currenthour;
                             foreach (WorkStatistic obj in allObjs)
                             {
-                                Loger.i("---" + obj.workName + "-Hour上一小时线程处理任务数" + obj.dnsRequestCountHour);
-                                obj.dnsRequestCountLastHour = obj.dnsRequestCountHour;
-                                obj.dnsRequestCountHour = 0;
+                                Loger.i("---" + obj.workName + "-Hour上一小时线程处理任务数" + obj.taskCountHour);
+                                obj.taskCountLastHour = obj.taskCountHour;
+                                obj.taskCountHour = 0;
                             }
                         }
                     }
                     {
-                        int currentmin = now1.Minute;
+                        int currentmin = now.Minute;
 
                         if (currentmin == lastMin)
                         {
@@ -148,15 +148,15 @@ namespace NetComm.PureTcp
                             foreach (WorkStatistic obj in allObjs)
                             {
 
-                                Loger.i("---" + obj.workName + "-Min上一分钟线程处理任务数" + obj.dnsRequestCountMin);
-                                obj.dnsRequestCountLastMin = obj.dnsRequestCountMin;
-                                obj.dnsRequestCountMin = 0;
+                                Loger.i("---" + obj.workName + "-Min上一分钟线程处理任务数" + obj.taskCountMin);
+                                obj.taskCountLastMin = obj.taskCountMin;
+                                obj.taskCountMin = 0;
                             }
                         }
                         {
                             // Although nested inside the minute block, the day check runs on every
                             // call.
-                            int currentday = now1.Day;
+                            int currentday = now.Day;
 
                             if (currentday == lastDay)
                             {
@@ -167,9 +167,9 @@ namespace NetComm.PureTcp
                                 lastDay = currentday;
                                 foreach (WorkStatistic obj in allObjs)
                                 {
-                                    Loger.i("---" + obj.workName + "-Day上一天线程处理任务数数" + obj.dnsRequestCountDay);
-                                    obj.dnsRequestCountLastDay = obj.dnsRequestCountDay;
-                                    obj.dnsRequestCountDay = 0;
+                                    Loger.i("---" + obj.workName + "-Day上一天线程处理任务数数" + obj.taskCountDay);
+                                    obj.taskCountLastDay = obj.taskCountDay;
+                                    obj.taskCountDay = 0;
                                 }
                             }
                         }
@@ -196,9 +196,9 @@ namespace NetComm.PureTcp
                 //计算计数器增量
                 lock (lockObj)
                 {
-                    dnsRequestCountHour++;
-                    dnsRequestCountMin++;
-                    dnsRequestCountDay++;
+                    taskCountHour++;
+                    taskCountMin++;
+                    taskCountDay++;
                 }
 
             }
