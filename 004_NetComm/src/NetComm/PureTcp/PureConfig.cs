@@ -46,9 +46,9 @@ namespace NetComm.PureTcp
 
 
 
-            // Only skd and vvb go into outInList; dia and dib are reached only through
-            // skd.otherUserConfigItemList.
-            ConfigItem skd = new ConfigItem()
+            // Only webSiteItem and portItem go into outInList; subSiteItem1 and subSiteItem2 are
+            // reached only through webSiteItem.otherUserConfigItemList.
+            ConfigItem webSiteItem = new ConfigItem()
             {
                 name = "galdaza",
                 inip = "192.168.1.240",
@@ -58,7 +58,7 @@ namespace NetComm.PureTcp
                 userName = "user-a",
             };
 
-            ConfigItem vvb = new ConfigItem()
+            ConfigItem portItem = new ConfigItem()
             {
                 name = "公众信息平台",
 
@@ -72,11 +72,11 @@ namespace NetComm.PureTcp
                 isWeb = "false"
             };
 
-            vvb.notConnectMsg = "网站好似没有开启喔";
+            portItem.notConnectMsg = "网站好似没有开启喔";
 
 
 
-            ConfigItem dia = new ConfigItem()
+            ConfigItem subSiteItem1 = new ConfigItem()
             {
                 name = "sub-jp",
 
@@ -89,7 +89,7 @@ namespace NetComm.PureTcp
                 userName = "user-c"
             };
 
-            ConfigItem dib = new ConfigItem()
+            ConfigItem subSiteItem2 = new ConfigItem()
             {
                 name = "sub-jp",
 
@@ -102,38 +102,38 @@ namespace NetComm.PureTcp
                 userName = "user-c"
             };
 
-            // true.ToString() yields "True" with a capital T, while vvb below is given the literal
-            // "true", so the two spellings coexist in this flag.
-            dia.isServerNat = true.ToString();
-            dib.isServerNat = true.ToString();
+            // true.ToString() yields "True" with a capital T, while portItem below is given the
+            // literal "true", so the two spellings coexist in this flag.
+            subSiteItem1.isServerNat = true.ToString();
+            subSiteItem2.isServerNat = true.ToString();
 
             // Each sub-entry gets a single loopback endpoint, marked as main.
-            dia.outOtherNatIpPortList = new List<IpPort>() { new IpPort { ip = "127.0.0.1", port = "168", isMain = "true" } };
-            dib.outOtherNatIpPortList = new List<IpPort>() { new IpPort { ip = "127.0.0.1", port = "81", isMain = "true" } };
+            subSiteItem1.outOtherNatIpPortList = new List<IpPort>() { new IpPort { ip = "127.0.0.1", port = "168", isMain = "true" } };
+            subSiteItem2.outOtherNatIpPortList = new List<IpPort>() { new IpPort { ip = "127.0.0.1", port = "81", isMain = "true" } };
 
 
-            dia.notConnectMsg = "子站1";
-            dib.notConnectMsg = "子站2";
-            skd.otherUserConfigItemList.Add(dia);
-            skd.otherUserConfigItemList.Add(dib);
+            subSiteItem1.notConnectMsg = "子站1";
+            subSiteItem2.notConnectMsg = "子站2";
+            webSiteItem.otherUserConfigItemList.Add(subSiteItem1);
+            webSiteItem.otherUserConfigItemList.Add(subSiteItem2);
 
 
-            outInList.Add(skd);
+            outInList.Add(webSiteItem);
 
 
-            // Both vvb lists hold one non-main entry followed by one main entry.
-            vvb.outOtherNatIpPortList = new List<IpPort>
+            // Both portItem lists hold one non-main entry followed by one main entry.
+            portItem.outOtherNatIpPortList = new List<IpPort>
             {
                 new IpPort{ ip="192.168.1.240",port="166",isMain="false"},
                 new IpPort{ ip="192.168.1.20",port="21",isMain="true"},
             };
-            vvb.inOtherNatIpPortList = new List<IpPort>
+            portItem.inOtherNatIpPortList = new List<IpPort>
             {
                 new IpPort{ ip="192.168.1.240",port="168",isMain="false"},
                 new IpPort{ ip="192.168.1.240",port="80",isMain="true"},
             };
-            vvb.isServerNat = "true";
-            outInList.Add(vvb);
+            portItem.isServerNat = "true";
+            outInList.Add(portItem);
 
         }
         /// <summary>
