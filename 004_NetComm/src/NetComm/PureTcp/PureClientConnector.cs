@@ -448,8 +448,7 @@ using UitilityFrameX.Tools;
             {
                 // Callers get a copy, so they can iterate without holding the lock. Changes to the
                 // copy do not reach the pool.
-                var userList = new List<PureClientUser>(this.freeClientUserList);
-                return userList;
+                return new List<PureClientUser>(this.freeClientUserList);
             }
         }
 
@@ -458,8 +457,7 @@ using UitilityFrameX.Tools;
         {
             lock (userQueueLock)
             {
-                var userList = new List<PureClientUser>(this.usedClientUserList);
-                return userList;
+                return new List<PureClientUser>(this.usedClientUserList);
             }
         }
 
@@ -641,7 +639,7 @@ using UitilityFrameX.Tools;
         [MethodImpl(MethodImplOptions.NoInlining)]
         private Boolean Connect(bool is80Port, bool isUseProxy)
         {
-            bool isNoConnect = true;
+            bool isNeedConnect = true;
             try
             {
                 if (Global.FileKeyValueEx11("noConnectWhenNoNat", "true").ToBoolTry())
@@ -650,7 +648,7 @@ using UitilityFrameX.Tools;
                     if (natSumCount <= 0)
                     {
                         Loger.d("没有任何映射不连接" + ip);
-                        isNoConnect = false;
+                        isNeedConnect = false;
                         // The wait is taken before connectLock is acquired, so other attempts are
                         // not blocked while this one sleeps.
                         Java.Lang.Thread.Sleep(1000 * 15);
@@ -670,7 +668,7 @@ using UitilityFrameX.Tools;
                                 if (natWebCount <= 0)
                                 {
                                     Loger.d("因为不需要不连接" + ip);
-                                    isNoConnect = false;
+                                    isNeedConnect = false;
                                     Java.Lang.Thread.Sleep(1000 * 15);
                                 }
                             }
@@ -696,7 +694,7 @@ using UitilityFrameX.Tools;
                 try
                 {
                     ST<TcpMessageCreator>.Obj2.isClient = true;
-                    if (isNoConnect)
+                    if (isNeedConnect)
                     {
                         TcpClient tcpClient = null;
                         try
@@ -792,12 +790,12 @@ using UitilityFrameX.Tools;
 
                            
 
-                            PureClientUser connector = new PureClientUser(this,
+                            PureClientUser user = new PureClientUser(this,
                                 ns, tcpClient, devNum, userName, passWord, initiateExtInitInfo, is80Port, isProxy);
 
-                            ST<NetComm.MyTheadPools.MyThreadPool>.Obj.QueueUserWorkItem(new WaitCallback(connector.RevieveThead));
+                            ST<NetComm.MyTheadPools.MyThreadPool>.Obj.QueueUserWorkItem(new WaitCallback(user.RevieveThead));
 
-                            AddFreeUserInLock(connector);
+                            AddFreeUserInLock(user);
 
                             Loger.d(this.ip + ":" + this.port + "转换后ip" + outConvertInIp + ":" + outConvertInPort + "建立连接用时" + (DateTime.Now - connectStartTime).TotalMilliseconds);
 
@@ -941,7 +939,7 @@ using UitilityFrameX.Tools;
 
                     int oldFreeCount = this.freeClientUserList.Count;
 
-                    bool isLongerSleep = false;
+                    bool isConnectedOnce = false;
 
                     bool isLongConnectIsUse80 = Global.FileKeyValueEx11("isEanble80Nat14000", true.ToString()).ToBoolTry() ;
 
@@ -967,7 +965,7 @@ using UitilityFrameX.Tools;
 
                     if (needCount > 0)
                     {
-                        ConnectTimes(ref isLongerSleep, isLongConnectIsUse80, needCount, ref forCount);
+                        ConnectTimes(ref isConnectedOnce, isLongConnectIsUse80, needCount, ref forCount);
                     }
                     else
                     {
@@ -976,13 +974,13 @@ using UitilityFrameX.Tools;
                         if (isNeedDoNeverUseConnect)
                         {
                             Loger.i(this.ip + "CheckNeedDoNeverUsedConnect连接");
-                            ConnectTimes(ref isLongerSleep, isLongConnectIsUse80, 1, ref forCount);
+                            ConnectTimes(ref isConnectedOnce, isLongConnectIsUse80, 1, ref forCount);
                         }
                     }
 
                     // If the pool started this pass with no free links and a link was opened, the
                     // target grows by one, up to maxAutoConnectCount.
-                    if (oldFreeCount == 0 && isLongerSleep)
+                    if (oldFreeCount == 0 && isConnectedOnce)
                     {
                         int doMaxCount = Global.FileKeyValueEx11("maxAutoConnectCount", "20").ToIntTry();
                         if (this.keepFreeeConnectCount < doMaxCount)
@@ -1092,10 +1090,10 @@ using UitilityFrameX.Tools;
                 // zero or less means there is no cap.
                 if (this.port == 14001 || isVipIp)
                 {
-                    bool flag = Global.FileKeyValueEx11("neverUseConnectCountCheckIsEnable", "true").ToBoolTry();
+                    bool isNeverUseCheckEnable = Global.FileKeyValueEx11("neverUseConnectCountCheckIsEnable", "true").ToBoolTry();
                     int maxMaxConnectCount = Global.FileKeyValueEx11("neverUseConnectCountCheckMaxCounts", "50").ToIntTry();
                     List<PureClientUser> freeUserList = GetFreeClientUserList();
-                    if (flag && (freeUserList.Count < maxMaxConnectCount || maxMaxConnectCount <= 0))
+                    if (isNeverUseCheckEnable && (freeUserList.Count < maxMaxConnectCount || maxMaxConnectCount <= 0))
                     {
                         //统计没有用过的连接数
                         int neverUserConnectCount = 0;
