@@ -87,8 +87,7 @@ namespace NetComm.PureTcp
             this.tcpClient = tcpClient;
             this.devNum = ST<TcpFunctionHelper>.Obj.GetIpPortInfo(tcpClient);
             Loger.d(devNum, "已连接到外网服务器");
-            string s = header;
-            byte[] ba = Nat123Encoding.Default.GetBytes(s);
+            byte[] ba = Nat123Encoding.Default.GetBytes(header);
             string getInitInfo = ST<BizCommonFunction>.Obj.GetInitInfo(userName, cc.ip);
 
             byte[] byteUserInfo;
@@ -98,13 +97,13 @@ namespace NetComm.PureTcp
                 {
                     ns.Write(ba, 0, ba.Length);
 
-                    byte[] buffers1 = new byte[1024];
-                    int bufferRead1 = ns.Read(buffers1, 0, 1024);
-                    string resultStr = Nat123Encoding.Default.GetString(buffers1);
+                    byte[] proxyReply = new byte[1024];
+                    int proxyReplyLength = ns.Read(proxyReply, 0, 1024);
+                    string resultStr = Nat123Encoding.Default.GetString(proxyReply);
                     Loger.d("代理结果"+resultStr);
                 }
 
-                getInitInfo = s + getInitInfo;
+                getInitInfo = header + getInitInfo;
                 getInitInfo = getInitInfo.Replace("CONNECT ", "GET ");
                 
             }
@@ -355,10 +354,10 @@ namespace NetComm.PureTcp
                             if (!(allHexString.EndsWith(heartHexString)) && index >= 0)
                             {
 
-                                string left10 = allHexString.Substring(index + heartHexString.Length);
-                                if (!string.IsNullOrEmpty(left10))
+                                string leftHexString = allHexString.Substring(index + heartHexString.Length);
+                                if (!string.IsNullOrEmpty(leftHexString))
                                 {
-                                    left_byteRecieve = UitilityFrameX.Tools.ByteDataConverter.Instance.Hex2Byte(left10, 0);
+                                    left_byteRecieve = UitilityFrameX.Tools.ByteDataConverter.Instance.Hex2Byte(leftHexString, 0);
                                     Loger.d(devNum + "心跳包后还有数据");
                                 }
                             }
@@ -828,8 +827,7 @@ namespace NetComm.PureTcp
         {
             get
             {
-                int tmp = _packetIndexSendAck;
-                return tmp;
+                return _packetIndexSendAck;
 
             }
             set
@@ -873,7 +871,7 @@ namespace NetComm.PureTcp
             return false;
         }
 
-        void Send2VisitorP2p(byte[] a)
+        void Send2VisitorP2p(byte[] bytes)
         {
             if (dicSendPacketIndex2Bytes.Count > maxPacketWaitConfirmCount)
             {
@@ -900,8 +898,8 @@ namespace NetComm.PureTcp
                 return;
             }
             packetIndexSend++;
-            AddPacket(packetIndexSend, a);
-            SendByte2VisitorP2pFunc.Invoke(a, this, packetIndexSend);
+            AddPacket(packetIndexSend, bytes);
+            SendByte2VisitorP2pFunc.Invoke(bytes, this, packetIndexSend);
         }
         public bool StopP2p()
         {
@@ -1240,8 +1238,7 @@ namespace NetComm.PureTcp
             em.msgContentList.Add(connectId);//检包类型
             em.msgContentList.Add(packetIndex.ToString());//重传的包号
             Loger.d(connectId + "发送重传包号" + packetIndex);
-            bool isSend = SendEtyFunc(em);
-            return isSend;
+            return SendEtyFunc(em);
 
         }
         int lastSendAckIndex = 0;
