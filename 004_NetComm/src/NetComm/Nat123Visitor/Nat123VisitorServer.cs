@@ -72,9 +72,9 @@ namespace NetComm.Nat123Visitor
                    // Listeners are opened only for a loopback address or this device's own address
                    // with a positive port; any other address leaves the flag false and nothing is
                    // bound.
-                   var isWire = (visitorEty.realIP.StartsWith("127") || visitorEty.realIP == localIP) && visitorEty.port.ToIntTry() > 0;
+                   var canListen = (visitorEty.realIP.StartsWith("127") || visitorEty.realIP == localIP) && visitorEty.port.ToIntTry() > 0;
 
-                   if (isWire)
+                   if (canListen)
                    {
                        // Set before opening so a concurrent Start inside the lock does not open
                        // the same port twice; the open methods reset it to false when binding
@@ -241,8 +241,8 @@ namespace NetComm.Nat123Visitor
 
             // The listener travels with its visitor entry as the async state so AcceptCallback can
             // re-arm the same listener.
-            KeyValuePair<TcpListener, Nat123VisitorEty> lister2 = new KeyValuePair<TcpListener, Nat123VisitorEty>(tmpListener, user);
-            tmpListener.BeginAcceptTcpClient(AcceptCallback, lister2);
+            KeyValuePair<TcpListener, Nat123VisitorEty> listenerState = new KeyValuePair<TcpListener, Nat123VisitorEty>(tmpListener, user);
+            tmpListener.BeginAcceptTcpClient(AcceptCallback, listenerState);
         }
 
 
@@ -300,11 +300,11 @@ namespace NetComm.Nat123Visitor
 
             try
             {
-                var lister2 =
+                var listenerState =
                      (KeyValuePair<TcpListener, Nat123VisitorEty>)
                      asyncResult.AsyncState;
-                var listen = lister2.Key;
-                var user = lister2.Value;
+                var listen = listenerState.Key;
+                var user = listenerState.Value;
 
 
 
@@ -312,9 +312,8 @@ namespace NetComm.Nat123Visitor
                 {
                     TcpClient client = listen.EndAcceptTcpClient(asyncResult);
                     Loger.d("全端口开始接收用户" + acceptCount);
-                    Nat123VisitorEty newUser = user;
 
-                    OutPureServerListenner(newUser, client, true);
+                    OutPureServerListenner(user, client, true);
 
 
 
@@ -327,7 +326,7 @@ namespace NetComm.Nat123Visitor
 
                     // Accept is re-armed after every client; without it the listener would accept
                     // only one connection.
-                    listen.BeginAcceptTcpClient(AcceptCallback, lister2);
+                    listen.BeginAcceptTcpClient(AcceptCallback, listenerState);
                 }
                 catch (System.Exception exInner)
                 {
@@ -355,7 +354,7 @@ namespace NetComm.Nat123Visitor
 
                     try
                     {
-                        listen.BeginAcceptTcpClient(AcceptCallback, lister2);
+                        listen.BeginAcceptTcpClient(AcceptCallback, listenerState);
                     }
                     catch (System.Exception ex2)
                     {
@@ -374,7 +373,7 @@ namespace NetComm.Nat123Visitor
 
                         // A third attempt is not guarded; if it throws, the outer catch logs it
                         // and this listener stops accepting.
-                        listen.BeginAcceptTcpClient(AcceptCallback, lister2);
+                        listen.BeginAcceptTcpClient(AcceptCallback, listenerState);
                     }
 
 
@@ -537,8 +536,8 @@ namespace NetComm.Nat123Visitor
                 // The UDP access message is shown only once per Start, which clears isUdpShowMsg.
                 if (!isUdpShowMsg)
                 {
-                    string str2222 = System.DateTime.Now.ToString() + "=>UDP端口访问";
-                    this.SetHeadMsgText(str2222);
+                    string udpMsg = System.DateTime.Now.ToString() + "=>UDP端口访问";
+                    this.SetHeadMsgText(udpMsg);
                 }
 
                 isUdpShowMsg = true;
