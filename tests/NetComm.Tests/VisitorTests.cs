@@ -203,7 +203,7 @@ namespace NetComm.Tests
         [Fact]
         public void RemovedEntryReleasesItsLanCopyToo()
         {
-            var config = new Nat123VisitorConfig { ipl = "127.0.0.24" };
+            var config = new Nat123VisitorConfig { lanIp = "127.0.0.24" };
             var entry = f.Entry("127.0.0.25", f.EchoPort);
             entry.isCanLanVisit = true;
             var started = WhenStarted(entry);

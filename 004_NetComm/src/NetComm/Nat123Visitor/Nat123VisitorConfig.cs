@@ -84,8 +84,8 @@ namespace NetComm.Nat123Visitor
                 nat123VisitorEty.natIP = ety.natIP;
                 nat123VisitorEty.port = ety.port;
                 nat123VisitorEty.realIP = ety.realIP;
-                // This overwrites the realIP copied just above with ipl.
-                nat123VisitorEty.realIP = ipl;
+                // This overwrites the realIP copied just above with lanIp.
+                nat123VisitorEty.realIP = lanIp;
                 nat123VisitorEty.port = ety.port.ToString();
                 nat123VisitorEty.site = ety.site;
                 // The key is site and port joined by a colon, e.g. "a.example" and "80" give
@@ -121,7 +121,7 @@ namespace NetComm.Nat123Visitor
             hasLoad = true;
         }
 
-        public String ipl = "";
+        public String lanIp = "";
         public List<Nat123VisitorEty> GetAll()
         {
             // OnInit runs on every GetAll call, before the file is loaded.
@@ -185,10 +185,10 @@ namespace NetComm.Nat123Visitor
             {
                 string strPath = Path.Combine(UitilityFrameX.Common.StartUpPath, "visitor.config");
                 byte[] data = File.ReadAllBytes(strPath);
-                Dictionary<string, Nat123VisitorEty> tempBalanceItems = Melmeza.UitilityFrame.Tools.ByteSerial.ByteArrayToObject(data) as Dictionary<string, Nat123VisitorEty>;
-                if (tempBalanceItems != null)
+                Dictionary<string, Nat123VisitorEty> loadedItems = Melmeza.UitilityFrame.Tools.ByteSerial.ByteArrayToObject(data) as Dictionary<string, Nat123VisitorEty>;
+                if (loadedItems != null)
                 {
-                    dicSitePort2Nat123VisitorConfigList = tempBalanceItems;
+                    dicSitePort2Nat123VisitorConfigList = loadedItems;
                 }
                 return true;
             }
