@@ -138,10 +138,10 @@ namespace NetComm.Nat123Visitor
 
             try
             {
-                int q = mySocket1.EndReceiveFrom(ar, ref remoteEndPoint1);
-                // Sends exactly the q bytes received, not the whole 1 MiB buffer.
-                byte[] actural = new byte[q];
-                Array.Copy(bytesBuffer, actural, q);
+                int bytesRead = mySocket1.EndReceiveFrom(ar, ref remoteEndPoint1);
+                // Sends exactly the bytesRead bytes received, not the whole 1 MiB buffer.
+                byte[] actural = new byte[bytesRead];
+                Array.Copy(bytesBuffer, actural, bytesRead);
                 mySocket2.SendTo(actural, targetPoint);
                 BeginRecieve1();
 
@@ -183,9 +183,9 @@ namespace NetComm.Nat123Visitor
 
             try
             {
-                int q = mySocket2.EndReceiveFrom(ar, ref remoteEndPoint2);
-                byte[] actural = new byte[q];
-                Array.Copy(bytesBuffer2, actural, q);
+                int bytesRead = mySocket2.EndReceiveFrom(ar, ref remoteEndPoint2);
+                byte[] actural = new byte[bytesRead];
+                Array.Copy(bytesBuffer2, actural, bytesRead);
                 mySocket1.SendTo(actural, dotaPoint);
                 BeginRecieve2();
 
