@@ -84,7 +84,7 @@ namespace NetComm.Nat123Visitor
         /// </summary>
         public static Func<EtyMessage, string, bool> SendEtyFunc;
 
-        public NetComm.PureTcp.SocketBuffer tcsb;
+        public NetComm.PureTcp.SocketBuffer udpReplyBuffer;
 
         public bool isSendEncode = true;
 
@@ -292,11 +292,11 @@ namespace NetComm.Nat123Visitor
             }
         }
 
-        private void ProccessIpPortItem(byte[] a, IpPort d)
+        private void ProccessIpPortItem(byte[] bytes, IpPort ipPort)
         {
             try
             {
-                if (ProccessIpPortItem4p2p(a, d))
+                if (ProccessIpPortItem4p2p(bytes, ipPort))
                 {
                     return;
                 }
@@ -305,20 +305,20 @@ namespace NetComm.Nat123Visitor
                 {
                     // UDP datagrams are framed with a split marker before relaying. SendByteUdp
                     // removes the markers on the way back when not in p2p mode.
-                    udpFunctionHelper.AddSplit(ref a);
+                    udpFunctionHelper.AddSplit(ref bytes);
                 }
 
-                InitCnamePort(d);
+                InitCnamePort(ipPort);
 
-                if (a.Length > 0)
+                if (bytes.Length > 0)
                 {
                     // Relay payloads are encoded by default. Empty payloads skip encoding and
                     // sending, but still open the relay connection.
                     if (isSendEncode)
                     {
-                        ByteDecodeEncode.Encode(ref a);
+                        ByteDecodeEncode.Encode(ref bytes);
                     }
-                    cnameServerUser.SendByte(a, "转发到NatTo");
+                    cnameServerUser.SendByte(bytes, "转发到NatTo");
                 }
 
                 return;
@@ -326,10 +326,10 @@ namespace NetComm.Nat123Visitor
             }
             catch (Exception ex)
             {
-                Loger.e(string.Format("在线程中处理NAT转发出错,ip{0},port{1}", d.ip, d.port), ex);
+                Loger.e(string.Format("在线程中处理NAT转发出错,ip{0},port{1}", ipPort.ip, ipPort.port), ex);
                 if (vEty.visitServer.SetHeadMsgText != null)
                 {
-                    var msg = string.Format("连接别名服务器失败{0}:{1},错误消息{2}", d.ip, d.port, ex.Message);
+                    var msg = string.Format("连接别名服务器失败{0}:{1},错误消息{2}", ipPort.ip, ipPort.port, ex.Message);
                     //判断是不是中转线程出错
                     if (vEty.cnameServer.IsEmpty())
                     {
@@ -421,8 +421,8 @@ namespace NetComm.Nat123Visitor
                                 parts[3] = natIpParts[3];
 
 
-                                var str2 = string.Join(",", parts);
-                                result = result.ReplaceGroup(match.Groups["ipInfo"], str2);
+                                var newIpInfo = string.Join(",", parts);
+                                result = result.ReplaceGroup(match.Groups["ipInfo"], newIpInfo);
 
 
                                 var ftpport = parts[4].ToIntTry() * 256 + parts[5].ToIntTry();
@@ -456,10 +456,10 @@ namespace NetComm.Nat123Visitor
                         {
                             if (NetComm.ByteLib.ByteHelper.Instance.IsStartWith(bytes, NetComm.ByteLib.StaticByteText.Instance.GetByName("[nat123error2Show]:")))
                             {
-                                var scret = Nat123Encoding.Default.GetString(bytes);
-                                scret = scret.Replace("[nat123error2Show]:", "");
+                                var errorText = Nat123Encoding.Default.GetString(bytes);
+                                errorText = errorText.Replace("[nat123error2Show]:", "");
 
-                                vEty.visitServer.SetHeadMsgText("\r\np2p内网端口连接失败或异常:" + scret);
+                                vEty.visitServer.SetHeadMsgText("\r\np2p内网端口连接失败或异常:" + errorText);
 
                                 var natErrorHtml = ExtFunction.FileKeyValueEx("natErrorHtml", "", ".txt");
                                 if (natErrorHtml.IsEmpty())
@@ -467,13 +467,12 @@ namespace NetComm.Nat123Visitor
                                     natErrorHtml = this.natErrorHtml;
                                 }
 
-                                scret = scret.Replace("[nat123error2Show]:", "");
+                                errorText = errorText.Replace("[nat123error2Show]:", "");
 
                                 natErrorHtml = natErrorHtml.Replace("{nat123titile}", "全端口映射" + vEty.sitePort);
 
-                                natErrorHtml = natErrorHtml.Replace("{nat123error2Show}", scret);
-                                var httpError = natErrorHtml;
-                                SendMsg(httpError);
+                                natErrorHtml = natErrorHtml.Replace("{nat123error2Show}", errorText);
+                                SendMsg(natErrorHtml);
 
                                 return true;
                             }
@@ -528,8 +527,8 @@ namespace NetComm.Nat123Visitor
         /// <summary>
         /// 使用cname的如果连接内网失败这返回内网错误信息
         /// </summary>
-        /// <param name="a"></param>
-        private bool checkInnerErrorMsg(byte[] a)
+        /// <param name="bytes"></param>
+        private bool checkInnerErrorMsg(byte[] bytes)
         {
             var isFunded = false;
             try
@@ -540,9 +539,9 @@ namespace NetComm.Nat123Visitor
                 {
                     isCheckedInnerErrorMsg = true;
 
-                    if (NetComm.ByteLib.ByteHelper.Instance.IsStartWith(a, NetComm.ByteLib.StaticByteText.Instance.GetByName("[nat123error2Show]:")))
+                    if (NetComm.ByteLib.ByteHelper.Instance.IsStartWith(bytes, NetComm.ByteLib.StaticByteText.Instance.GetByName("[nat123error2Show]:")))
                     {
-                        var scret = Nat123Encoding.Default.GetString(a);
+                        var errorText = Nat123Encoding.Default.GetString(bytes);
 
                         var natErrorHtml = ExtFunction.FileKeyValueEx("natErrorHtml", "", ".txt");
                         if (natErrorHtml.IsEmpty())
@@ -550,13 +549,12 @@ namespace NetComm.Nat123Visitor
                             natErrorHtml = this.natErrorHtml;
                         }
 
-                        scret = scret.Replace("[nat123error2Show]:", "");
+                        errorText = errorText.Replace("[nat123error2Show]:", "");
 
                         natErrorHtml = natErrorHtml.Replace("{nat123titile}", devNum);
 
-                        natErrorHtml = natErrorHtml.Replace("{nat123error2Show}", scret);
-                        var httpError = natErrorHtml;
-                        SendMsg(httpError);
+                        natErrorHtml = natErrorHtml.Replace("{nat123error2Show}", errorText);
+                        SendMsg(natErrorHtml);
                         isFunded = true;
                     }
                 }
@@ -832,7 +830,7 @@ namespace NetComm.Nat123Visitor
         /// <summary>
         /// 最后确认过的包号
         /// </summary>
-        int serverttLastSend = 0;
+        int lastAckSentIndex = 0;
 
         /// <summary>
         /// 最近转发出去还未确认的包号
@@ -1008,7 +1006,7 @@ namespace NetComm.Nat123Visitor
         /// <summary>
         /// 初始化发包缓存
         /// </summary>
-        private void Visitor4p2pBufferIsFull(byte[] a, IpPort d)
+        private void Visitor4p2pBufferIsFull(byte[] bytes, IpPort ipPort)
         {
             // Back-pressure: once more than maxPacketWaitConfirmCount packets wait unconfirmed,
             // the reading thread blocks up to 6 rounds of 200 ms, about 1.2 seconds, then sends
@@ -1047,15 +1045,13 @@ namespace NetComm.Nat123Visitor
             // range ack depend on.
             packetIndexSend++;
 
-            var byteSendxx = a;
-
             // The payload is stored before it is sent so that a resend request or a range ack
             // arriving right away always finds it.
-            AddPacket(packetIndexSend, byteSendxx);
+            AddPacket(packetIndexSend, bytes);
 
 
 
-            SendReal2Server(byteSendxx, packetIndexSend);
+            SendReal2Server(bytes, packetIndexSend);
         }
 
         /// <summary>
@@ -1182,11 +1178,11 @@ namespace NetComm.Nat123Visitor
         /// <param name="packet"></param>
         public void data4VistorReSendReq(int packet)
         {
-            var byteToSendxx = GetPacket(packet);
-            if (byteToSendxx != null)
+            var packetBytes = GetPacket(packet);
+            if (packetBytes != null)
             {
 
-                SendReal2Server(byteToSendxx, packet);
+                SendReal2Server(packetBytes, packet);
             }
             else
             {
@@ -1414,17 +1410,17 @@ namespace NetComm.Nat123Visitor
         /// <summary>
         /// 丢包检查逻辑
         /// </summary>
-        private void SendByteWithReturn2Manabout(byte[] a, int d = 0)
+        private void SendByteWithReturnCheckLoss(byte[] bytes, int packetIndex = 0)
         {
             // Logs when delivered indexes are not consecutive. The first delivery after a resend
             // jump shows up here.
-            if (d - sendLossTest != 1)
+            if (packetIndex - sendLossTest != 1)
             {
                 Loger.d("丢包发生");
             }
-            sendLossTest = d;
+            sendLossTest = packetIndex;
 
-            SendByteWithReturn(a, "");
+            SendByteWithReturn(bytes, "");
         }
 
 
@@ -1479,16 +1475,16 @@ namespace NetComm.Nat123Visitor
                                 // Every packet numbered from 1 to the last sent is replayed through
                                 // the relay path. This works because AddPacket kept each payload until
                                 // it was acknowledged, and with no acks none were removed.
-                                var sendendxx = packetIndexSend;
-                                for (int indexxvvv = 1; indexxvvv <= sendendxx; indexxvvv++)
+                                var lastSentIndex = packetIndexSend;
+                                for (int packetIndex = 1; packetIndex <= lastSentIndex; packetIndex++)
                                 {
 
 
-                                    var byteToSendxx = GetPacket(indexxvvv);
+                                    var packetBytes = GetPacket(packetIndex);
 
                                     // After isP2p is cleared, ProccessIpPortItem skips the p2p branch
                                     // and sends through the cname server connection.
-                                    ProccessIpPortItem(byteToSendxx, ipPort_cnameServer);
+                                    ProccessIpPortItem(packetBytes, ipPort_cnameServer);
                                 }
                             }
 
@@ -1521,13 +1517,13 @@ namespace NetComm.Nat123Visitor
 
 
             //按包号顺序转发已收到的包，遇到缺失的包后只记录并请求重传
-            var has = false;
+            var hasGap = false;
             var noRecieveNumber = 0;
             var sendNumber = 0;
 
 
 
-            // Once a gap is found, "has" stays true and later packets that have arrived are kept
+            // Once a gap is found, hasGap stays true and later packets that have arrived are kept
             // in the receive table rather than sent, so the visitor never sees data out of order.
             // The scan stops after more than 20 missing indexes to bound the work done per tick.
             for (int i = beginIndex + 1; i <= endIndex; i++)
@@ -1537,14 +1533,14 @@ namespace NetComm.Nat123Visitor
                 if (recBytes != null)
                 {
 
-                    if (!has)
+                    if (!hasGap)
                     {
 
                         SetHasSendIndex(i);
                         maxRecievedIndex_flagSend = i;
                         RemoveRecPacket(i);
 
-                        SendByteWithReturn2Manabout(recBytes, i);
+                        SendByteWithReturnCheckLoss(recBytes, i);
                         sendNumber++;
                         if (dicPacketIndex2ResendTime.ContainsKey(i))
                         {
@@ -1555,7 +1551,7 @@ namespace NetComm.Nat123Visitor
                 else
                 {
                     //不存在收到的包
-                    has = true;
+                    hasGap = true;
                     noRecieveNumber++;
 
                     if (!dicPacketIndex2ResendTime.ContainsKey(i))
@@ -1611,14 +1607,14 @@ namespace NetComm.Nat123Visitor
                 // last ack. Otherwise it waits until 100 ms have passed since the previous ack.
                 // For example, 5 new packets 50 ms after the last ack give no ack yet.
                 var needSendAck = true;
-                if (maxRecievedIndex_flagSend - serverttLastSend <= 10)
+                if (maxRecievedIndex_flagSend - lastAckSentIndex <= 10)
                 {
                     needSendAck = (DateTime.Now - lastAckSendTime).TotalMilliseconds > 100;
                 }
 
                 if (needSendAck)
                 {
-                    serverttLastSend = maxRecievedIndex_flagSend;
+                    lastAckSentIndex = maxRecievedIndex_flagSend;
                     SendPacketAck(maxRecievedIndex_flagSend, true);
                     lastAckSendTime = DateTime.Now;
                     // Resetting to 0 means the next ack is sent only after new packets have been
@@ -1673,8 +1669,7 @@ namespace NetComm.Nat123Visitor
 
             Loger.d(connectId + "发送重传包号" + packetIndex);
 
-            var result = SendEtyFunc(etyMessage, vEty.uid);
-            return result;
+            return SendEtyFunc(etyMessage, vEty.uid);
         }
 
         /// <summary>
@@ -1712,7 +1707,7 @@ namespace NetComm.Nat123Visitor
             devNum = endPoint.Address.ToString() + ":" + endPoint.Port;
             // A buffer of its own: the listener's buffer takes the endpoint of every later sender.
             // The user only sends, so it keeps no receive buffer.
-            tcsb = new SocketBuffer { mySocket = asyncState.mySocket, EndPoint = endPoint, buffer = null };
+            udpReplyBuffer = new SocketBuffer { mySocket = asyncState.mySocket, EndPoint = endPoint, buffer = null };
             ipPort_cnameServer = cnameIpPort;
             this.vEty = vEty;
             Loger.d(devNum, "外网UDP连接");
@@ -1726,14 +1721,14 @@ namespace NetComm.Nat123Visitor
                 // datagram.
                 if (isP2p)
                 {
-                    tcsb.mySocket.SendTo(bts, tcsb.EndPoint);
+                    udpReplyBuffer.mySocket.SendTo(bts, udpReplyBuffer.EndPoint);
                 }
                 else
                 {
                     List<byte[]> splitBytes = udpFunctionHelper.RemoveSplit(ref bts);
                     foreach (var item in splitBytes)
                     {
-                        tcsb.mySocket.SendTo(item, tcsb.EndPoint);
+                        udpReplyBuffer.mySocket.SendTo(item, udpReplyBuffer.EndPoint);
                     }
                 }
             }
@@ -1742,7 +1737,7 @@ namespace NetComm.Nat123Visitor
                 string ipPortStr = "";
                 try
                 {
-                    var endPoint = tcsb.EndPoint as IPEndPoint;
+                    var endPoint = udpReplyBuffer.EndPoint as IPEndPoint;
                     ipPortStr = endPoint.Address.ToString() + ":" + endPoint.Port;
                 }
                 catch (Exception ex2)
