@@ -125,8 +125,8 @@ namespace UdpCenter
                 // Visitors always use device number "1", whatever the stored key holds.
                 no = devNum = "1";
             }
-            recieveSN = (int)eb.recieveSN;
-		    int ssn = (int)(eb.recieveSN);
+            recieveSN = eb.recieveSN;
+		    int ssn = eb.recieveSN;
 
 			if (fun == "8001")
 			{
