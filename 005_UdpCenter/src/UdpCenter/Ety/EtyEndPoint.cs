@@ -123,8 +123,7 @@ namespace UdpCenter.Ety
         {
             bool resb = false;
             var d = DateTime.Now - this.TestPortReturnTime;
-            bool b4 = d.TotalSeconds < 35;
-            if (b4)
+            if (d.TotalSeconds < 35)
             {
                 resb = true; ;
             }
@@ -137,17 +136,14 @@ namespace UdpCenter.Ety
             bool resb = false;
 
             var user = this.udpClient.GetServerUserByLocal2RemoteLock(this.lanDebugDevNum);
-            bool b0 = user==null;
-            if (b0)
+            if (user==null)
             {
                 user = this.udpClient.GetServerUserByLocal2RemoteLock(this.wanDebugDevNum);
             }
-            bool b1 = user != null;
-            if (b1)
+            if (user != null)
             {
                 var d = DateTime.Now - user.lastCommTime;
-                bool b4 = d.TotalSeconds < 60;
-                if (b4)
+                if (d.TotalSeconds < 60)
                 {
                     resb = true; ;
                 }
@@ -162,12 +158,11 @@ namespace UdpCenter.Ety
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static EtyMessage GetCommonMsgReturn(EtyMessage msg)
         {
-            EtyMessage m = new EtyMessage()
+            return new EtyMessage()
             {
                 funId = msg.funId + "Return",
                 operateNum = msg.operateNum
             };
-            return m;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -208,19 +203,16 @@ namespace UdpCenter.Ety
             UdpClientUser user;
             //优先查找本地设备
             user = this.udpClient.GetServerUserByLocal2RemoteLock(this.lanDebugDevNum);
-            bool b0 = user == null;
-            if (b0)
+            if (user == null)
             {
                 user = this.udpClient.GetServerUserByLocal2RemoteLock(this.wanDebugDevNum);
             }
-            bool b1 = user == null;
-            if (b1)
+            if (user == null)
             {
                 user = this.udpClient.GetServerUserByLocal2RemoteLock(this.intelDebugDevNum);
             }
-            bool b2 = user != null;
             bool res=false;
-            if (b2)
+            if (user != null)
             {
                 user.SendEty(ety, autoReSend);
                 res = true;
@@ -241,14 +233,12 @@ namespace UdpCenter.Ety
             UdpClientUser user;
             //优先查找本地设备
             user = this.udpClient.GetServerUserByLocal2RemoteLock(this.lanDebugDevNum);
-            bool b0 = user == null;
-            if (b0)
+            if (user == null)
             {
                 user = this.udpClient.GetServerUserByLocal2RemoteLock(this.wanDebugDevNum);
             }
-            bool b2 = user != null;
             bool res = false;
-            if (b2)
+            if (user != null)
             {
                 user.SendByte(bts, "");
                 res = true;
@@ -317,8 +307,8 @@ namespace UdpCenter.Ety
                     pcusP2p.Add(connectId, pcu);
 
                     //根据包来源设置包大小
-                    var res1 = this.CheckIsLan();
-                    bool b9 = false;
+                    var clientLan = this.CheckIsLan();
+                    bool lanIpTrans = false;
                     string remoteIp = "";
                     if (msg.user != null)
                     {
@@ -331,21 +321,21 @@ namespace UdpCenter.Ety
                     if (remoteIp.StartsWith("192.") || remoteIp.StartsWith("10."))
                     {
                         Loger.d("局域网ip传输");
-                        b9 = true;
+                        lanIpTrans = true;
                     }
-                    if (!b9)
+                    if (!lanIpTrans)
                     {
-                        if (res1 != null)
+                        if (clientLan != null)
                         {
                             Loger.d("局域网传输");
-                            b9 = true;
+                            lanIpTrans = true;
                         }
                         else
                         {
                             Loger.d("广域网传输");
                         }
                     }
-                    if (b9)
+                    if (lanIpTrans)
                     {
                         pcu.packetAmountK = Global.FileKeyValueEx11("lanpacketAmountK", "25").ToIntTry();
                     }
@@ -457,9 +447,7 @@ namespace UdpCenter.Ety
         public UdpClientUser CheckIsLan()
         {
             //查询是否连接
-            var clientLan = this.udpClient.GetServerUserByLocal2RemoteLock(this.lanDebugDevNum);
-            UdpClientUser resu = clientLan;
-            return resu;
+            return this.udpClient.GetServerUserByLocal2RemoteLock(this.lanDebugDevNum);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -479,9 +467,7 @@ namespace UdpCenter.Ety
             var msg = pcu.msg;
             msg.byteContent = bytes;
             Loger.d( pcu.connectId + "发送数据给访问者" + packetIndex+"长度"+bytes.Length);
-            bool res1 = this.SendEty(msg,true);
-            bool resb = res1;
-            return resb;
+            return this.SendEty(msg,true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -496,8 +482,7 @@ namespace UdpCenter.Ety
                 }
             }
             string connectId= pcu.connectId;
-            bool resb= this.StopP2p2visitorByconnectId(connectId);
-            return resb;
+            return this.StopP2p2visitorByconnectId(connectId);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -506,8 +491,7 @@ namespace UdpCenter.Ety
             EtyMessage msg = new EtyMessage();
             msg.funId = "data4p2p2VisitorStop";
             msg.msgContentList.Add(connectId);
-            bool resb = this.SendEty(msg,true);
-            return resb;
+            return this.SendEty(msg,true);
         }
 
         /// <summary>
@@ -614,8 +598,7 @@ namespace UdpCenter.Ety
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool SendEtyP2p(EtyMessage msg)
         {
-            bool res= this.SendEty( msg,true);
-            return res;
+            return this.SendEty( msg,true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
