@@ -187,7 +187,6 @@ namespace UdpCenter.UdpLibVisitor
                     canConnectP2pServer = false;
                     isOk = true;
                     statusMsg = string.Format("正在连接p2p服务器...");
-                    this.statusMsg = statusMsg;
                     WriteHeadMsg(p2pEty, statusMsg);
                     ConnectServerClient(uid);
                 }
@@ -379,8 +378,7 @@ namespace UdpCenter.UdpLibVisitor
                     connectId2User2.Add(p2pEty.guid, p2pEty.srcUser);
                 }
             }
-            bool ret = SendEty2Uid(p2pEty.baseEty.uid, sendMsg, true);
-            return ret;
+            return SendEty2Uid(p2pEty.baseEty.uid, sendMsg, true);
 
         }
 
@@ -393,8 +391,7 @@ namespace UdpCenter.UdpLibVisitor
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool SendEtyFunc(EtyMessage p2pEty, string uid)
         {
-            bool ret = SendEty2Uid(uid, p2pEty);
-            return ret;
+            return SendEty2Uid(uid, p2pEty);
         }
         #endregion 外部文件读来的内容
 
